@@ -1,0 +1,171 @@
+using System;
+using System.Globalization;
+
+namespace EvvoDex.Services
+{
+    public static partial class KktChecks
+    {
+        /// <summary>
+        /// Tries the value as a double, then as an int, then as a string parsed with the invariant
+        /// culture, and the first that succeeds wins. Any failure, including an unknown constant
+        /// name, gives null rather than an exception.
+        /// </summary>
+        private static double? TryGetParamDouble(AtolFptr10Service svc, string paramConstName)
+        {
+            int p;
+            try { p = svc.GetConstInt(paramConstName); } catch { return null; }
+            dynamic f = svc.Fptr;
+
+            try { return Convert.ToDouble(f.getParamDouble(p), CultureInfo.InvariantCulture); } catch { }
+            try { return Convert.ToDouble(f.getParamInt(p), CultureInfo.InvariantCulture); } catch { }
+            try
+            {
+                var s = (string)f.getParamString(p);
+                if (double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out var d))
+                    return d;
+            }
+            catch { }
+
+            return null;
+        }
+
+        public static PowerStateData TryReadPowerState(AtolFptr10Service svc, Action<string> log)
+        {
+            return svc.WithDeviceLock(() =>
+            {
+                var s = new PowerStateData { CheckedAt = DateTime.Now };
+
+                // 1) Основное электропитание (доступность возврата из сна)
+                var rawPower = TryInt(svc, "LIBFPTR_PARAM_MAIN_POWER_STATE");
+                s.MainPowerStateRaw = rawPower;
+
+                // When the main power reading is missing, resume and alarm stay null (unknown)
+                // instead of false.
+                if (rawPower.HasValue)
+                {
+                    // AlarmDetected is always the inverse of CanResumeFromSleep here.
+                    s.MainPowerState = MapMainPowerState(rawPower.Value);
+
+                    // Можно ли вернуть ККТ в работу после сна (по MAIN stateIsCorrect)
+                    s.CanResumeFromSleep = IsMainPowerCorrect(s.MainPowerState);
+
+                    // Превентивный сигнал "авария", если основное питание НЕ корректно
+                    s.AlarmDetected = !IsMainPowerCorrect(s.MainPowerState);
+                }
+                else
+                {
+                    s.MainPowerState = MainPowerState.Unknown;
+                    s.CanResumeFromSleep = null;
+                    s.AlarmDetected = null;
+                }
+
+                // 2) Аккумулятор (диагностика)
+                var rawAb = TryInt(svc, "LIBFPTR_PARAM_POWER_SOURCE_STATE");
+                s.AccumulatorBatteryStateRaw = rawAb;
+
+                if (rawAb.HasValue)
+                {
+                    s.AccumulatorBatteryState = MapBatteryState(rawAb.Value);
+                }
+                else
+                {
+                    s.AccumulatorBatteryState = AccumulatorBatteryState.Unknown;
+                }
+
+                // 3) Напряжение
+                s.AccumulatorVoltage = TryDouble(svc, "LIBFPTR_PARAM_VOLTAGE"); // может быть NULL — это нормально
+                // The voltage flag is read on its own, so it can be null while the voltage is
+                // present, or the reverse.
+                s.AccumulatorVoltageOk = TryBool(svc, "LIBFPTR_PARAM_VOLTAGE_OK");
+
+                return s;
+            });
+        }
+
+        /// <summary>
+        /// Null means either the constant is unknown or the read threw. Callers map this to
+        /// Unknown.
+        /// </summary>
+        private static int? TryInt(AtolFptr10Service svc, string param)
+        {
+            var key = svc.TryGetConstInt(param);
+            if (key == null) return null;
+
+            try
+            {
+                return (int)svc.Fptr.getParamInt(key.Value);
+            }
+            catch
+            {
+                return null; // тег временно отсутствует -> штатно
+            }
+        }
+
+        private static double? TryDouble(AtolFptr10Service svc, string param)
+        {
+            var key = svc.TryGetConstInt(param);
+            if (key == null) return null;
+
+            try
+            {
+                return (double)svc.Fptr.getParamDouble(key.Value);
+            }
+            catch
+            {
+                return null;
+            }
+        }
+
+        private static bool? TryBool(AtolFptr10Service svc, string param)
+        {
+            var key = svc.TryGetConstInt(param);
+            if (key == null) return null;
+
+            try
+            {
+                return (bool)svc.Fptr.getParamBool(key.Value);
+            }
+            catch
+            {
+                return null;
+            }
+        }
+
+        public static (ToiletCodeWriteResult Result, string Info) TryRemoveToiletCodeFromCliche(AtolFptr10Service svc, Action<string> log)
+        {
+            try
+            {
+                return svc.WithDeviceLock(() =>
+                {
+                    // The lock is taken before polling is suspended, so polling resumes before the
+                    // lock is released, even when the core throws.
+                    using (svc.SuspendPolling())
+                    {
+                        return TryRemoveToiletCodeFromClicheCore(svc, log);
+                    }
+                });
+            }
+            catch (Exception ex)
+            {
+                // Every exception, including one from taking the lock, is reported as Failed with
+                // its message.
+                log($"TryRemoveToiletCodeFromCliche EX: {ex.Message}");
+                return (ToiletCodeWriteResult.Failed, ex.Message);
+            }
+        }
+
+        private static bool IsClicheSeparator(string raw)
+        {
+            if (string.IsNullOrWhiteSpace(raw)) return false;
+
+            // After formatting is stripped, the line must be 10 or more hyphens only. For example,
+            // "-----" is too short to count as a separator.
+            var text = StripClicheFormatting(raw);
+
+            // Разделитель — строка из дефисов
+            // (обычно длинная, но на всякий случай контролируем длину)
+            return text.Length >= 10 && System.Linq.Enumerable.All(text, ch => ch == '-');
+        }
+
+    }
+}

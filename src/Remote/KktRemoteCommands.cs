@@ -428,7 +428,7 @@ internal static class KktRemoteCommands
                 {
                     issues.Add(text);
                     var extra = fLevel == KktFirmwareCatalog.AdviceLevel.Critical
-                        ? KktHealthLevel.Critical : KktHealthLevel.Problem;
+                        ? KktHealthLevel.Critical : KktHealthLevel.Warning;
                     // Levels are compared with ">", which relies on KktHealthLevel being ordered
                     // from best to worst. A licence finding can raise the level from the rule
                     // verdict but never lower it.
@@ -1348,7 +1348,7 @@ internal static class KktRemoteCommands
         // shiftOpen are null and BuildCredentials decides what happens next.
         var identity = _facade != null && _snap.IsConnected ? KkmService.IdentityFromSnapshot(_snap) : null;
         bool? shiftOpen = identity == null ? null : ShiftOpenFromSnapshot();
-        var creds = kkm.BuildCredentials(identity, consent: false);
+        var creds = kkm.BuildCredentials(identity, allowCreate: false);
         if (creds == null)
             return Kkm(kkm.State, 0, DeferredForRemembered(), kkm.Note);
         progress("Сервис ККМ: проверяю задачи…");
@@ -1423,7 +1423,7 @@ internal static class KktRemoteCommands
         }
         if (state == "online" && kkt != null)
         {
-            var creds = kkm.BuildCredentials(kkt, consent: false);
+            var creds = kkm.BuildCredentials(kkt, allowCreate: false);
             // When the service is enabled and a register is known, hasToken is recomputed from
             // whether credentials could be built. The earlier HasToken result is then discarded.
             hasToken = creds != null;
@@ -1571,7 +1571,7 @@ internal static class KktRemoteCommands
         if (kkt == null)
             return "KKTTOKEN:rnm=|token=|note=" + Clean("касса ещё не запомнена — нужен ночной прогон с подключённой ККМ или lite-migrate");
         // The full token goes back in the reply. Only its short hash is written to the log.
-        string? token = new KkmService(Log).ResolveToken(kkt.Rnm, consent: false, out var note, out _);
+        string? token = new KkmService(Log).ResolveToken(kkt.Rnm, allowCreate: false, out var note, out _);
         if (token == null)
             return "KKTTOKEN:rnm=" + Clean(kkt.Rnm) + "|token=|note=" + Clean(note);
         Info($"Сервис ККМ (MARS): токен кассы РНМ {kkt.Rnm} выдан в MARS (…{ShortHash(token)}).");
@@ -1603,7 +1603,7 @@ internal static class KktRemoteCommands
             return Err($"хранилище токенов Windows недоступно ({storeNote}) — токен не записан.");
         // A different stored token is replaced only with force=1, and the error shows just its
         // last four characters.
-        if (current == KkmTokenVault.ReadResult.Ok && stored != token && !force)
+        if (current == KkmTokenVault.ReadResult.Found && stored != token && !force)
             return Err($"у кассы РНМ {rnm} уже сохранён другой токен (…{Tail4(stored)}) — чтобы заменить, повторите с force=1");
         // When the stored token already equals the new one, the vault is not rewritten, but the
         // fingerprint below is still saved.

@@ -29,59 +29,6 @@ namespace EvvoDex.Services
             return null;
         }
 
-        public static PowerStateData TryReadPowerState(AtolFptr10Service svc, Action<string> log)
-        {
-            return svc.WithDeviceLock(() =>
-            {
-                var s = new PowerStateData { CheckedAt = DateTime.Now };
-
-                // 1) Основное электропитание (доступность возврата из сна)
-                var rawPower = TryInt(svc, "LIBFPTR_PARAM_MAIN_POWER_STATE");
-                s.MainPowerStateRaw = rawPower;
-
-                // When the main power reading is missing, resume and alarm stay null (unknown)
-                // instead of false.
-                if (rawPower.HasValue)
-                {
-                    // AlarmDetected is always the inverse of CanResumeFromSleep here.
-                    s.MainPowerState = MapMainPowerState(rawPower.Value);
-
-                    // Можно ли вернуть ККТ в работу после сна (по MAIN stateIsCorrect)
-                    s.CanResumeFromSleep = IsMainPowerCorrect(s.MainPowerState);
-
-                    // Превентивный сигнал "авария", если основное питание НЕ корректно
-                    s.AlarmDetected = !IsMainPowerCorrect(s.MainPowerState);
-                }
-                else
-                {
-                    s.MainPowerState = MainPowerState.Unknown;
-                    s.CanResumeFromSleep = null;
-                    s.AlarmDetected = null;
-                }
-
-                // 2) Аккумулятор (диагностика)
-                var rawAb = TryInt(svc, "LIBFPTR_PARAM_POWER_SOURCE_STATE");
-                s.AccumulatorBatteryStateRaw = rawAb;
-
-                if (rawAb.HasValue)
-                {
-                    s.AccumulatorBatteryState = MapBatteryState(rawAb.Value);
-                }
-                else
-                {
-                    s.AccumulatorBatteryState = AccumulatorBatteryState.Unknown;
-                }
-
-                // 3) Напряжение
-                s.AccumulatorVoltage = TryDouble(svc, "LIBFPTR_PARAM_VOLTAGE"); // может быть NULL — это нормально
-                // The voltage flag is read on its own, so it can be null while the voltage is
-                // present, or the reverse.
-                s.AccumulatorVoltageOk = TryBool(svc, "LIBFPTR_PARAM_VOLTAGE_OK");
-
-                return s;
-            });
-        }
-
         /// <summary>
         /// Null means either the constant is unknown or the read threw. Callers map this to
         /// Unknown.
@@ -93,7 +40,7 @@ namespace EvvoDex.Services
 
             try
             {
-                return (int)svc.Fptr.getParamInt(key.Value);
+                return (int)((dynamic)svc.Fptr).getParamInt(key.Value);
             }
             catch
             {
@@ -108,7 +55,7 @@ namespace EvvoDex.Services
 
             try
             {
-                return (double)svc.Fptr.getParamDouble(key.Value);
+                return (double)((dynamic)svc.Fptr).getParamDouble(key.Value);
             }
             catch
             {
@@ -123,7 +70,7 @@ namespace EvvoDex.Services
 
             try
             {
-                return (bool)svc.Fptr.getParamBool(key.Value);
+                return (bool)((dynamic)svc.Fptr).getParamBool(key.Value);
             }
             catch
             {
@@ -131,7 +78,7 @@ namespace EvvoDex.Services
             }
         }
 
-        public static (ToiletCodeWriteResult Result, string Info) TryRemoveToiletCodeFromCliche(AtolFptr10Service svc, Action<string> log)
+        public static (ToiletCodeWriteResult Result, string Message) TryRemoveToiletCodeFromCliche(AtolFptr10Service svc, Action<string> log)
         {
             try
             {

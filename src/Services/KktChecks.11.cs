@@ -68,7 +68,7 @@ public static partial class KktChecks
         try
         {
             int p = svc.GetConstInt(paramConstName);
-            return (string)svc.Fptr.getParamString(p);
+            return (string)((dynamic)svc.Fptr).getParamString(p);
         }
         catch
         {
@@ -81,7 +81,7 @@ public static partial class KktChecks
         try
         {
             int p = svc.GetConstInt(paramConstName);
-            return (int)svc.Fptr.getParamInt(p);
+            return (int)((dynamic)svc.Fptr).getParamInt(p);
         }
         catch
         {
@@ -89,7 +89,7 @@ public static partial class KktChecks
             try
             {
                 int p = svc.GetConstInt(paramConstName);
-                return (int)svc.Fptr.getParamLong(p);
+                return (int)((dynamic)svc.Fptr).getParamLong(p);
             }
             catch
             {
@@ -104,9 +104,9 @@ public static partial class KktChecks
         {
             int p = svc.GetConstInt(paramConstName);
             // Tries bool first, then int, then long. A nonzero number counts as true.
-            try { return (bool)svc.Fptr.getParamBool(p); } catch { }
-            try { return (int)svc.Fptr.getParamInt(p) != 0; } catch { }
-            try { return (long)svc.Fptr.getParamLong(p) != 0; } catch { }
+            try { return (bool)((dynamic)svc.Fptr).getParamBool(p); } catch { }
+            try { return (int)((dynamic)svc.Fptr).getParamInt(p) != 0; } catch { }
+            try { return (long)((dynamic)svc.Fptr).getParamLong(p) != 0; } catch { }
             return null;
         }
         catch

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Windows;
 using System.Text.Json;
-using EvvoDex.Shared.Models;
 
 namespace EvvoDex.Services
 {

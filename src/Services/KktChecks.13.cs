@@ -19,7 +19,7 @@ public static partial class KktChecks
             string? val;
             // An id the driver rejects throws and is skipped, so the range may span unsupported
             // ids.
-            try { val = (string?)svc.Fptr.getParamString(pid); }
+            try { val = (string?)((dynamic)svc.Fptr).getParamString(pid); }
             catch { continue; }
 
             if (string.IsNullOrWhiteSpace(val)) continue;
@@ -41,7 +41,7 @@ public static partial class KktChecks
     /// Enumerates every parameter id in <paramref name="minPid"/>..<paramref name="maxPid"/>
     /// that the driver returns an integer for and that satisfies <paramref name="predicate"/>.
     /// </summary>
-    private static IEnumerable<(int pid, int value)> ScanIntParams(
+    private static IEnumerable<(int paramId, int value)> ScanIntParams(
         AtolFptr10Service svc, int minPid, int maxPid, Func<int, bool> predicate)
     {
         // This is a lazy iterator: no driver call runs until the caller enumerates it, and it runs
@@ -51,7 +51,7 @@ public static partial class KktChecks
             int v;
             try
             {
-                v = svc.Fptr.getParamInt(pid);
+                v = ((dynamic)svc.Fptr).getParamInt(pid);
             }
             catch { continue; /* parameter not supported */ }
 

@@ -12,7 +12,7 @@ public static partial class KktChecks
     /// </summary>
     private static (ToiletCodeWriteResult Result, string Message) TryRemoveToiletCodeFromClicheCore(AtolFptr10Service svc, Action<string> log)
     {
-        var fptr = svc.Fptr;
+        dynamic fptr = svc.Fptr;
         var lines = new string[ClicheLinesCount];
         var anyRead = false;
         for (var i = 0; i < ClicheLinesCount; i++)
@@ -257,7 +257,7 @@ public static partial class KktChecks
             if (code == null) return false;
             // Both parameters are set before every query, so each record asks for its own source
             // type.
-            try { svc.Fptr.setParam(pDataType.Value, dtPower.Value); svc.Fptr.setParam(pSource.Value, code.Value); return svc.Fptr.InvokeFptrMethod<bool>("queryData", log); }
+            try { dynamic f = svc.Fptr; f.setParam(pDataType.Value, dtPower.Value); f.setParam(pSource.Value, code.Value); return f.queryData() == 0; }
             catch (Exception ex) { log($"Питание ({sourceConst}): queryData EX: {ex.Message}"); return false; }
         }
     }

@@ -3,7 +3,7 @@ using System.Globalization;
 
 namespace EvvoDex.Services;
 
-public static class KktChecks
+public static partial class KktChecks
 {
     /// <summary>
     /// Returns null when the shift-state query fails, when the shift is reported closed, or on any

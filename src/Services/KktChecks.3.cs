@@ -45,8 +45,8 @@ namespace EvvoDex.Services
                     // ВАЖНО: не отдаём заводской kkt serial
                     var sFromParams = ScanStringParamsForPattern(
                         svc,
-                        fromGuid: 900,
-                        toGuid: 2500,
+                        minPid: 900,
+                        maxPid: 2500,
                         @"\b\d{16}\b");
 
                     if (!string.IsNullOrWhiteSpace(sFromParams))
@@ -54,7 +54,7 @@ namespace EvvoDex.Services
                 }
 
                 // запасной путь: теги фискальных данных
-                var dyn = TryReadFnTagAsString(svc, log, tagNumber: 1041);
+                var dyn = TryReadFnTagAsString(svc, log, tag: 1041);
                 if (LooksLikeFnNumber(dyn)) return dyn;
             }
             catch (Exception ex)
@@ -100,8 +100,8 @@ namespace EvvoDex.Services
                     }
                     var sFromParams = ScanStringParamsForPattern(
     svc,
-    fromGuid: 900,
-    toGuid: 2500,
+    minPid: 900,
+    maxPid: 2500,
     @"\b\d{16}\b");
 
                     // Unlike the FN path, the scan result is filtered through
@@ -116,7 +116,7 @@ namespace EvvoDex.Services
             }
 
             // fallback: стандартный тег 1037
-            return TryReadFnTagAsString(svc, log, tagNumber: 1037);
+            return TryReadFnTagAsString(svc, log, tag: 1037);
         }
 
         public static bool OpenShiftIfClosed(AtolFptr10Service svc, Action<string> log)

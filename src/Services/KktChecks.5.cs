@@ -1,7 +1,6 @@
 using System;
 using System.Reflection;
 using System.Threading;
-using EvvoDex.Kkt;
 
 namespace EvvoDex.Services
 {
@@ -11,6 +10,9 @@ namespace EvvoDex.Services
     /// </summary>
     public static partial class KktChecks
     {
+        /// <summary>Итог отключения печати нулевых сумм в Z-отчёте (настройка 46).</summary>
+        public enum ZeroSumsDisableResult { NotSupported, AlreadyDisabled, Disabled, Failed }
+
         /// <summary>
         /// Настройка 46 (LIBFPTR_SETTING_RECEIPT_PRINT_ZERO_SUMS):
         ///   1 = печатать чеки с нулевыми суммами
@@ -51,7 +53,7 @@ namespace EvvoDex.Services
         {
             try
             {
-                var f = svc.Fptr!;
+                dynamic f = svc.Fptr!;
 
                 // Узнаём Int32 значения LIBFPTR_PARAM_SETTING_ID / SETTING_VALUE из COM.
                 // Если константы не нашлись — значит COM-обёртка это не expose'ит,

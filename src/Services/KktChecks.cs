@@ -7,7 +7,7 @@ public static partial class KktChecks
 {
     public const string CloseShiftOpenReceiptText = "открыт чек — Z-отчёт не снят, закройте чек на кассе";
 
-    public static (string model, string serial) ReadModelSerial(AtolFptr10Service svc, Action<string> log)
+    public static (string Model, string Serial) ReadModelSerial(AtolFptr10Service svc, Action<string> log)
     {
         dynamic f = svc.Fptr;
         try

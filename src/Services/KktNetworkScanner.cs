@@ -50,10 +50,10 @@ public static class KktNetworkScanner
                     {
                         IpAddress = ip,
                         Port      = candidatePort,
-                        ModelName = info.Value.model,
-                        SerialNumber = info.Value.serial
+                        ModelName = info.Value.Model,
+                        SerialNumber = info.Value.Serial
                     });
-                    log($"  ✅ {ip}:{candidatePort} → {info.Value.model} / {info.Value.serial}");
+                    log($"  ✅ {ip}:{candidatePort} → {info.Value.Model} / {info.Value.Serial}");
                 }
                 else
                 {

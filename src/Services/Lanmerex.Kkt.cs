@@ -46,7 +46,7 @@ namespace EvvoDex.Services
             catch (Exception e) { log("FN(days) EX: " + e.Message); return null; }
         }
 
-        public static (bool? unsent, bool? connected) TryReadOfdState(AtolFptr10Service svc, Action<string> log)
+        public static (bool? HasUnsent, bool? HasConnection) TryReadOfdState(AtolFptr10Service svc, Action<string> log)
         {
             OfdExchangeStatusData status = TryReadOfdExchangeStatus(svc, log);
             if (status != null)

@@ -14,3 +14,6 @@ public enum BlockSeverity
     /// <summary>Только предупреждение, блокировки нет.</summary>
     Warning,
 }
+
+/// <summary>Причина блокировки: тяжесть, текст и что сделать (если есть).</summary>
+public sealed record BlockReason(BlockSeverity Severity, string Text, string? Action = null);

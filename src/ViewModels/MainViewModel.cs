@@ -1239,7 +1239,7 @@ namespace EvvoDex.ViewModels
                 // the previous register's token.
                 _kkmApiToken = "";
                 if (identity != null &&
-                    KkmTokenVault.TryRead(identity.Rnm, out string tok, out _) == KkmTokenVault.ReadResult.Ok)
+                    KkmTokenVault.TryRead(identity.Rnm, out string tok, out _) == KkmTokenVault.ReadResult.Found)
                     _kkmApiToken = tok ?? "";
 
                 // The state is «off» whenever polling is disabled, whatever the service last
@@ -1344,7 +1344,7 @@ namespace EvvoDex.ViewModels
             var r = KkmTokenVault.TryRead("pending", out string pending, out string err);
             // A vault read error keeps the pending token: it is neither deleted nor asked about.
             if (r == KkmTokenVault.ReadResult.Error) { Log("Сервис ККМ: введённый токен не прочитан из хранилища Windows (" + err + ")."); return; }
-            if (r != KkmTokenVault.ReadResult.Ok || pending == null) return;
+            if (r != KkmTokenVault.ReadResult.Found || pending == null) return;
 
             var s0 = KkmServiceSettingsStore.Load();
             // этот токен уже спрашивали и удалить его не вышло:
@@ -1357,7 +1357,7 @@ namespace EvvoDex.ViewModels
 
             // Any read result other than Ok, including an error, is treated as the register having
             // no token yet. That selects the «attach» wording of the question below.
-            string current = KkmTokenVault.TryRead(rnm, out string cur, out _) == KkmTokenVault.ReadResult.Ok ? cur : null;
+            string current = KkmTokenVault.TryRead(rnm, out string cur, out _) == KkmTokenVault.ReadResult.Found ? cur : null;
             // The same token is already stored for this RNM. Nothing to ask; only the pending copy
             // is removed.
             if (current == pending) // этот токен уже на кассе — спрашивать нечего
@@ -1390,7 +1390,7 @@ namespace EvvoDex.ViewModels
                         "Токен ККМ", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
 
                 // за время диалога токен могли сменить — не привязываем то, чего не спрашивали
-                if (KkmTokenVault.TryRead("pending", out string stillPending, out _) != KkmTokenVault.ReadResult.Ok
+                if (KkmTokenVault.TryRead("pending", out string stillPending, out _) != KkmTokenVault.ReadResult.Found
                     || stillPending != pending) return;
 
                 // «No» deletes the pending token; the register keeps whatever token it already
@@ -1856,7 +1856,7 @@ namespace EvvoDex.ViewModels
                 BusyText = "Закрываю смену...";
                 Log("=== CLOSE SHIFT ALL CLICK ===");
                 UiLog(LogLevel.Info, "Закрытие смены (Z-отчёт)…");
-                _snap = await _kkt.CloseShiftAndRefreshAsync(Log, printOneCopy: false);
+                _snap = await _kkt.CloseShiftAndRefreshAsync(Log);
                 // Counted on every attempt, whether or not the shift closed.
                 IncrementButtonCounter(s => s.CloseShiftCounts);
                 RaiseAll();

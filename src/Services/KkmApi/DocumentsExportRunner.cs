@@ -38,12 +38,12 @@ public static class DocumentsExportRunner
             var (st, openedAt) = svc.WithDeviceLock(() =>
             {
                 var s = KktChecks.CheckShift(svc, log);
-                var opened = s is ShiftState.Open or ShiftState.ExpiredNotClosed
+                var opened = s is ShiftState.Opened or ShiftState.Expired
                     ? KktChecks.TryReadShiftOpenedAt(svc, log)
                     : null;
                 return (s, opened);
             });
-            if (st is ShiftState.Open or ShiftState.ExpiredNotClosed)
+            if (st is ShiftState.Opened or ShiftState.Expired)
                 openedDay = openedAt is { } o && o.Year >= 2000 ? o.Date : DateTime.Today.AddDays(-1);
         }
         catch (Exception ex)

@@ -67,7 +67,7 @@ public static class KktNightRun
             log($"Ночной прогон: состояние смены не прочиталось: {ex.Message}");
         }
 
-        if (startShift is ShiftState.Open or ShiftState.Expired)
+        if (startShift is ShiftState.Opened or ShiftState.Expired)
         {
             // 1) закрыть смену Z-отчётом
             res.Snapshot = snap = await facade.CloseShiftAndRefreshAsync(log);
@@ -79,7 +79,7 @@ public static class KktNightRun
 
             // Смена осталась открытой — дата её открытия задаёт «вчера»
             // для архива ФН; если не прочиталась — берём вчерашний день.
-            if (startShift is ShiftState.Open or ShiftState.Expired)
+            if (startShift is ShiftState.Opened or ShiftState.Expired)
             {
                 DateTime? opened = null;
                 try
@@ -167,7 +167,7 @@ public static class KktNightRun
         progress("Ночной прогон: задачи сервиса ККМ…");
         try
         {
-            var creds = kkt != null ? kkm.BuildCredentials(kkt, fromWork: true) : null;
+            var creds = kkt != null ? kkm.BuildCredentials(kkt, allowCreate: true) : null;
             if (creds == null)
             {
                 res.Tasks = -1;
@@ -179,8 +179,8 @@ public static class KktNightRun
                 // still open after the Z attempt, because startShift holds the re-check result at
                 // this point. Null means the state could not be read.
                 var preCloseZ = startShift == ShiftState.Closed
-                    ? (bool?)false : startShift is ShiftState.Open or ShiftState.Expired ? true : null;
-                res.Tasks = await kkm.ProcessTasksAsync(creds, kkt!, fnCloseFirst: preCloseZ, ct: ct);
+                    ? (bool?)false : startShift is ShiftState.Opened or ShiftState.Expired ? true : null;
+                res.Tasks = await kkm.ProcessTasksAsync(creds, kkt!, shiftOpenNow: preCloseZ, ct: ct);
                 res.Deferred = KkmService.CountDeferredCorrections(creds.Rnm);
                 Step(res.Tasks < 0
                     ? $"сервис ККМ недоступен — задачи не получены ({kkm.State}: {kkm.Note})"
@@ -205,9 +205,9 @@ public static class KktNightRun
             // logged as a step, and the run continues to the final state.
             startShift = await Task.Run(() => svc.WithDeviceLock(() =>
                 KktChecks.CheckShift(svc, log)), ct);
-            if (startShift is ShiftState.Open or ShiftState.Expired)
+            if (startShift is ShiftState.Opened or ShiftState.Expired)
             {
-                res.Snapshot = snap = await facade.CloseShiftAndRefreshAsync(log, verify: true);
+                res.Snapshot = snap = await facade.CloseShiftAndRefreshAsync(log);
                 startShift = await Task.Run(() => svc.WithDeviceLock(() =>
                     KktChecks.CheckShift(svc, log)), ct);
                 if (startShift == ShiftState.Closed)

@@ -487,7 +487,7 @@ namespace EvvoDex.ViewModels
         {
             if (string.IsNullOrWhiteSpace(text)) return;
             AddLiveLog(new LogEvent(level, text.Trim(), DateTime.Now));
-            Log(text);
+            try { _logger.WriteLine(text); } catch { }
         }
 
         /// <summary>

@@ -42,10 +42,11 @@ public sealed class KkmApiServer : IAsyncDisposable
     private readonly object _lock = new();
     private readonly Dictionary<string, Register> _registers = new();
     private readonly List<ServerTask> _tasks = new();
-    private readonly Queue<(int Status, string Message)> _failCompletes = new();
+    private readonly Queue<(int Status, string Message, bool Accept)> _failCompletes = new();
     private readonly Action<string>? _log;
     private WebApplication _app = null!;
-    private int _lastId;
+    // Ids are unique across the servers of one process, as a real service's are.
+    private static int _lastId;
 
     /// <summary>The address the server listens on, e.g. http://127.0.0.1:5080.</summary>
     public string Url { get; private set; } = "";
@@ -88,7 +89,7 @@ public sealed class KkmApiServer : IAsyncDisposable
         var o = JsonNode.Parse(taskJson)!.AsObject();
         lock (_lock)
         {
-            var id = (++_lastId).ToString();
+            var id = Interlocked.Increment(ref _lastId).ToString();
             o["id"] = id;
             _tasks.Add(new ServerTask { Id = id, Rnm = rnm, Json = o.ToJsonString() });
             _log?.Invoke($"task #{id} queued for {rnm}: {o.ToJsonString()}");
@@ -102,10 +103,13 @@ public sealed class KkmApiServer : IAsyncDisposable
     /// <summary>Disables (or enables again) a register.</summary>
     public void Disable(string rnm, bool disabled = true) { lock (_lock) RegisterOf(rnm).Disabled = disabled; }
 
-    /// <summary>The next count completions are answered with this status and text instead of being accepted.</summary>
-    public void FailCompletes(int status, string message, int count = 1)
+    /// <summary>
+    /// The next count completions are answered with this status and text. With accept they are
+    /// still kept (a reply lost on the way back), otherwise they are refused.
+    /// </summary>
+    public void FailCompletes(int status, string message, int count = 1, bool accept = false)
     {
-        lock (_lock) for (var i = 0; i < count; i++) _failCompletes.Enqueue((status, message));
+        lock (_lock) for (var i = 0; i < count; i++) _failCompletes.Enqueue((status, message, accept));
     }
 
     public IReadOnlyList<RegisterInfo> Registers()
@@ -211,7 +215,8 @@ public sealed class KkmApiServer : IAsyncDisposable
             {
                 if (Authorize(req, out var fail) is not { } reg) return fail!;
                 if (NotServed(reg) is { } refused) return refused;
-                if (_failCompletes.TryDequeue(out var forced)) return Error(forced.Status, forced.Message);
+                var forced = _failCompletes.TryDequeue(out var f) ? f : default;
+                if (forced.Status != 0 && !forced.Accept) return Error(forced.Status, forced.Message);
                 var t = _tasks.FirstOrDefault(x => x.Id == id && x.Rnm == reg.Rnm);
                 if (t == null) return Error(404, $"задачи #{id} нет");
                 if (t.State == "completed") return Error(409, $"задача #{id} уже завершена (already completed)");
@@ -225,7 +230,7 @@ public sealed class KkmApiServer : IAsyncDisposable
                 t.FileName = file?.FileName;
                 t.CompletedAt = DateTime.Now;
                 _log?.Invoke($"task #{id} completed by {reg.Rnm}: {output}" + (bytes != null ? $" + {t.FileName} ({bytes.Length} bytes)" : ""));
-                return Results.Json(new { ok = true });
+                return forced.Status != 0 ? Error(forced.Status, forced.Message) : Results.Json(new { ok = true });
             }
         });
 
@@ -256,7 +261,8 @@ public sealed class KkmApiServer : IAsyncDisposable
         app.MapPost("/admin/fail", async (HttpRequest req) =>
         {
             var o = await JsonNode.ParseAsync(req.Body);
-            FailCompletes(o?["status"]?.GetValue<int>() ?? 500, o?["message"]?.ToString() ?? "сбой сервиса", o?["count"]?.GetValue<int>() ?? 1);
+            FailCompletes(o?["status"]?.GetValue<int>() ?? 500, o?["message"]?.ToString() ?? "сбой сервиса", o?["count"]?.GetValue<int>() ?? 1,
+                o?["accept"]?.GetValue<bool>() ?? false);
             return Results.Json(new { ok = true });
         });
     }

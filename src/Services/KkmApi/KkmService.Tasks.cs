@@ -79,7 +79,7 @@ namespace EvvoDex.Services.KkmApi
             switch (sent.Kind)
             {
                 case CompleteKind.Sent:
-                    Log($"задача #{task.Id} ({task.Type}) выполнена: {Shorten(output["message"]?.ToString() ?? output["reason"]?.ToString() ?? "")}");
+                    Log($"задача #{task.Id} ({task.Type}) — итог отправлен: {Shorten(output["message"]?.ToString() ?? output["reason"]?.ToString() ?? "")}");
                     break;
                 case CompleteKind.ProbablyDelivered:
                     Log($"задача #{task.Id} — сервис уже принял итог ({sent.Error!.StatusCode}): {Shorten(sent.Error.Message)}");

@@ -15,7 +15,7 @@ internal static class TestEnv
     [ModuleInitializer]
     internal static void Init()
     {
-        Directory.CreateDirectory(Root);
+        Directory.CreateDirectory(Path.Combine(Root, ".config"));
         Environment.SetEnvironmentVariable("HOME", Root);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, ".config"));
         Environment.SetEnvironmentVariable("KKT_SIM_ENDPOINTS", Endpoint + ",COM7");

@@ -686,7 +686,7 @@ namespace EvvoDex.Services
             ThrowIfDisposed();
             if (_fptr != null) return;
 
-            var type = Type.GetTypeFromProgID("AddIn.Fptr10");
+            var type = Type.GetTypeFromProgID("AddIn.Fptr10") ?? Type.GetType("AddIn.Fptr10, AddIn.Fptr10");
             if (type == null)
                 throw new InvalidOperationException("Не найден COM AddIn.Fptr10. Проверь установку ДТО10 x86.");
 

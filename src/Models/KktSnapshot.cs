@@ -101,6 +101,9 @@ public sealed class KktSnapshot
     /// <summary>Сумма по оплатам за смену, руб.</summary>
     public double? ShiftCashSum { get; set; }
 
+    /// <summary>Сдача за смену, руб.</summary>
+    public double? ShiftChangesSum { get; set; }
+
     // ----- ФН -----
 
     public int? FnDaysLeft { get; set; }

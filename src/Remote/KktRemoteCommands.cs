@@ -600,10 +600,9 @@ internal static class KktRemoteCommands
         var (outcome, message) = await Task.Run(() =>
             KktChecks.TryWriteToiletCodeToCliche(facade.Service, code, terminator, Log));
         Info($"ККМ (MARS): код от туалета — {outcome}: {message}");
-        // VerificationUnavailable is accepted as a successful write: the text was written, but
-        // reading it back to confirm was not possible.
+        // Updated is accepted as a successful write: an existing code line was replaced.
         bool accepted = outcome is KktChecks.ToiletCodeWriteResult.Written
-            or KktChecks.ToiletCodeWriteResult.VerificationUnavailable;
+            or KktChecks.ToiletCodeWriteResult.Updated;
         if (!accepted)
             return Err(message);
 

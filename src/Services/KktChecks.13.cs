@@ -239,7 +239,8 @@ public static partial class KktChecks
                 {
                     Revenue = TryReadRevenue(svc, log),
                     ReceiptCount = TryReadReceiptCount(svc, log),
-                    CashSum = TryReadCashSum(svc, log)
+                    CashSum = TryReadCashSum(svc, log),
+                    ChangesSum = TryReadChangeSum(svc, log)
                 };
 
                 // Null means no total could be read, so callers need not inspect each field.

@@ -172,6 +172,7 @@ public static partial class KktChecks
         public double? Revenue { get; set; }
         public int? ReceiptCount { get; set; }
         public double? CashSum { get; set; }
+        public double? ChangesSum { get; set; }
         public bool HasAnything => Revenue != null || ReceiptCount != null || CashSum != null;
     }
 
@@ -212,7 +213,7 @@ public static partial class KktChecks
     /// Returns null if the driver lacks the needed constants or if no power source record could be
     /// queried.
     /// </summary>
-    private static PowerStateData? TryReadPowerState(AtolFptr10Service svc, Action<string> log)
+    internal static PowerStateData? TryReadPowerState(AtolFptr10Service svc, Action<string> log)
     {
         var pDataType = svc.TryGetConstInt("LIBFPTR_PARAM_DATA_TYPE");
         var dtPower = svc.TryGetConstInt("LIBFPTR_DT_POWER_SOURCE_STATE");

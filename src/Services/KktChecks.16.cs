@@ -2,7 +2,7 @@ namespace EvvoDex.Services
 {
     public static partial class KktChecks
     {
-        private sealed partial class SourceQueryScope
+        private sealed partial class SourceQueryScope(AtolFptr10Service svc)
         {
             internal bool TryQueryFromSource(string sourceConst, ref SourceQueryRequest request)
             {

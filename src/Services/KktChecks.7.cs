@@ -169,7 +169,7 @@ namespace EvvoDex.Services
             var write = TryWriteToiletCodeToClicheBody(svc, code, terminator, log);
             // Запись не удалась — добавляем к сообщению возможную причину из проверки лицензий.
             if (gate.Reason.Length > 0
-                && write.Result is not (ToiletCodeWriteResult.Ok or ToiletCodeWriteResult.AlreadyPresent))
+                && write.Result is not (ToiletCodeWriteResult.Written or ToiletCodeWriteResult.Updated))
             {
                 return (write.Result, write.Message + $" Возможная причина: {gate.Reason}.");
             }

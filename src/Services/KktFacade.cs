@@ -310,6 +310,7 @@ namespace EvvoDex.Services
                 snap.ShiftRevenue = totals.Revenue;
                 snap.ShiftReceiptCount = totals.ReceiptCount;
                 snap.ShiftCashSum = totals.CashSum;
+                snap.ShiftChangesSum = totals.ChangesSum;
             }
 
             var exchSt = KktChecks.TryReadOfdExchangeStatus(_svc, log);

@@ -385,6 +385,10 @@ namespace EvvoDex.Services
             });
         }
 
+        /// <summary>Пробные функции и 3-месячная лицензия запускаются на кассе той же активацией лицензий.</summary>
+        public static WriteResult ActivateTrialCore(AtolFptr10Service svc, Action<string> log) => Activate(svc, log);
+        public static WriteResult ActivateMonth3Core(AtolFptr10Service svc, Action<string> log) => Activate(svc, log);
+
         /// <summary>
         /// Стирание всех лицензий из кассы.
         /// </summary>

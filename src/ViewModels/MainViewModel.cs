@@ -1951,8 +1951,8 @@ namespace EvvoDex.ViewModels
                     var rm = await Task.Run(() => KktChecks.TryRemoveToiletCodeFromCliche(_kkt.Service, Log));
 
                     Log($"Код от туалета: {rm.Result} — {rm.Message}");
-                    if (rm.Result == KktChecks.ToiletCodeWriteResult.Written ||
-                        rm.Result == KktChecks.ToiletCodeWriteResult.AlreadySet)
+                    if (rm.Result == KktChecks.ToiletCodeWriteResult.Removed ||
+                        rm.Result == KktChecks.ToiletCodeWriteResult.NotFound)
                     {
                         // The saved setting and the shown code are cleared only when the register
                         // reports the code removed or already absent.
@@ -1960,8 +1960,8 @@ namespace EvvoDex.ViewModels
                         CurrentToiletCode = "";
                     }
                     MessageBox.Show(rm.Message, "Код от туалета", MessageBoxButton.OK,
-                        rm.Result == KktChecks.ToiletCodeWriteResult.Written ||
-                        rm.Result == KktChecks.ToiletCodeWriteResult.AlreadySet
+                        rm.Result == KktChecks.ToiletCodeWriteResult.Removed ||
+                        rm.Result == KktChecks.ToiletCodeWriteResult.NotFound
                             ? MessageBoxImage.Information : MessageBoxImage.Warning);
                 });
                 return;
@@ -1976,7 +1976,7 @@ namespace EvvoDex.ViewModels
 
                 Log($"Код от туалета: {res.Result} — {res.Message}");
                 if (res.Result == KktChecks.ToiletCodeWriteResult.Written ||
-                    res.Result == KktChecks.ToiletCodeWriteResult.AlreadySet)
+                    res.Result == KktChecks.ToiletCodeWriteResult.Updated)
                 {
                     // запоминаем в настройках
                     SaveToiletCodeSetting(ToiletCodeText);

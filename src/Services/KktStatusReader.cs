@@ -1,0 +1,168 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using EvvoDex.Models;
+
+namespace EvvoDex.Services;
+
+/// <summary>
+/// Расширенный статус ККТ для причин блокировки: флаги DT_STATUS, фатальные ошибки, питание,
+/// привязка к ПО, ресурс ФН, маркировка и ИСМ. Вызывающий держит gate. Блоки, которых драйвер
+/// не знает или не отдал, оставляют свои поля null («нет данных»).
+/// </summary>
+public static class KktStatusReader
+{
+    /// <summary>Флаги фатального статуса и их текст для <see cref="KktSnapshot.FatalErrors"/>.</summary>
+    private static readonly (string Param, string Text)[] FatalFlags =
+    {
+        ("LIBFPTR_PARAM_RTC_FAULT", "сбой часов"),
+        ("LIBFPTR_PARAM_SETTINGS_FAULT", "сбой таблицы настроек"),
+        ("LIBFPTR_PARAM_COUNTERS_FAULT", "сбой счётчиков и регистров"),
+        ("LIBFPTR_PARAM_USER_MEMORY_FAULT", "сбой пользовательской памяти"),
+        ("LIBFPTR_PARAM_SERVICE_COUNTERS_FAULT", "сбой сервисных регистров"),
+        ("LIBFPTR_PARAM_ATTRIBUTES_FAULT", "сбой реквизитов"),
+        ("LIBFPTR_PARAM_FN_FAULT", "сбой ФН"),
+        ("LIBFPTR_PARAM_INVALID_FN", "установлен ФН из другой ККТ"),
+        ("LIBFPTR_PARAM_WAIT_FOR_REBOOT", "требуется перезагрузка ККТ"),
+    };
+
+    public static void Fill(AtolFptr10Service svc, KktSnapshot s, Action<string> log)
+    {
+        if (Query(svc, log, "LIBFPTR_DT_STATUS"))
+        {
+            s.StatusReadOk = true;
+            s.IsBlocked = Bool(svc, "LIBFPTR_PARAM_BLOCKED");
+            s.KktFiscal = Bool(svc, "LIBFPTR_PARAM_FISCAL");
+            s.FnFiscal = Bool(svc, "LIBFPTR_PARAM_FN_FISCAL");
+            s.FnPresent = Bool(svc, "LIBFPTR_PARAM_FN_PRESENT");
+            s.PaperPresent = Bool(svc, "LIBFPTR_PARAM_RECEIPT_PAPER_PRESENT");
+            s.PaperNearEnd = Bool(svc, "LIBFPTR_PARAM_PAPER_NEAR_END");
+            s.CoverOpened = Bool(svc, "LIBFPTR_PARAM_COVER_OPENED");
+            s.PrinterConnectionLost = Bool(svc, "LIBFPTR_PARAM_PRINTER_CONNECTION_LOST");
+            s.PrinterError = Bool(svc, "LIBFPTR_PARAM_PRINTER_ERROR");
+            s.CutError = Bool(svc, "LIBFPTR_PARAM_CUT_ERROR");
+            s.PrinterOverheat = Bool(svc, "LIBFPTR_PARAM_PRINTER_OVERHEAT");
+            // Открытый чек — тип чека не «закрыт».
+            int? receiptType = Int(svc, "LIBFPTR_PARAM_RECEIPT_TYPE");
+            s.HasOpenDocument = receiptType == null ? null : receiptType != (svc.TryGetConstInt("LIBFPTR_RT_CLOSED") ?? 0);
+            s.KktDateTime = Date(svc, "LIBFPTR_PARAM_DATE_TIME");
+            s.KktDateTimeReadAt = DateTime.Now;
+        }
+        else
+        {
+            svc.CaptureLastError("Статус ККТ");
+        }
+
+        if (Query(svc, log, "LIBFPTR_DT_FATAL_STATUS"))
+        {
+            s.FatalErrors = FatalFlags.Where(f => Bool(svc, f.Param) == true).Select(f => f.Text).ToList();
+            s.RtcFault = Bool(svc, "LIBFPTR_PARAM_RTC_FAULT");
+            s.FnInvalid = Bool(svc, "LIBFPTR_PARAM_INVALID_FN");
+            s.FatalReadOk = true;
+        }
+
+        var power = KktChecks.TryReadPowerState(svc, log);
+        if (power != null)
+        {
+            s.RtcBatteryVoltage = power.RtcVoltage;
+            s.PowerSupplyVoltage = power.SupplyVoltage;
+            // Без аккумулятора его поля остаются null (стационарная модель).
+            if (power.HasBattery)
+            {
+                s.BatteryCharge = power.BatteryCharge;
+                s.BatteryVoltage = power.BatteryVoltage;
+                s.UseBattery = power.OnBattery;
+                s.BatteryCharging = power.Charging;
+                s.CanPrintOnBattery = power.CanPrintOnBattery;
+            }
+        }
+
+        if (Query(svc, log, "LIBFPTR_DT_SOFT_LOCK_STATUS"))
+        {
+            s.SoftBound = Bool(svc, "LIBFPTR_PARAM_SOFT_BOUND");
+            s.SoftLocked = Bool(svc, "LIBFPTR_PARAM_SOFT_LOCKED");
+            s.SoftLockDaysToCheck = Int(svc, "LIBFPTR_PARAM_SOFT_DAYS_TO_CHECK");
+            s.SoftLockName = Str(svc, "LIBFPTR_PARAM_SOFT_NAME");
+        }
+
+        if (Query(svc, log, "LIBFPTR_FNDT_FREE_MEMORY"))
+        {
+            s.FnDocumentsResource = Int(svc, "LIBFPTR_PARAM_DOCUMENTS_COUNT");
+            s.FnFreeMemoryKb = Int(svc, "LIBFPTR_PARAM_FREE_MEMORY");
+        }
+
+        if (Query(svc, log, "LIBFPTR_FNDT_MARKING_MODE_STATUS"))
+        {
+            s.MarkingBlocked = Bool(svc, "LIBFPTR_PARAM_MARKING_BLOCKED");
+            s.MarkingNoticeMemoryPercent = Int(svc, "LIBFPTR_PARAM_NOTICE_MEMORY_FULLNESS");
+            s.MarkingNoticeCount = Int(svc, "LIBFPTR_PARAM_NOTICE_COUNT");
+        }
+
+        if (Query(svc, log, "LIBFPTR_FNDT_ISM_EXCHANGE_STATUS"))
+        {
+            s.IsmUnsentCount = Int(svc, "LIBFPTR_PARAM_DOCUMENTS_COUNT");
+            s.IsmFirstUnsentDateTime = Date(svc, "LIBFPTR_PARAM_DATE_TIME");
+        }
+
+        if (Query(svc, log, "LIBFPTR_FNDT_ISM_ERRORS"))
+        {
+            s.IsmNetworkErrorCode = Int(svc, "LIBFPTR_PARAM_NETWORK_ERROR");
+            s.IsmNetworkErrorText = Str(svc, "LIBFPTR_PARAM_NETWORK_ERROR_TEXT");
+            s.IsmErrorCode = Int(svc, "LIBFPTR_PARAM_ISM_ERROR");
+            s.IsmErrorText = Str(svc, "LIBFPTR_PARAM_ISM_ERROR_TEXT");
+        }
+    }
+
+    /// <summary>
+    /// queryData (DT_*) или fnQueryData (FNDT_*) по имени типа данных. false — тип неизвестен
+    /// драйверу или запрос не прошёл.
+    /// </summary>
+    private static bool Query(AtolFptr10Service svc, Action<string> log, string dataType)
+    {
+        bool fn = dataType.StartsWith("LIBFPTR_FNDT_", StringComparison.Ordinal);
+        int? type = svc.TryGetConstInt(dataType);
+        int? param = svc.TryGetConstInt(fn ? "LIBFPTR_PARAM_FN_DATA_TYPE" : "LIBFPTR_PARAM_DATA_TYPE");
+        if (type == null || param == null)
+            return false;
+        dynamic f = svc.Fptr;
+        try
+        {
+            f.setParam(param.Value, type.Value);
+            if ((int)(fn ? f.fnQueryData() : f.queryData()) == 0)
+                return true;
+            log($"Статус ККТ {dataType}: {f.errorCode()} {f.errorDescription()}");
+        }
+        catch (Exception ex)
+        {
+            log($"Статус ККТ {dataType} EX: {ex.Message}");
+        }
+        return false;
+    }
+
+    /// <summary>Значение параметра через getParamXxx драйвера; null, если константы нет или чтение не удалось.</summary>
+    private static object? Param(AtolFptr10Service svc, string name, string getter)
+    {
+        int? id = svc.TryGetConstInt(name);
+        if (id == null)
+            return null;
+        try
+        {
+            object f = svc.Fptr;
+            return f.GetType().InvokeMember(getter, BindingFlags.Public | BindingFlags.Instance | BindingFlags.InvokeMethod,
+                null, f, new object[] { id.Value });
+        }
+        catch { return null; }
+    }
+
+    private static bool? Bool(AtolFptr10Service svc, string name) =>
+        Param(svc, name, "getParamBool") is { } v ? Convert.ToBoolean(v) : null;
+
+    private static int? Int(AtolFptr10Service svc, string name) =>
+        Param(svc, name, "getParamInt") is { } v ? Convert.ToInt32(v) : null;
+
+    private static string? Str(AtolFptr10Service svc, string name) =>
+        Param(svc, name, "getParamString") as string;
+
+    private static DateTime? Date(AtolFptr10Service svc, string name) =>
+        Param(svc, name, "getParamDateTime") is DateTime { Year: > 2000 } d ? d : null;
+}

@@ -190,6 +190,7 @@ public partial class Fptr10 : DynamicObject
     private readonly Dictionary<string, string> _pending = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, string> _settings = new(StringComparer.OrdinalIgnoreCase);
     private readonly Queue<Dictionary<int, object>> _records = new();
+    private readonly Dictionary<int, string> _uncommitted = new();   // settings written, not yet committed
     private SimRegister? _register;
     private int _errorCode;
     private string _errorText = "Ошибок нет";
@@ -267,11 +268,10 @@ public partial class Fptr10 : DynamicObject
         return _register == null ? Fail(2, $"Нет связи с ККТ ({endpoint})") : Done();
     }
 
+    /// <summary>Settings written in this session and not committed are lost.</summary>
     public int close()
     {
-        if (_register != null)
-            lock (_register.Sync)
-                _register.Uncommitted.Clear();
+        _uncommitted.Clear();
         _register = null;
         return Done();
     }
@@ -329,12 +329,25 @@ public partial class Fptr10 : DynamicObject
     });
 
     public int readDeviceSetting() => Run(r =>
-        Put(nameof(LIBFPTR_PARAM_SETTING_VALUE), r.ReadSetting(InInt(nameof(LIBFPTR_PARAM_SETTING_ID)))));
+    {
+        int id = InInt(nameof(LIBFPTR_PARAM_SETTING_ID));
+        Put(nameof(LIBFPTR_PARAM_SETTING_VALUE), _uncommitted.TryGetValue(id, out var value) ? value : r.ReadSetting(id));
+    });
 
     public int writeDeviceSetting() => Run(r =>
-        r.WriteSetting(InInt(nameof(LIBFPTR_PARAM_SETTING_ID)), Convert.ToString(In(nameof(LIBFPTR_PARAM_SETTING_VALUE)), CultureInfo.InvariantCulture) ?? ""));
+    {
+        int id = InInt(nameof(LIBFPTR_PARAM_SETTING_ID));
+        string value = Convert.ToString(In(nameof(LIBFPTR_PARAM_SETTING_VALUE)), CultureInfo.InvariantCulture) ?? "";
+        r.CheckSetting(id, value);
+        _uncommitted[id] = value;
+    });
 
-    public int commitSettings() => Run(r => r.CommitSettings());
+    public int commitSettings() => Run(r =>
+    {
+        foreach (var (id, value) in _uncommitted)
+            r.Settings[id] = value;
+        _uncommitted.Clear();
+    });
 
     public int writeLicense() => Run(_ => { In(nameof(LIBFPTR_PARAM_LICENSE)); SimRegister.RefuseLicence(); });
     public int activateLicenses() => Run(_ => SimRegister.RefuseLicence());

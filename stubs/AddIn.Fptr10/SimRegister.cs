@@ -85,9 +85,9 @@ internal sealed partial class SimRegister
     // Power: a stationary model, no battery.
     internal double RtcVoltage = 3.05, SupplyVoltage = 24.0;
 
-    // The device settings table; written values wait for commitSettings.
+    // The device settings table (values written in a session wait in it for commitSettings).
     internal const int ClicheFirst = 184, ClicheLast = 203, ClicheMaxLength = 48;
-    internal readonly Dictionary<int, string> Settings = new(), Uncommitted = new();
+    internal readonly Dictionary<int, string> Settings = new();
 
     internal string Cashier = "";
 
@@ -153,24 +153,14 @@ internal sealed partial class SimRegister
     internal void PrintNonFiscal() => LastDocumentNumber++;
 
     internal string ReadSetting(int id) =>
-        Uncommitted.TryGetValue(id, out var value) || Settings.TryGetValue(id, out value)
-            ? value
-            : throw new SimError(13, $"Нет настройки с номером {id}");
+        Settings.TryGetValue(id, out var value) ? value : throw new SimError(13, $"Нет настройки с номером {id}");
 
-    internal void WriteSetting(int id, string value)
+    /// <summary>Refuses a value the table does not take.</summary>
+    internal void CheckSetting(int id, string value)
     {
-        if (!Settings.ContainsKey(id))
-            throw new SimError(13, $"Нет настройки с номером {id}");
+        ReadSetting(id);
         if (id is >= ClicheFirst and <= ClicheLast && value.Length > ClicheMaxLength)
             throw new SimError(251, "Длина строки клише больше допустимой");
-        Uncommitted[id] = value;
-    }
-
-    internal void CommitSettings()
-    {
-        foreach (var (id, value) in Uncommitted)
-            Settings[id] = value;
-        Uncommitted.Clear();
     }
 
     /// <summary>No licence is entered, and every key is refused as invalid.</summary>

@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using EvvoDex;
+using EvvoDex.Services.KkmApi;
 using Lanmerex.Kkt.Contracts;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -11,6 +12,10 @@ internal static class TestEnv
 {
     public static readonly string Root = Path.Combine(Path.GetTempPath(), "evvodex-tests-" + Environment.ProcessId);
     public const string Endpoint = "127.0.0.1:5555";
+    /// <summary>Where the KKM service stand-in listens; the cloud's is in kkt-baserow.json.</summary>
+    public const string KkmUrl = "http://127.0.0.1:5080";
+    public const string CloudUrl = "http://127.0.0.1:443";
+    public const string CloudToken = "cloud-test-token";
 
     [ModuleInitializer]
     internal static void Init()
@@ -19,6 +24,8 @@ internal static class TestEnv
         Environment.SetEnvironmentVariable("HOME", Root);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, ".config"));
         Environment.SetEnvironmentVariable("KKT_SIM_ENDPOINTS", Endpoint + ",COM7");
+        // The KKM service's addresses are placeholders: every run here goes to the local stand-in.
+        KkmServiceSettingsStore.Update(s => { s.KkmApiEnvironment = KkmUrl; return true; });
     }
 }
 

@@ -55,7 +55,7 @@ public static class DocumentsExportRunner
         }
 
         var sync = ChecksUploadTask.SyncArchive(svc, kkt, log, progress, CancellationToken.None,
-            requireSendAttempt: false, budget: budget, userStop: userStop, shiftOpenedDay: openedDay);
+            requireSendAttempt: false, budget: budget, userStop: userStop, openShiftSince: openedDay);
         // The incomplete-archive flag is cleared only when the sync covers everything up to the
         // shift's opening day.
         if (KkmService.IsArchiveSyncComplete(sync, openedDay))

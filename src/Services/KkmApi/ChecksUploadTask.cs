@@ -161,12 +161,14 @@ public static class ChecksUploadTask
                     }
                     checks = checks.OrderBy(c => (int?)c["number"] ?? 0).ToList();
                 }
-                store.WriteDay(day, DayJson(kkt, day, partial, documents, fnFirst, checks, unread));
                 done++;
-                res.DaysSaved++;
-                res.ChecksCount += newChecks;
                 res.DocumentsUnreadable += unread.Count;
                 if (unread.Count > 0) res.IncompleteDays.Add(day);
+                // Дочитка ничего не дала — файл дня не трогаем.
+                if (old != null && newChecks == 0 && unread.Count == Numbers(old["unread"]).Count) continue;
+                store.WriteDay(day, DayJson(kkt, day, partial, documents, fnFirst, checks, unread));
+                res.DaysSaved++;
+                res.ChecksCount += newChecks;
             }
             res.DaysLeft = todo.Count - done;
             res.IncompleteDays.Sort();

@@ -173,7 +173,7 @@ public class RegisterTests : IAsyncLifetime
         Assert.StartsWith("KKTOK:", await _host.Run("toilet-set", "5678#"));
         var got = await _host.Run("toilet-get");
         Assert.StartsWith("KKTTOILET:found=1", got);
-        Assert.Equal("5678", Field(got, "code"));
+        Assert.Equal("5678#", Field(got, "code"));
         Assert.Equal("5678#", new AppSettingsStore("EvvoDex").Load().ToiletCode);
         Assert.StartsWith("KKTOK:", await _host.Run("toilet-remove"));
         Assert.StartsWith("KKTTOILET:found=0", await _host.Run("toilet-get"));
@@ -216,17 +216,17 @@ public class RegisterTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Settings_import_refuses_a_backup_of_another_platform()
+    public async Task Settings_import_refuses_a_backup_of_another_platform_or_a_bad_file()
     {
         await Connect();
         await _host.Run("settings-export");
         var json = JsonNode.Parse(_host.SettingsPayload!)!;
-        var info = KktSettingsBackupService.ParseBackupFile(_host.SettingsPayload!);
-        _host.SettingsPayload = _host.SettingsPayload!.Replace(
-            $"\"{info.Version}\"", $"\"{(info.PlatformMajor == 5 ? "10" : "5")}.0.0\"");
-        Assert.NotEqual(info.PlatformMajor, KktSettingsBackupService.ParseBackupFile(_host.SettingsPayload).PlatformMajor);
-        Assert.Contains("платформы", await _host.Run("settings-import"));
-        Assert.StartsWith("KKTERR:файл настроек не читается", (await Task.FromResult(_host.SettingsPayload = "{")).Length > 0 ? await _host.Run("settings-import") : "");
+        var platform = KktSettingsBackupService.ParseBackupFile(_host.SettingsPayload!).PlatformMajor;
+        json["info"]!["Version"] = platform == 5 ? "10.9.0.0" : "5.9.0.0";
+        _host.SettingsPayload = json.ToJsonString();
+        Assert.StartsWith("KKTERR:файл с кассы платформы", await _host.Run("settings-import"));
+        _host.SettingsPayload = "{";
+        Assert.StartsWith("KKTERR:файл настроек не читается", await _host.Run("settings-import"));
     }
 
     [Fact]

@@ -414,7 +414,7 @@ public partial class Fptr10 : DynamicObject
                 Put(nameof(LIBFPTR_PARAM_FISCAL), true);
                 Put(nameof(LIBFPTR_PARAM_FN_FISCAL), true);
                 Put(nameof(LIBFPTR_PARAM_FN_PRESENT), true);
-                Put(nameof(LIBFPTR_PARAM_RECEIPT_PAPER_PRESENT), true);
+                Put(nameof(LIBFPTR_PARAM_RECEIPT_PAPER_PRESENT), r.PaperPresent);
                 Put(nameof(LIBFPTR_PARAM_PAPER_NEAR_END), false);
                 Put(nameof(LIBFPTR_PARAM_COVER_OPENED), false);
                 Put(nameof(LIBFPTR_PARAM_PRINTER_CONNECTION_LOST), false);

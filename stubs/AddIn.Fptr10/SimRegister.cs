@@ -1,7 +1,8 @@
 // Part of the stand-in for the fiscal register driver object AddIn.Fptr10 (see Fptr10.cs): the
 // simulated register itself. One register stands at each endpoint listed in the environment
 // variable KKT_SIM_ENDPOINTS; every driver object of the process that opens that endpoint shares
-// it, and works on it under its lock. Its state changes only through the operations below.
+// it, and works on it under its lock. Its state changes only through the operations below, but for
+// its paper, which is out while KKT_SIM_NO_PAPER lists the endpoint (as if the roll were taken out).
 namespace AddIn;
 
 /// <summary>Fiscal document types, numbered as in the fiscal data format.</summary>
@@ -26,9 +27,7 @@ internal sealed partial class SimRegister
     /// </summary>
     internal static SimRegister? At(string endpoint)
     {
-        var listed = (Environment.GetEnvironmentVariable("KKT_SIM_ENDPOINTS") ?? "")
-            .Split([',', ';'], StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
-        if (!listed.Contains(endpoint, StringComparer.OrdinalIgnoreCase))
+        if (!Listed("KKT_SIM_ENDPOINTS", endpoint))
             return null;
         lock (Registry)
         {
@@ -38,7 +37,21 @@ internal sealed partial class SimRegister
         }
     }
 
+    private static bool Listed(string variable, string endpoint) =>
+        (Environment.GetEnvironmentVariable(variable) ?? "")
+            .Split([',', ';'], StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
+            .Contains(endpoint, StringComparer.OrdinalIgnoreCase);
+
     internal readonly object Sync = new();
+    private readonly string _endpoint;
+
+    /// <summary>Paper in the printer; everything printed needs it.</summary>
+    internal bool PaperPresent => !Listed("KKT_SIM_NO_PAPER", _endpoint);
+    private void NeedPaper()
+    {
+        if (!PaperPresent)
+            throw new SimError(44, "Нет бумаги");
+    }
 
     // Identity and versions. The serial, registration number and FN serial follow from the endpoint,
     // so two registers never share them.
@@ -93,6 +106,7 @@ internal sealed partial class SimRegister
 
     private SimRegister(string endpoint)
     {
+        _endpoint = endpoint;
         long seed = endpoint.Aggregate(17L, (h, c) => (h * 31 + c) % 1_000_000_007L);
         Serial = "00106" + (seed % 1_000_000_000).ToString("D9");
         Rnm = "000" + (seed % 10_000_000_000_000).ToString("D13");
@@ -132,6 +146,7 @@ internal sealed partial class SimRegister
     {
         if (ShiftOpen)
             throw ShiftExpired ? new SimError(68, "Смена превысила 24 часа") : new SimError(83, "Смена открыта — операция невозможна");
+        NeedPaper();
         ShiftNumber++;
         ShiftOpen = true;
         ShiftOpenedAt = DateTime.Now;
@@ -145,12 +160,17 @@ internal sealed partial class SimRegister
     {
         if (!ShiftOpen)
             throw new SimError(73, "Смена закрыта — операция невозможна");
+        NeedPaper();
         AddDocument(FiscalDocumentType.CloseShift, Revenue, Cash);
         ShiftOpen = false;
     }
 
     /// <summary>A non-fiscal print (X-report, copy of a document): it takes the next document number.</summary>
-    internal void PrintNonFiscal() => LastDocumentNumber++;
+    internal void PrintNonFiscal()
+    {
+        NeedPaper();
+        LastDocumentNumber++;
+    }
 
     internal string ReadSetting(int id) =>
         Settings.TryGetValue(id, out var value) ? value : throw new SimError(13, $"Нет настройки с номером {id}");

@@ -98,7 +98,7 @@ namespace EvvoDex.Services
         private readonly AtolFptr10Service _svc;
         private readonly Action<string> _log;
         private readonly Dictionary<int, (int Type, DateTime Date, string Sign)?> _headers = new();
-        private readonly int _pDataType, _fndtLast, _fndtByNumber, _pDocNumber, _pDocType, _pDateTime;
+        private readonly int _pDataType, _fndtByNumber, _pDocNumber, _pDocType, _pDateTime;
         private readonly int _pRecordsType, _rtTlvs, _rtComplex, _pTagNumber, _pTagValue, _pTagType;
         private readonly int? _pFiscalSign, _pRecordsId, _pIsComplex, _pIsRepeatable;
         private readonly int? _tString, _tVln, _tFvln, _tTime, _tBool, _tArray, _tStlv;
@@ -110,7 +110,6 @@ namespace EvvoDex.Services
             _svc = svc;
             _log = log;
             _pDataType = svc.GetConstInt("LIBFPTR_PARAM_FN_DATA_TYPE");
-            _fndtLast = svc.GetConstInt("LIBFPTR_FNDT_LAST_DOCUMENT");
             _fndtByNumber = svc.GetConstInt("LIBFPTR_FNDT_DOCUMENT_BY_NUMBER");
             _pDocNumber = svc.GetConstInt("LIBFPTR_PARAM_DOCUMENT_NUMBER");
             _pDocType = svc.GetConstInt("LIBFPTR_PARAM_FN_DOCUMENT_TYPE");
@@ -139,14 +138,9 @@ namespace EvvoDex.Services
         }
 
         /// <summary>Номер последнего ФД; сбой чтения — исключение.</summary>
-        public int LastDocumentNumber() => _svc.WithDeviceLock(() =>
-        {
-            dynamic f = _svc.Fptr;
-            f.setParam(_pDataType, _fndtLast);
-            if ((int)f.fnQueryData() != 0)
-                throw new InvalidOperationException("ФН: номер последнего документа не прочитался: " + Error(f));
-            return (int)f.getParamInt(_pDocNumber);
-        });
+        public int LastDocumentNumber() =>
+            _svc.WithDeviceLock(() => KktChecks.TryReadLastDocumentNumber(_svc, _log))
+            ?? throw new InvalidOperationException("ФН: номер последнего документа не прочитался.");
 
         /// <summary>Тип, дата и ФП документа по номеру; null — ФН документ не отдал. Связь пропала — исключение.</summary>
         public (int Type, DateTime Date, string Sign)? Header(int number)

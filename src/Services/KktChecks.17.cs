@@ -14,7 +14,7 @@ public static partial class KktChecks
     /// <summary>
     /// Номер последнего фискального документа из ФН (LIBFPTR_FNDT_LAST_DOCUMENT); null, если не прочитан.
     /// </summary>
-    private static int? TryReadLastDocumentNumber(AtolFptr10Service svc, Action<string> log)
+    internal static int? TryReadLastDocumentNumber(AtolFptr10Service svc, Action<string> log)
     {
         dynamic fptr = svc.Fptr;
         try

@@ -41,7 +41,7 @@ public partial class KktWindow : Window
         _tray.ContextMenuStrip.Items.Add("Выход", null, (_, _) => CloseForced());
         _tray.DoubleClick += (_, _) => ShowFromTray();
 
-        // Both events may come from a background thread.
+        // NotifyRequested may come from a background thread; LiveLogAppended is raised on the UI thread.
         _vm.NotifyRequested += m => Dispatcher.BeginInvoke(() => ShowBalloon(m));
         _vm.LiveLogAppended += e => LiveLogList.ScrollIntoView(e);
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
@@ -123,32 +122,23 @@ public static class KktCloudReport
     {
         string rnm = (snap.KktRegNumber ?? "").Trim();
         if (rnm.Length == 0 || rnm == "-") return;
-        try { await store.SyncUnreadDaysAsync(snap, UnreadDays(rnm, log), log).ConfigureAwait(false); }
+        try { await store.SyncUnreadDaysAsync(snap, UnreadDays(rnm), log).ConfigureAwait(false); }
         catch (Exception ex) { log("KKT_Unread: EX: " + ex.Message); }
     }
 
     /// <summary>Дневные файлы архива (yyyy-MM-dd.json) со списком «unread»: документы, которые ФН не отдал.</summary>
-    private static List<KktCloudStore.UnreadDayRow> UnreadDays(string rnm, Action<string> log)
+    private static List<KktCloudStore.UnreadDayRow> UnreadDays(string rnm)
     {
         var days = new List<KktCloudStore.UnreadDayRow>();
-        string dir = new FnChecksDailyStore(rnm, "EvvoDex").Directory;
-        if (!Directory.Exists(dir)) return days;
-        foreach (var path in Directory.EnumerateFiles(dir, "????-??-??.json").OrderBy(p => p, StringComparer.Ordinal))
+        var store = new FnChecksDailyStore(rnm, "EvvoDex");
+        foreach (var day in store.Days())
         {
-            if (!DateTime.TryParseExact(Path.GetFileNameWithoutExtension(path), "yyyy-MM-dd",
-                    CultureInfo.InvariantCulture, DateTimeStyles.None, out var day)) continue;
-            try
-            {
-                if (JsonNode.Parse(FnChecksDailyStore.ReadAllTextShared(path)) is not JsonObject o
-                    || o["unread"] is not JsonArray unread || unread.Count == 0) continue;
-                int checks = (o["checks"] as JsonArray)?.Count ?? 0;
-                bool partial = o["partial"] is JsonValue pv && pv.TryGetValue<bool>(out var p) && p;
-                days.Add(new KktCloudStore.UnreadDayRow(day, unread.Count, checks,
-                    string.Join(", ", unread.Select(n => n?.ToString())),
-                    $"ФН не отдал документов: {unread.Count}" + (partial ? "; день прочитан не полностью" : "")
-                    + " — дочитаются при следующей выгрузке"));
-            }
-            catch (Exception ex) { log("KKT_Unread: " + Path.GetFileName(path) + " пропущен: " + ex.Message); }
+            if (store.ReadDay(day) is not { } o || o["unread"] is not JsonArray unread || unread.Count == 0) continue;
+            int checks = (o["checks"] as JsonArray)?.Count ?? 0;
+            days.Add(new KktCloudStore.UnreadDayRow(day, unread.Count, checks,
+                string.Join(", ", unread.Select(n => n?.ToString())),
+                $"ФН не отдал документов: {unread.Count}" + (FnChecksDailyStore.IsPartial(o) ? "; день прочитан не полностью" : "")
+                + " — дочитаются при следующей выгрузке"));
         }
         return days;
     }

@@ -112,7 +112,7 @@ public static class ChecksUploadTask
             for (var d = res.To; d >= fnFirst.Value.Date; d = d.AddDays(-1))
             {
                 var old = store.ReadDay(d);
-                if (old == null || IsPartial(old)) todo.Add((d, null));
+                if (old == null || FnChecksDailyStore.IsPartial(old)) todo.Add((d, null));
                 else if (Numbers(old["unread"]).Count > 0) todo.Add((d, old));
             }
             log($"Архив чеков (РНМ {kkt.Rnm}): дней к чтению из ФН {todo.Count}" + (res.FirstRun ? " (первая выгрузка)" : "") + ".");
@@ -173,7 +173,7 @@ public static class ChecksUploadTask
             res.DaysLeft = todo.Count - done;
             res.IncompleteDays.Sort();
             var y = store.ReadDay(res.To);
-            res.YesterdayReady = y != null && !IsPartial(y) && Numbers(y["unread"]).Count == 0;
+            res.YesterdayReady = y != null && !FnChecksDailyStore.IsPartial(y) && Numbers(y["unread"]).Count == 0;
         }
         finally
         {
@@ -267,7 +267,7 @@ public static class ChecksUploadTask
                 res.DocumentsScanned += (int?)o["documents"] ?? checks.Count + unread.Count;
                 res.Days.Add(unread.Count > 0
                     ? new Day(day, checks.Count, StateRereading, $"{day:dd.MM.yyyy}: не прочитано ФД {unread.Count} (№{string.Join(", №", unread.Take(10))}) — дочитываются")
-                    : IsPartial(o)
+                    : FnChecksDailyStore.IsPartial(o)
                         ? shiftOpenNow == false
                             ? new Day(day, checks.Count, StateRereading, $"{day:dd.MM.yyyy}: день в архиве неполный — дочитывается")
                             : new Day(day, checks.Count, StateNotClosed, $"{day:dd.MM.yyyy}: смена не закрыта — день неполный")
@@ -303,9 +303,6 @@ public static class ChecksUploadTask
         else if (budget is { } b && watch.Elapsed >= b) res.StoppedByBudget = true;
         return res.StoppedByUser || res.StoppedByBudget;
     }
-
-    private static bool IsPartial(JsonObject o) =>
-        o["partial"] is JsonValue pv && pv.TryGetValue<bool>(out var p) && p;
 
     private static List<int> Numbers(JsonNode? n) =>
         (n as JsonArray)?.Select(x => (int?)x ?? 0).Where(x => x > 0).ToList() ?? new List<int>();

@@ -95,10 +95,14 @@ public sealed class FnChecksDailyStore
             if (!File.Exists(path)) return false;
             if (JsonNode.Parse(ReadAllTextShared(path)) is not JsonObject o) return false;
             if (o["checks"] is not JsonArray) return false;
-            return !(o["partial"] is JsonValue pv && pv.TryGetValue<bool>(out var p) && p);
+            return !IsPartial(o);
         }
         catch { return false; }
     }
+
+    /// <summary>День помечен <c>partial</c>: ещё не завершён.</summary>
+    public static bool IsPartial(JsonObject o) =>
+        o["partial"] is JsonValue pv && pv.TryGetValue<bool>(out var p) && p;
 
     /// <summary>Удалить сиротские *.tmp прерванной записи (старше минуты — идущую запись не трогаем).</summary>
     public static void CleanupStaleTmp(string dir)

@@ -58,6 +58,7 @@ public partial class KktWindow : Window
         Closed += (_, _) =>
         {
             _autoRefreshTimer.Stop();
+            _tray.ContextMenuStrip.Dispose();
             _tray.Dispose();
             if (KktHost.Window == this) KktHost.Window = null;
             _vm.Dispose();

@@ -50,7 +50,7 @@ namespace EvvoDex.Services.KkmApi
                 var r = await Task.Run(() => ChecksUploadTask.ExecuteFromFolder(kkt, from, to, _log, ct, shiftOpenNow), ct).ConfigureAwait(false);
                 FillChecksUploadOutput(output, r);
                 file = r.File;
-                fileName = string.IsNullOrEmpty(r.FileName) ? "checks.json" : r.FileName;
+                fileName = r.FileName;
                 rebuild = new PendingRebuild(task.Type, from, to, fileName, task.RawInput);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Encodings.Web;
@@ -139,7 +140,7 @@ public static class KktSettingsBackupService
                 ["Name"] = versions.ModelName,
                 ["Serial"] = versions.Serial,
                 ["Version"] = versions.Firmware,
-                ["ReadAt"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
+                ["ReadAt"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
             },
             ["settings"] = settings.ToDictionary(kv => kv.Key.ToString(), kv => kv.Value),
         };

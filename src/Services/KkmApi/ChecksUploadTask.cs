@@ -290,7 +290,7 @@ public static class ChecksUploadTask
                 ["checks"] = all,
             };
             res.File = Encoding.UTF8.GetBytes(file.ToJsonString(FnCheckJsonExportService.JsonOptions));
-            res.FileName = $"checks_{kkt.Rnm}_{res.From:yyyy-MM-dd}_{res.To:yyyy-MM-dd}.json";
+            res.FileName = string.Create(CultureInfo.InvariantCulture, $"checks_{kkt.Rnm}_{res.From:yyyy-MM-dd}_{res.To:yyyy-MM-dd}.json");
             log($"checks-upload: {res.From:dd.MM.yyyy}–{res.To:dd.MM.yyyy} из архива — дней {res.DaysFromArchive}, чеков {res.ChecksCount}, не прочитано ФД {res.UnreadCount}.");
             return res;
         }

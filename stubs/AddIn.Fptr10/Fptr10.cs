@@ -8,6 +8,7 @@
 // Methods return 0 when done and -1 when refused, with errorCode()/errorDescription() set.
 using System.Dynamic;
 using System.Globalization;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 
 namespace AddIn;
@@ -17,6 +18,8 @@ public partial class Fptr10 : DynamicObject
     // ---------------- Constants ----------------
     // Read by name (Type.InvokeMember with GetField|GetProperty). Each int constant gets a number of
     // its own: parameters from 65537 up, clear of the raw tag ids below 65536; the rest from 101 up.
+    // Only the names the code asks for are public; numbers the stand-in answers with but the code
+    // never names (types of documents and tags) are private.
 
     private static readonly Dictionary<string, int> Ids = new();
     private static readonly Dictionary<int, string> Names = new();
@@ -24,7 +27,7 @@ public partial class Fptr10 : DynamicObject
     static Fptr10()
     {
         int param = 65536, value = 100;
-        foreach (var p in typeof(Fptr10).GetProperties())
+        foreach (var p in typeof(Fptr10).GetProperties(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
             if (p.PropertyType == typeof(int) && p.Name.StartsWith("LIBFPTR_", StringComparison.Ordinal))
                 Ids[p.Name] = p.Name.StartsWith("LIBFPTR_PARAM_", StringComparison.Ordinal) ? ++param : ++value;
         foreach (var (name, id) in Ids)
@@ -77,7 +80,6 @@ public partial class Fptr10 : DynamicObject
     public int LIBFPTR_SS_OPENED => Id();
     public int LIBFPTR_SS_EXPIRED => Id();
     public int LIBFPTR_RT_CLOSED => Id();
-    public int LIBFPTR_RT_SELL => Id();
     public int LIBFPTR_RT_X => Id();
     public int LIBFPTR_RT_CLOSE_SHIFT => Id();
     public int LIBFPTR_RT_LAST_DOCUMENT => Id();
@@ -86,20 +88,14 @@ public partial class Fptr10 : DynamicObject
     public int LIBFPTR_UT_TEMPLATES => Id();
     public int LIBFPTR_UT_BOOT => Id();
     public int LIBFPTR_UT_CONTROL_UNIT => Id();
-    public int LIBFPTR_PST_BATTERY => Id();
     public int LIBFPTR_PST_RTC_BATTERY => Id();
     public int LIBFPTR_PST_POWER_SUPPLY => Id();
-    public int LIBFPTR_FNS_INITIAL => Id();
-    public int LIBFPTR_FNS_CONFIGURED => Id();
     public int LIBFPTR_FNS_FISCAL_MODE => Id();
-    public int LIBFPTR_FNS_POSTFISCAL_MODE => Id();
-    public int LIBFPTR_FNS_ACCESS_ARCHIVE => Id();
 
     // Parameters: inputs.
     public int LIBFPTR_PARAM_DATA_TYPE => Id();
     public int LIBFPTR_PARAM_FN_DATA_TYPE => Id();
     public int LIBFPTR_PARAM_REPORT_TYPE => Id();
-    public int LIBFPTR_PARAM_REPORT_ELECTRONICALLY => Id();
     public int LIBFPTR_PARAM_UNIT_TYPE => Id();
     public int LIBFPTR_PARAM_POWER_SOURCE_TYPE => Id();
     public int LIBFPTR_PARAM_SETTING_ID => Id();
@@ -152,10 +148,6 @@ public partial class Fptr10 : DynamicObject
     public int LIBFPTR_PARAM_NOTICE_MEMORY_FULLNESS => Id();
     public int LIBFPTR_PARAM_NOTICE_COUNT => Id();
     public int LIBFPTR_PARAM_VOLTAGE => Id();
-    public int LIBFPTR_PARAM_BATTERY_CHARGE => Id();
-    public int LIBFPTR_PARAM_USE_BATTERY => Id();
-    public int LIBFPTR_PARAM_BATTERY_CHARGING => Id();
-    public int LIBFPTR_PARAM_CAN_PRINT_WHILE_ON_BATTERY => Id();
     // Status flags.
     public int LIBFPTR_PARAM_BLOCKED => Id();
     public int LIBFPTR_PARAM_FISCAL => Id();
@@ -181,8 +173,6 @@ public partial class Fptr10 : DynamicObject
     // Binding to a program.
     public int LIBFPTR_PARAM_SOFT_BOUND => Id();
     public int LIBFPTR_PARAM_SOFT_LOCKED => Id();
-    public int LIBFPTR_PARAM_SOFT_DAYS_TO_CHECK => Id();
-    public int LIBFPTR_PARAM_SOFT_NAME => Id();
 
     // ---------------- State of this driver object ----------------
 
@@ -351,8 +341,6 @@ public partial class Fptr10 : DynamicObject
 
     public int writeLicense() => Run(_ => { In(nameof(LIBFPTR_PARAM_LICENSE)); SimRegister.RefuseLicence(); });
     public int activateLicenses() => Run(_ => SimRegister.RefuseLicence());
-    /// <summary>No licence is entered, so there is nothing to remove.</summary>
-    public int removeLicenses() => Run(_ => { });
 
     public int queryData() => Run(r => Query(r, InName(nameof(LIBFPTR_PARAM_DATA_TYPE))));
 

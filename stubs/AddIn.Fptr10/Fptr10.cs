@@ -303,7 +303,7 @@ public partial class Fptr10 : DynamicObject
 
     // ---------------- Operations ----------------
 
-    public int operatorLogin() => Run(r => r.Cashier = _in.TryGetValue(1021, out var name) ? Convert.ToString(name) ?? "" : "");
+    public int operatorLogin() => Run(_ => { });
 
     public int openShift() => Run(r => r.OpenShift());
 

@@ -102,8 +102,6 @@ internal sealed partial class SimRegister
     internal const int ClicheFirst = 184, ClicheLast = 203, ClicheMaxLength = 48;
     internal readonly Dictionary<int, string> Settings = new();
 
-    internal string Cashier = "";
-
     private SimRegister(string endpoint)
     {
         _endpoint = endpoint;

@@ -78,12 +78,8 @@ namespace Lanmerex.Shared.Services
             }
         }
 
-        /// <summary>Digits only; an INN is 10 or 12 digits, anything else reads as empty.</summary>
-        public static string NormalizeInn(string inn)
-        {
-            var digits = new string((inn ?? "").Where(char.IsDigit).ToArray());
-            return digits.Length is 10 or 12 ? digits : "";
-        }
+        /// <summary>The INN's digits only.</summary>
+        public static string NormalizeInn(string inn) => new string((inn ?? "").Where(char.IsDigit).ToArray());
 
         public static void SetAndSave(string inn, Action<string> log)
         {

@@ -1,7 +1,7 @@
 // Stand-in for the cloud table service that EvvoDex reports to (src/Services/KktCloudStore.cs): a REST API
 // of numbered tables, key in "Authorization: Token …" (401 otherwise). Only the calls KktCloudStore makes:
 //   GET   api/database/rows/table/{t}/?user_field_names=true&size=&page=&filter__<field>__equal=<value>
-//         → {"count", "next" (URL of the next page or null), "previous", "results": [rows]}
+//         → {"next" (URL of the next page or null), "results": [rows]}
 //   GET   api/database/rows/table/{t}/{id}/?user_field_names=true   → the row, 404 when there is none
 //   POST  api/database/rows/table/{t}/?user_field_names=true         → the new row with a new integer id
 //   PATCH api/database/rows/table/{t}/{id}/?user_field_names=true    → the row with the given cells changed
@@ -113,9 +113,7 @@ public sealed class CloudTablesServer : IAsyncDisposable
                 .Add("page", p.ToString());
         var body = new JsonObject
         {
-            ["count"] = rows.Count,
             ["next"] = (long)page * size < rows.Count ? Link(page + 1) : null,
-            ["previous"] = page > 1 ? Link(page - 1) : null,
             ["results"] = new JsonArray(rows.Skip((page - 1) * size).Take(size).Select(RowJson).ToArray()),
         };
         return Send(ctx, HttpStatusCode.OK, body);

@@ -89,7 +89,7 @@ internal sealed class TableStore
     {
         foreach (var (k, v) in cells)
         {
-            if (k is "id" or "order") continue;
+            if (k == "id") continue;
             if (!t.Fields.Contains(k)) t.Fields.Add(k);
             row.Cells[k] = v;
         }

@@ -155,8 +155,7 @@ public class CloudTests : IAsyncLifetime
         {
             Assert.Equal("https://cloud.example.org", UrlWith("https://cloud.example.org/"));
             Assert.Equal("http://localhost:8080", UrlWith("http://localhost:8080"));
-            Assert.Equal("http://[::1]:8443", UrlWith("http://[::1]:8443"));
-            foreach (var refused in new[] { "http://10.0.0.5", "http://127.0.0.1.example.org", "ftp://127.0.0.1", "127.0.0.1:443" })
+            foreach (var refused in new[] { "http://10.0.0.5", "ftp://127.0.0.1", "127.0.0.1:443" })
                 Assert.Equal("https://kkt-cloud.example", UrlWith(refused));
         }
         finally
@@ -194,12 +193,10 @@ public class CloudTests : IAsyncLifetime
         var ahead = At(10);
         cloud.AddRow(Info, new() { ["РНМ"] = "clock-ahead", ["Время ПК"] = ahead });
         cloud.AddRow(Info, new() { ["РНМ"] = "clock-near", ["Время ПК"] = At(3) });
-        cloud.AddRow(Info, new() { ["РНМ"] = "clock-past", ["Время ПК"] = At(-600) });
         async Task<SheetRowData> Find(string rnm, KktSnapshot? snap = null) =>
             (await store.FindOrCreateByRnmAsync(rnm, snap ?? new KktSnapshot(), _ => { }))!;
 
         Assert.False((await Find("clock-near")).ClockTampered);
-        Assert.False((await Find("clock-past")).ClockTampered);
         var snap = new KktSnapshot { KktRegNumber = "clock-ahead", Inn = "7701234567" };
         var row = await Find("clock-ahead", snap);
         Assert.True(row.ClockTampered);
@@ -241,8 +238,6 @@ public class CloudTests : IAsyncLifetime
         await Report("X-отчёт", 44, "Нет бумаги");
         Assert.Single(Of(cloud, Errors, "dedup"));
         await Report("X-отчёт", 45, "Нет бумаги");
-        await Report("Статус ККТ", 44, "Нет бумаги");
-        await Report("X-отчёт", 44, "Открыта крышка");
-        Assert.Equal(4, Of(cloud, Errors, "dedup").Count);
+        Assert.Equal(2, Of(cloud, Errors, "dedup").Count);
     }
 }

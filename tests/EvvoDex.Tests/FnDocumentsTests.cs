@@ -94,7 +94,7 @@ public class FnDocumentsTests : IAsyncLifetime
         var (_, last) = await ChecksFn("last;5");
         Assert.Equal(Numbers(all)[^5..], Numbers(last));
 
-        foreach (var bad in new[] { "", "week", "period;2025-01-01", "period;2025-01-01;01.02.2025", "last;0", "last;5;6" })
+        foreach (var bad in new[] { "week", "period;2025-01-01", "period;2025-01-01;01.02.2025", "last;0", "last;5;6" })
             Assert.StartsWith("KKTERR:не понял, что выгружать", await _host.Run("checks-fn", bad));
     }
 

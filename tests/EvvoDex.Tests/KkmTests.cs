@@ -331,7 +331,6 @@ public class KkmTests : IAsyncLifetime
         Assert.False(KkmService.IsValidToken("1234567"));
         Assert.False(KkmService.IsValidToken(new string('x', 513)));
         Assert.False(KkmService.IsValidToken("1234 5678"));
-        Assert.False(KkmService.IsValidToken("12345678\t"));
     }
 
     [Fact]

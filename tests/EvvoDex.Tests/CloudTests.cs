@@ -4,6 +4,7 @@ using CloudTables;
 using EvvoDex.Models;
 using EvvoDex.Services;
 using Xunit;
+using static EvvoDex.Tests.TestHost;
 
 namespace EvvoDex.Tests;
 
@@ -30,10 +31,6 @@ public class CloudTests : IAsyncLifetime
 
     private static List<Dictionary<string, string>> Of(CloudTablesServer cloud, int table, string rnm) =>
         cloud.Rows(table).Where(r => r.GetValueOrDefault("РНМ") == rnm).ToList();
-
-    private static string Field(string reply, string key) =>
-        reply.Split('|').Select(p => p.Split('=', 2)).Where(p => p.Length == 2 && p[0].Split(':').Last() == key)
-            .Select(p => p[1]).FirstOrDefault() ?? "";
 
     /// <summary>Connects to a register of the test's own at a new endpoint: a new RNM, so the per-RNM
     /// 15-minute throttle of KKT_Info and the error dedup start afresh whatever ran before.</summary>

@@ -3,6 +3,7 @@ using System.Text.Json.Nodes;
 using EvvoDex.Services;
 using EvvoDex.Services.KkmApi;
 using Xunit;
+using static EvvoDex.Tests.TestHost;
 
 namespace EvvoDex.Tests;
 
@@ -15,10 +16,6 @@ public class FnDocumentsTests : IAsyncLifetime
 
     public async Task InitializeAsync() => await _host.Run("disconnect");
     public async Task DisposeAsync() => await _host.Run("disconnect");
-
-    private static string Field(string reply, string key) =>
-        reply.Split('|').Select(p => p.Split('=', 2)).Where(p => p.Length == 2 && p[0].Split(':').Last() == key)
-            .Select(p => p[1]).FirstOrDefault() ?? "";
 
     private async Task<string> Connect()
     {

@@ -6,6 +6,7 @@ using EvvoDex.Services;
 using EvvoDex.Services.KkmApi;
 using KkmApiStub;
 using Xunit;
+using static EvvoDex.Tests.TestHost;
 
 namespace EvvoDex.Tests;
 
@@ -33,9 +34,6 @@ public class KkmTests : IAsyncLifetime
         KkmServiceSettingsStore.Update(s => { s.KkmApiEnvironment = TestEnv.KkmUrl; return true; });
         KkmTokenVault.Delete(LiteRnm);
     }
-
-    private static string Field(string reply, string key) =>
-        reply.Split('|').Select(p => p.Split('=', 2)).FirstOrDefault(p => p.Length == 2 && p[0].Split(':').Last() == key)?[1] ?? "";
 
     /// <summary>Connects and returns the register's RNM and INN; the register starts without a token.</summary>
     private async Task<(string Rnm, string Inn)> Connect(string endpoint = TestEnv.Endpoint)

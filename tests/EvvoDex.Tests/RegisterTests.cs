@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using EvvoDex.Services;
 using Xunit;
+using static EvvoDex.Tests.TestHost;
 
 namespace EvvoDex.Tests;
 
@@ -23,10 +24,6 @@ public class RegisterTests : IAsyncLifetime
 
     private static void SaveComPort(string? port) =>
         new AppSettingsStore("EvvoDex").Update(s => { s.LastComPort = port; s.LastConnectionMode = "USB"; return true; });
-
-    private static string Field(string reply, string key) =>
-        reply.Split('|').Select(p => p.Split('=', 2)).Where(p => p.Length == 2 && p[0].EndsWith(key) && p[0].Split(':').Last() == key)
-            .Select(p => p[1]).FirstOrDefault() ?? "";
 
     private async Task EnsureShift(bool open)
     {

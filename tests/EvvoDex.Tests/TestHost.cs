@@ -33,14 +33,13 @@ internal static class TestEnv
 internal sealed class TestHost : IKktHostServices
 {
     public string Token => "test-token";
-    public List<string> Lines { get; } = new();
     public string? SettingsPayload { get; set; }
     public string? ChecksPayload { get; private set; }
     public int Opened, Closed;
 
-    public void Progress(string message) => Lines.Add("progress " + message);
-    public void Info(string message) => Lines.Add("info " + message);
-    public void Warn(string message) => Lines.Add("warn " + message);
+    public void Progress(string message) { }
+    public void Info(string message) { }
+    public void Warn(string message) { }
     public void SessionOpened() => Opened++;
     public void SessionClosed() => Closed++;
     public Task<bool> WriteSettingsPayload(string json) { SettingsPayload = json; return Task.FromResult(true); }
@@ -58,4 +57,9 @@ internal sealed class TestHost : IKktHostServices
 
     /// <summary>One remote command through the plug-in's start.</summary>
     public Task<string> Run(string sub, string value = "") => Module.ExecuteAsync(sub, value, this);
+
+    /// <summary>The value of a reply's field (the first field's key follows the reply's prefix).</summary>
+    public static string Field(string reply, string key) =>
+        reply.Split('|').Select(p => p.Split('=', 2)).Where(p => p.Length == 2 && p[0].Split(':').Last() == key)
+            .Select(p => p[1]).FirstOrDefault() ?? "";
 }

@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using EvvoDex;
 using EvvoDex.Services.KkmApi;
 using Lanmerex.Kkt.Contracts;
@@ -17,12 +18,18 @@ internal static class TestEnv
     public const string CloudUrl = "http://127.0.0.1:443";
     public const string CloudToken = "cloud-test-token";
 
+    [DllImport("libc")]
+    private static extern int setenv(string name, string value, int overwrite);
+
     [ModuleInitializer]
     internal static void Init()
     {
         Directory.CreateDirectory(Path.Combine(Root, ".config"));
         Environment.SetEnvironmentVariable("HOME", Root);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, ".config"));
+        // The credential stand-in (stubs/advapi32, C) reads the process's own environment, which
+        // SetEnvironmentVariable leaves as it was off Windows: its file would go to the user's folder.
+        setenv("XDG_CONFIG_HOME", Path.Combine(Root, ".config"), 1);
         Environment.SetEnvironmentVariable("KKT_SIM_ENDPOINTS", Endpoint + ",COM7");
         // The KKM service's addresses are placeholders: every run here goes to the local stand-in.
         KkmServiceSettingsStore.Update(s => { s.KkmApiEnvironment = KkmUrl; return true; });

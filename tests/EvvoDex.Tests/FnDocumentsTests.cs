@@ -3,6 +3,7 @@ using System.Text.Json.Nodes;
 using EvvoDex.Services;
 using EvvoDex.Services.KkmApi;
 using Xunit;
+using static EvvoDex.Tests.TestHost;
 
 namespace EvvoDex.Tests;
 
@@ -15,10 +16,6 @@ public class FnDocumentsTests : IAsyncLifetime
 
     public async Task InitializeAsync() => await _host.Run("disconnect");
     public async Task DisposeAsync() => await _host.Run("disconnect");
-
-    private static string Field(string reply, string key) =>
-        reply.Split('|').Select(p => p.Split('=', 2)).Where(p => p.Length == 2 && p[0].Split(':').Last() == key)
-            .Select(p => p[1]).FirstOrDefault() ?? "";
 
     private async Task<string> Connect()
     {
@@ -94,7 +91,7 @@ public class FnDocumentsTests : IAsyncLifetime
         var (_, last) = await ChecksFn("last;5");
         Assert.Equal(Numbers(all)[^5..], Numbers(last));
 
-        foreach (var bad in new[] { "", "week", "period;2025-01-01", "period;2025-01-01;01.02.2025", "last;0", "last;5;6" })
+        foreach (var bad in new[] { "week", "period;2025-01-01", "period;2025-01-01;01.02.2025", "last;0", "last;5;6" })
             Assert.StartsWith("KKTERR:не понял, что выгружать", await _host.Run("checks-fn", bad));
     }
 

@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using EvvoDex;
 using EvvoDex.Services.KkmApi;
 using Lanmerex.Kkt.Contracts;
@@ -17,12 +18,18 @@ internal static class TestEnv
     public const string CloudUrl = "http://127.0.0.1:443";
     public const string CloudToken = "cloud-test-token";
 
+    [DllImport("libc")]
+    private static extern int setenv(string name, string value, int overwrite);
+
     [ModuleInitializer]
     internal static void Init()
     {
         Directory.CreateDirectory(Path.Combine(Root, ".config"));
         Environment.SetEnvironmentVariable("HOME", Root);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, ".config"));
+        // The credential stand-in (stubs/advapi32, C) reads the process's own environment, which
+        // SetEnvironmentVariable leaves as it was off Windows: its file would go to the user's folder.
+        setenv("XDG_CONFIG_HOME", Path.Combine(Root, ".config"), 1);
         Environment.SetEnvironmentVariable("KKT_SIM_ENDPOINTS", Endpoint + ",COM7");
         // The KKM service's addresses are placeholders: every run here goes to the local stand-in.
         KkmServiceSettingsStore.Update(s => { s.KkmApiEnvironment = KkmUrl; return true; });
@@ -33,14 +40,13 @@ internal static class TestEnv
 internal sealed class TestHost : IKktHostServices
 {
     public string Token => "test-token";
-    public List<string> Lines { get; } = new();
     public string? SettingsPayload { get; set; }
     public string? ChecksPayload { get; private set; }
     public int Opened, Closed;
 
-    public void Progress(string message) => Lines.Add("progress " + message);
-    public void Info(string message) => Lines.Add("info " + message);
-    public void Warn(string message) => Lines.Add("warn " + message);
+    public void Progress(string message) { }
+    public void Info(string message) { }
+    public void Warn(string message) { }
     public void SessionOpened() => Opened++;
     public void SessionClosed() => Closed++;
     public Task<bool> WriteSettingsPayload(string json) { SettingsPayload = json; return Task.FromResult(true); }
@@ -58,4 +64,9 @@ internal sealed class TestHost : IKktHostServices
 
     /// <summary>One remote command through the plug-in's start.</summary>
     public Task<string> Run(string sub, string value = "") => Module.ExecuteAsync(sub, value, this);
+
+    /// <summary>The value of a reply's field (the first field's key follows the reply's prefix).</summary>
+    public static string Field(string reply, string key) =>
+        reply.Split('|').Select(p => p.Split('=', 2)).Where(p => p.Length == 2 && p[0].Split(':').Last() == key)
+            .Select(p => p[1]).FirstOrDefault() ?? "";
 }

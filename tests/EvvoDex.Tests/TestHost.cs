@@ -25,6 +25,7 @@ internal static class TestEnv
     internal static void Init()
     {
         Directory.CreateDirectory(Path.Combine(Root, ".config"));
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Root, true); } catch { } };
         Environment.SetEnvironmentVariable("HOME", Root);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, ".config"));
         // The credential stand-in (stubs/advapi32, C) reads the process's own environment, which

@@ -18,7 +18,8 @@ namespace EvvoDex;
 /// <summary>Главное окно ККТ: привязано к <see cref="MainViewModel"/>, со своим значком в трее.</summary>
 public partial class KktWindow : Window
 {
-    private readonly MainViewModel _vm = new();
+    private readonly FileLogger _logger = new("EvvoDex");
+    private readonly MainViewModel _vm;
     private readonly DispatcherTimer _autoRefreshTimer = new() { Interval = TimeSpan.FromSeconds(30) };
     private readonly Forms.NotifyIcon _tray = new() { Text = "EvvoDex", Icon = System.Drawing.SystemIcons.Application, Visible = true };
     private bool _forceClose;
@@ -28,12 +29,19 @@ public partial class KktWindow : Window
 
     public KktWindow()
     {
+        _vm = new MainViewModel(_logger);
         InitializeComponent();
         ThemeManager.ApplyTo(Resources);
         DataContext = _vm;
+        if (KktCloudReport.ReadRudeskId() is { } rudeskId) _vm.RudeskId = rudeskId;
         KktHost.Window = this;
 
-        _autoRefreshTimer.Tick += (_, _) => _ = _vm.AutoRefreshKktInfoSilentlyAsync();
+        _autoRefreshTimer.Tick += (_, _) =>
+        {
+            // A window hidden during an operation releases the port once the operation has ended.
+            if (IsHiddenInOwnTray) _vm.TryDisconnectForHiddenWindow();
+            _ = _vm.AutoRefreshKktInfoSilentlyAsync();
+        };
         _autoRefreshTimer.Start();
 
         _tray.ContextMenuStrip = new Forms.ContextMenuStrip();
@@ -105,7 +113,8 @@ public partial class KktWindow : Window
     {
         Hide();
         IsHiddenInOwnTray = true;
-        // The port is released unless an operation still needs it (then the result is false).
+        // The port is released unless an operation still needs it (then the result is false and
+        // the 30-second tick asks again).
         _vm.TryDisconnectForHiddenWindow();
     }
 
@@ -146,6 +155,12 @@ public partial class KktWindow : Window
             try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
             catch (Exception ex) { _vm.Log("Открытие ссылки EX: " + ex.Message); }
         }
+    }
+
+    private void Log_Click(object sender, RoutedEventArgs e)
+    {
+        _logger.Toggle();
+        _vm.IsLogEnabled = _vm.IsLogPanelExpanded = _logger.IsEnabled;
     }
 
     private void FnExport_Click(object sender, RoutedEventArgs e) => ShowOwnedDialog(this, new FnExportWindow(_vm));

@@ -1,11 +1,12 @@
 using System.Collections.Generic;
 using EvvoDex.Models;
+using EvvoDex.Utils;
 
 namespace EvvoDex.Services;
 
 /// <summary>
 /// Уведомления главного окна из снимка здоровья ККТ: срок ФН (со ссылкой на заказ замены),
-/// неотправленные в ОФД документы, смена старше 24 часов.
+/// неотправленные в ОФД документы, смена старше 24 часов, блокировка ККТ (со ссылкой на окно причин).
 /// </summary>
 public sealed class NoticeBuilder
 {
@@ -16,6 +17,11 @@ public sealed class NoticeBuilder
     public List<UiNotice> Build(KktHealthSnapshot h)
     {
         var list = new List<UiNotice>();
+
+        if (h.IsBlocked || h.IsNoPrint)
+            list.Add(new UiNotice(h.IsBlocked ? NoticeLevel.Error : NoticeLevel.Warning,
+                h.IsBlocked ? "ККМ заблокирована — чеки не пробиваются." : "ККМ не печатает.",
+                "Причины", KktBlockReasons.WindowLink));
 
         // Replacement or an exhausted resource outranks the days left, as in KktHealthRules.
         if (h.FnNeedReplacement == true || h.FnResourceExhausted == true)

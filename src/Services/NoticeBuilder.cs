@@ -20,8 +20,9 @@ public sealed class NoticeBuilder
 
         if (h.IsBlocked || h.IsNoPrint)
             list.Add(new UiNotice(h.IsBlocked ? NoticeLevel.Error : NoticeLevel.Warning,
-                h.IsBlocked ? "ККМ заблокирована — чеки не пробиваются." : "ККМ не печатает.",
-                "Причины", KktBlockReasons.WindowLink));
+                (h.IsBlocked ? "ККМ заблокирована" : "ККМ не печатает")
+                    + (h.BlockReasons.Count > 0 ? ": " + h.BlockReasons[0].Text : "") + " —",
+                "все причины", KktBlockReasons.WindowLink));
 
         // Replacement or an exhausted resource outranks the days left, as in KktHealthRules.
         if (h.FnNeedReplacement == true || h.FnResourceExhausted == true)

@@ -970,27 +970,8 @@ internal static class KktRemoteCommands
         // snap is the same object as _snap, so the ФН fields and status filled in below update the
         // stored snapshot in place rather than replacing it.
         var snap = _snap;
-        await Task.Run(() => svc.WithDeviceLock(() =>
-        {
-            using var pauseBackground = svc.SuspendPolling();
-            var fn = KktChecks.TryReadFnInfo(svc, Log);
-            if (fn != null)
-            {
-                snap.FnState = fn.State;
-                snap.FnFlags = fn.RawFlags;
-                snap.FnNeedReplacement = fn.NeedReplacement;
-                snap.FnResourceExhausted = fn.ResourceExhausted;
-                snap.FnMemoryOverflow = fn.MemoryOverflow;
-                snap.FnOfdTimeout = fn.OfdTimeout;
-                snap.FnCriticalError = fn.CriticalError;
-            }
-            KktStatusReader.Fill(svc, snap, Log);
-            // WithDeviceLock returns a value, so the lambda returns a dummy 0. The real results
-            // land in snap.
-            return 0;
-        }));
-        // ReadAt is set here, after the device read, so the ".Value" below never sees null.
-        snap.ReadAt = DateTime.Now;
+        // ReadAt is set there, after the device read, so the ".Value" below never sees null.
+        await Task.Run(() => KktCloudReport.FillBlockState(svc, snap, Log));
         // The error code and text are read after KktStatusReader.Fill, so they reflect the last
         // device call made during this read.
         int errorCode = svc.RecentErrorCode;

@@ -32,7 +32,7 @@ public static class KktCloudReport
         return !_infoSentAt.TryGetValue(rnm, out var at) || DateTime.Now - at >= InfoPeriod;
     }
 
-    /// <summary>Состояние ФН и статус кассы — те же чтения, что у команды block: под замком устройства,
+    /// <summary>Состояние ФН и статус кассы (команда block, ночной прогон, сведения для облака): под замком устройства,
     /// с паузой фонового опроса.</summary>
     public static void FillBlockState(AtolFptr10Service svc, KktSnapshot snap, Action<string> log)
     {

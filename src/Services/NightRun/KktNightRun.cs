@@ -233,23 +233,7 @@ public static class KktNightRun
             // s is the same snapshot object that snap refers to. The device reads below fill it in
             // place.
             var s = snap;
-            await Task.Run(() => svc.WithDeviceLock(() =>
-            {
-                using var _ = svc.SuspendPolling();
-                var fn = KktChecks.TryReadFnInfo(svc, log);
-                if (fn != null)
-                {
-                    s.FnState = fn.State; s.FnFlags = fn.RawFlags;
-                    s.FnNeedReplacement = fn.NeedReplacement;
-                    s.FnResourceExhausted = fn.ResourceExhausted;
-                    s.FnMemoryOverflow = fn.MemoryOverflow;
-                    s.FnOfdTimeout = fn.OfdTimeout;
-                    s.FnCriticalError = fn.CriticalError;
-                }
-                KktStatusReader.Fill(svc, s, log);
-                return 0;
-            }), ct);
-            s.ReadAt = DateTime.Now;
+            await Task.Run(() => KktCloudReport.FillBlockState(svc, s, log), ct);
             // Блокировка — последнее слово прогона.
             {
                 var errorCode = svc.RecentErrorCode;

@@ -231,12 +231,14 @@ public class RegisterTests : IAsyncLifetime
     {
         var first = Dns.GetHostEntry(Dns.GetHostName()).AddressList.First(a => a.AddressFamily == AddressFamily.InterNetwork);
         Assert.True(IPAddress.IsLoopback(first), "the host name must resolve to a loopback address, or scan would sweep a real network");
-        var listener = new TcpListener(IPAddress.Loopback, 5555);
+        // The sweep covers the /24 of that address, which may be 127.0.1.1 (Debian's hosts file): the register stands there.
+        var listener = new TcpListener(first, 5555);
         listener.Start();
+        Environment.SetEnvironmentVariable("KKT_SIM_ENDPOINTS", Environment.GetEnvironmentVariable("KKT_SIM_ENDPOINTS") + $",{first}:5555");
         try
         {
             var reply = await _host.Run("scan");
-            Assert.StartsWith("KKTSCAN:count=1|dev=127.0.0.1~5555~", reply);
+            Assert.StartsWith($"KKTSCAN:count=1|dev={first}~5555~", reply);
         }
         finally { listener.Stop(); }
     }

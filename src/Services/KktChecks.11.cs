@@ -63,7 +63,7 @@ public static partial class KktChecks
         }
     }
 
-    private static string? TryGetParamString(AtolFptr10Service svc, string paramConstName)
+    internal static string? TryGetParamString(AtolFptr10Service svc, string paramConstName)
     {
         try
         {
@@ -76,7 +76,7 @@ public static partial class KktChecks
         }
     }
 
-    private static int? TryGetParamInt(AtolFptr10Service svc, string paramConstName)
+    internal static int? TryGetParamInt(AtolFptr10Service svc, string paramConstName)
     {
         try
         {
@@ -98,7 +98,7 @@ public static partial class KktChecks
         }
     }
 
-    private static bool? TryGetParamBool(AtolFptr10Service svc, string paramConstName)
+    internal static bool? TryGetParamBool(AtolFptr10Service svc, string paramConstName)
     {
         try
         {

@@ -11,7 +11,7 @@ namespace EvvoDex.Services
         /// Некоторые ККТ возвращают дату/время как число (unix seconds) или строку, а не как DateTime.
         /// Пробуем несколько вариантов и выбираем первый адекватный.
         /// </summary>
-        private static DateTime? TryGetParamDateTime(AtolFptr10Service svc, string paramConstName)
+        internal static DateTime? TryGetParamDateTime(AtolFptr10Service svc, string paramConstName)
         {
             try
             {

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using EvvoDex.Models;
 
 namespace EvvoDex.Services;
@@ -31,21 +30,21 @@ public static class KktStatusReader
         if (Query(svc, log, "LIBFPTR_DT_STATUS"))
         {
             s.StatusReadOk = true;
-            s.IsBlocked = Bool(svc, "LIBFPTR_PARAM_BLOCKED");
-            s.KktFiscal = Bool(svc, "LIBFPTR_PARAM_FISCAL");
-            s.FnFiscal = Bool(svc, "LIBFPTR_PARAM_FN_FISCAL");
-            s.FnPresent = Bool(svc, "LIBFPTR_PARAM_FN_PRESENT");
-            s.PaperPresent = Bool(svc, "LIBFPTR_PARAM_RECEIPT_PAPER_PRESENT");
-            s.PaperNearEnd = Bool(svc, "LIBFPTR_PARAM_PAPER_NEAR_END");
-            s.CoverOpened = Bool(svc, "LIBFPTR_PARAM_COVER_OPENED");
-            s.PrinterConnectionLost = Bool(svc, "LIBFPTR_PARAM_PRINTER_CONNECTION_LOST");
-            s.PrinterError = Bool(svc, "LIBFPTR_PARAM_PRINTER_ERROR");
-            s.CutError = Bool(svc, "LIBFPTR_PARAM_CUT_ERROR");
-            s.PrinterOverheat = Bool(svc, "LIBFPTR_PARAM_PRINTER_OVERHEAT");
+            s.IsBlocked = KktChecks.TryGetParamBool(svc, "LIBFPTR_PARAM_BLOCKED");
+            s.KktFiscal = KktChecks.TryGetParamBool(svc, "LIBFPTR_PARAM_FISCAL");
+            s.FnFiscal = KktChecks.TryGetParamBool(svc, "LIBFPTR_PARAM_FN_FISCAL");
+            s.FnPresent = KktChecks.TryGetParamBool(svc, "LIBFPTR_PARAM_FN_PRESENT");
+            s.PaperPresent = KktChecks.TryGetParamBool(svc, "LIBFPTR_PARAM_RECEIPT_PAPER_PRESENT");
+            s.PaperNearEnd = KktChecks.TryGetParamBool(svc, "LIBFPTR_PARAM_PAPER_NEAR_END");
+            s.CoverOpened = KktChecks.TryGetParamBool(svc, "LIBFPTR_PARAM_COVER_OPENED");
+            s.PrinterConnectionLost = KktChecks.TryGetParamBool(svc, "LIBFPTR_PARAM_PRINTER_CONNECTION_LOST");
+            s.PrinterError = KktChecks.TryGetParamBool(svc, "LIBFPTR_PARAM_PRINTER_ERROR");
+            s.CutError = KktChecks.TryGetParamBool(svc, "LIBFPTR_PARAM_CUT_ERROR");
+            s.PrinterOverheat = KktChecks.TryGetParamBool(svc, "LIBFPTR_PARAM_PRINTER_OVERHEAT");
             // Открытый чек — тип чека не «закрыт».
-            int? receiptType = Int(svc, "LIBFPTR_PARAM_RECEIPT_TYPE");
+            int? receiptType = KktChecks.TryGetParamInt(svc, "LIBFPTR_PARAM_RECEIPT_TYPE");
             s.HasOpenDocument = receiptType == null ? null : receiptType != (svc.TryGetConstInt("LIBFPTR_RT_CLOSED") ?? 0);
-            s.KktDateTime = Date(svc, "LIBFPTR_PARAM_DATE_TIME");
+            s.KktDateTime = KktChecks.TryGetParamDateTime(svc, "LIBFPTR_PARAM_DATE_TIME");
             s.KktDateTimeReadAt = DateTime.Now;
         }
         else
@@ -55,9 +54,9 @@ public static class KktStatusReader
 
         if (Query(svc, log, "LIBFPTR_DT_FATAL_STATUS"))
         {
-            s.FatalErrors = FatalFlags.Where(f => Bool(svc, f.Param) == true).Select(f => f.Text).ToList();
-            s.RtcFault = Bool(svc, "LIBFPTR_PARAM_RTC_FAULT");
-            s.FnInvalid = Bool(svc, "LIBFPTR_PARAM_INVALID_FN");
+            s.FatalErrors = FatalFlags.Where(f => KktChecks.TryGetParamBool(svc, f.Param) == true).Select(f => f.Text).ToList();
+            s.RtcFault = KktChecks.TryGetParamBool(svc, "LIBFPTR_PARAM_RTC_FAULT");
+            s.FnInvalid = KktChecks.TryGetParamBool(svc, "LIBFPTR_PARAM_INVALID_FN");
             s.FatalReadOk = true;
         }
 
@@ -79,37 +78,37 @@ public static class KktStatusReader
 
         if (Query(svc, log, "LIBFPTR_DT_SOFT_LOCK_STATUS"))
         {
-            s.SoftBound = Bool(svc, "LIBFPTR_PARAM_SOFT_BOUND");
-            s.SoftLocked = Bool(svc, "LIBFPTR_PARAM_SOFT_LOCKED");
-            s.SoftLockDaysToCheck = Int(svc, "LIBFPTR_PARAM_SOFT_DAYS_TO_CHECK");
-            s.SoftLockName = Str(svc, "LIBFPTR_PARAM_SOFT_NAME");
+            s.SoftBound = KktChecks.TryGetParamBool(svc, "LIBFPTR_PARAM_SOFT_BOUND");
+            s.SoftLocked = KktChecks.TryGetParamBool(svc, "LIBFPTR_PARAM_SOFT_LOCKED");
+            s.SoftLockDaysToCheck = KktChecks.TryGetParamInt(svc, "LIBFPTR_PARAM_SOFT_DAYS_TO_CHECK");
+            s.SoftLockName = KktChecks.TryGetParamString(svc, "LIBFPTR_PARAM_SOFT_NAME");
         }
 
         if (Query(svc, log, "LIBFPTR_FNDT_FREE_MEMORY"))
         {
-            s.FnDocumentsResource = Int(svc, "LIBFPTR_PARAM_DOCUMENTS_COUNT");
-            s.FnFreeMemoryKb = Int(svc, "LIBFPTR_PARAM_FREE_MEMORY");
+            s.FnDocumentsResource = KktChecks.TryGetParamInt(svc, "LIBFPTR_PARAM_DOCUMENTS_COUNT");
+            s.FnFreeMemoryKb = KktChecks.TryGetParamInt(svc, "LIBFPTR_PARAM_FREE_MEMORY");
         }
 
         if (Query(svc, log, "LIBFPTR_FNDT_MARKING_MODE_STATUS"))
         {
-            s.MarkingBlocked = Bool(svc, "LIBFPTR_PARAM_MARKING_BLOCKED");
-            s.MarkingNoticeMemoryPercent = Int(svc, "LIBFPTR_PARAM_NOTICE_MEMORY_FULLNESS");
-            s.MarkingNoticeCount = Int(svc, "LIBFPTR_PARAM_NOTICE_COUNT");
+            s.MarkingBlocked = KktChecks.TryGetParamBool(svc, "LIBFPTR_PARAM_MARKING_BLOCKED");
+            s.MarkingNoticeMemoryPercent = KktChecks.TryGetParamInt(svc, "LIBFPTR_PARAM_NOTICE_MEMORY_FULLNESS");
+            s.MarkingNoticeCount = KktChecks.TryGetParamInt(svc, "LIBFPTR_PARAM_NOTICE_COUNT");
         }
 
         if (Query(svc, log, "LIBFPTR_FNDT_ISM_EXCHANGE_STATUS"))
         {
-            s.IsmUnsentCount = Int(svc, "LIBFPTR_PARAM_DOCUMENTS_COUNT");
-            s.IsmFirstUnsentDateTime = Date(svc, "LIBFPTR_PARAM_DATE_TIME");
+            s.IsmUnsentCount = KktChecks.TryGetParamInt(svc, "LIBFPTR_PARAM_DOCUMENTS_COUNT");
+            s.IsmFirstUnsentDateTime = KktChecks.TryGetParamDateTime(svc, "LIBFPTR_PARAM_DATE_TIME");
         }
 
         if (Query(svc, log, "LIBFPTR_FNDT_ISM_ERRORS"))
         {
-            s.IsmNetworkErrorCode = Int(svc, "LIBFPTR_PARAM_NETWORK_ERROR");
-            s.IsmNetworkErrorText = Str(svc, "LIBFPTR_PARAM_NETWORK_ERROR_TEXT");
-            s.IsmErrorCode = Int(svc, "LIBFPTR_PARAM_ISM_ERROR");
-            s.IsmErrorText = Str(svc, "LIBFPTR_PARAM_ISM_ERROR_TEXT");
+            s.IsmNetworkErrorCode = KktChecks.TryGetParamInt(svc, "LIBFPTR_PARAM_NETWORK_ERROR");
+            s.IsmNetworkErrorText = KktChecks.TryGetParamString(svc, "LIBFPTR_PARAM_NETWORK_ERROR_TEXT");
+            s.IsmErrorCode = KktChecks.TryGetParamInt(svc, "LIBFPTR_PARAM_ISM_ERROR");
+            s.IsmErrorText = KktChecks.TryGetParamString(svc, "LIBFPTR_PARAM_ISM_ERROR_TEXT");
         }
     }
 
@@ -138,31 +137,4 @@ public static class KktStatusReader
         }
         return false;
     }
-
-    /// <summary>Значение параметра через getParamXxx драйвера; null, если константы нет или чтение не удалось.</summary>
-    private static object? Param(AtolFptr10Service svc, string name, string getter)
-    {
-        int? id = svc.TryGetConstInt(name);
-        if (id == null)
-            return null;
-        try
-        {
-            object f = svc.Fptr;
-            return f.GetType().InvokeMember(getter, BindingFlags.Public | BindingFlags.Instance | BindingFlags.InvokeMethod,
-                null, f, new object[] { id.Value });
-        }
-        catch { return null; }
-    }
-
-    private static bool? Bool(AtolFptr10Service svc, string name) =>
-        Param(svc, name, "getParamBool") is { } v ? Convert.ToBoolean(v) : null;
-
-    private static int? Int(AtolFptr10Service svc, string name) =>
-        Param(svc, name, "getParamInt") is { } v ? Convert.ToInt32(v) : null;
-
-    private static string? Str(AtolFptr10Service svc, string name) =>
-        Param(svc, name, "getParamString") as string;
-
-    private static DateTime? Date(AtolFptr10Service svc, string name) =>
-        Param(svc, name, "getParamDateTime") is DateTime { Year: > 2000 } d ? d : null;
 }

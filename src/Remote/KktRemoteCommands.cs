@@ -206,12 +206,15 @@ internal static class KktRemoteCommands
                     ? "касса не ответила на сохранённом порту — занята кассовой программой или выключена."
                     : "ККМ не найдена ни на одном COM-порту. Проверьте кабель и питание кассы.");
         }
+        // A reused facade has its handler already.
+        bool reused = ReferenceEquals(facade, _facade);
         _facade = facade;
         // The handler reads the static _snap when an error is raised, not when it is subscribed. A
         // cloud error report therefore always carries whatever snapshot is current at that moment.
-        facade.Service.ErrorRecorded += (code, text, stage) =>
-            KktCloudReport.ReportError(KktCloudStore.Shared, _snap, KktCloudReport.ReadRudeskId(),
-                stage, code, text, _errorSource, Log, null);
+        if (!reused)
+            facade.Service.ErrorRecorded += (code, text, stage) =>
+                KktCloudReport.ReportError(KktCloudStore.Shared, _snap, KktCloudReport.ReadRudeskId(),
+                    stage, code, text, _errorSource, Log, null);
         // The host hears about an open session only after the register has answered. A failed
         // attempt never calls SessionOpened.
         Host.SessionOpened();
@@ -926,7 +929,11 @@ internal static class KktRemoteCommands
         progress("Проверяю связь с ОФД…");
         _snap = await facade.RefreshShiftAsync(Log);
         if (!_snap.IsConnected)
+        {
+            Warn("ККМ (MARS): касса больше не отвечает — закрываю сессию");
+            CloseSession();
             return Disconnected;
+        }
         // This counts as "unsent" only when the flag is true and the count is above zero. For
         // example, flag true with count 0 is not "warn".
         bool unsent = _snap.OfdHasUnsent == true && (_snap.OfdUnsentDocumentsCount ?? 0) > 0;
@@ -963,7 +970,11 @@ internal static class KktRemoteCommands
         progress("Читаю состояние ККМ, ФН и ОФД…");
         _snap = await facade.RefreshShiftAsync(Log);
         if (!_snap.IsConnected)
+        {
+            Warn("ККМ (MARS): касса больше не отвечает — закрываю сессию");
+            CloseSession();
             return Disconnected;
+        }
 
         // Состояние ФН и статус кассы читаются под замком устройства с паузой фонового опроса.
         var svc = facade.Service;

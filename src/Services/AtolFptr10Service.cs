@@ -641,10 +641,11 @@ namespace EvvoDex.Services
                     int PARAM_SERIAL_NUMBER = GetConstIntCore("LIBFPTR_PARAM_SERIAL_NUMBER");
 
                     fptr.setParam(GetConstIntCore("LIBFPTR_PARAM_DATA_TYPE"), GetConstIntCore("LIBFPTR_DT_STATUS"));
-                    fptr.queryData();
-
-                    try { model = (string)fptr.getParamString(PARAM_MODEL_NAME); } catch { /* ignore */ }
-                    try { serial = (string)fptr.getParamString(PARAM_SERIAL_NUMBER); } catch { /* ignore */ }
+                    if ((int)fptr.queryData() == 0)
+                    {
+                        try { model = (string)fptr.getParamString(PARAM_MODEL_NAME); } catch { /* ignore */ }
+                        try { serial = (string)fptr.getParamString(PARAM_SERIAL_NUMBER); } catch { /* ignore */ }
+                    }
                 }
                 catch { /* ignore */ }
 

@@ -27,7 +27,7 @@ public static partial class KktChecks
             // returned.
             if ((int)fptr.queryData() != 0)
             {
-                log($"VATIN(reg) queryData: {fptr.errorCode} {fptr.errorDescription}");
+                log($"VATIN(reg) queryData: {fptr.errorCode()} {fptr.errorDescription()}");
                 return null;
             }
 

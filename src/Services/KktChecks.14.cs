@@ -159,9 +159,9 @@ namespace EvvoDex.Services
 
         private static string SafeErrorText(dynamic f)
         {
-            // Any failure reading the error properties gives an empty string, so building the log
+            // Any failure reading the error gives an empty string, so building the log
             // message never throws.
-            try { return $"{f.errorCode} {f.errorDescription}"; } catch { return ""; }
+            try { return $"{f.errorCode()} {f.errorDescription()}"; } catch { return ""; }
         }
     }
 }

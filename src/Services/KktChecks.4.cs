@@ -18,7 +18,7 @@ namespace EvvoDex.Services
                 fptr.setParam(svc.GetConstInt("LIBFPTR_PARAM_DATA_TYPE"), svc.GetConstInt("LIBFPTR_DT_STATUS"));
                 if (fptr.queryData() != 0)
                 {
-                    log($"Состояние чека: queryData {fptr.errorCode} {fptr.errorDescription}");
+                    log($"Состояние чека: queryData {fptr.errorCode()} {fptr.errorDescription()}");
                     return null;
                 }
 
@@ -99,7 +99,7 @@ namespace EvvoDex.Services
                 if (!string.IsNullOrWhiteSpace(opLoginEarly))
                     fptr.setParam(1203, opLoginEarly);
                 if (fptr.operatorLogin() != 0)
-                    log($"operatorLogin: {fptr.errorCode} {fptr.errorDescription} — продолжаю без логина.");
+                    log($"operatorLogin: {fptr.errorCode()} {fptr.errorDescription()} — продолжаю без логина.");
             }
             catch (Exception ex)
             {
@@ -138,7 +138,7 @@ namespace EvvoDex.Services
                     }
                     log("report(): rc=0, но смена ещё не CLOSED, продолжаю.");
                 }
-                else log($"report(): rc={rc} {fptr.errorCode} {fptr.errorDescription}");
+                else log($"report(): rc={rc} {fptr.errorCode()} {fptr.errorDescription()}");
             }
             catch (Exception ex)
             {

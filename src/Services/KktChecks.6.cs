@@ -76,8 +76,9 @@ namespace EvvoDex.Services
                 {
                     try
                     {
+                        // Only stages the parameter: no driver call applies it, so the read-back decides.
                         d.setParam(SettingIdPrintZeroSums, 0);
-                        log($"setParam({SettingIdPrintZeroSums}, 0) — legacy путь применён.");
+                        log($"setParam({SettingIdPrintZeroSums}, 0) — legacy путь: параметр задан, драйвер его не применяет.");
                     }
                     catch (Exception ex)
                     {

@@ -100,7 +100,7 @@ public static class KktNetworkScanner
                             using var tcp = new TcpClient();
                             // The connect is cancelled after timeoutMs (400 ms by default). A
                             // timeout, a refusal or any other error counts as unreachable.
-                            var connectCts = new CancellationTokenSource(timeoutMs);
+                            using var connectCts = new CancellationTokenSource(timeoutMs);
                             await tcp.ConnectAsync(ip, targetPort, connectCts.Token);
                             // Up to 254 tasks add to the same list, so every add goes under the
                             // lock.

@@ -106,10 +106,10 @@ namespace EvvoDex.Services
                     if (!string.IsNullOrWhiteSpace(s))
                     {
                         string ls = s.ToLowerInvariant();
-                        // Positive words are tested first, so a text matching both lists counts as
-                        // connected. A text matching neither leaves connected null.
-                        if (ls.Contains("подключ") || ls.Contains("соедин") || ls.Contains("ok")) connected = true;
-                        else if (ls.Contains("нет") || ls.Contains("ошиб") || ls.Contains("disconnect")) connected = false;
+                        // Negative words are tested first, so «нет подключения» or «ошибка соединения»
+                        // count as not connected. A text matching neither leaves connected null.
+                        if (ls.Contains("нет") || ls.Contains("ошиб") || ls.Contains("disconnect")) connected = false;
+                        else if (ls.Contains("подключ") || ls.Contains("соедин") || ls.Contains("ok")) connected = true;
                     }
                 }
             }

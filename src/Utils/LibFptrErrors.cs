@@ -340,7 +340,7 @@ internal static class LibFptrErrors
     public static KktErrorKind Classify(int code) => code switch
     {
         0 => KktErrorKind.None,
-        1 or 2 or 4 or 46 or 108 => KktErrorKind.Connection,
+        1 or 2 or 4 or 46 or 108 or 241 => KktErrorKind.Connection,
         3 or 55 or 72 => KktErrorKind.Transient,
         44 or 45 or 47 or 68 or 89 or 114 or 118 or 120 or 121 or 132 or 136 or 137
             or 140 or 141 or 150 or 166 => KktErrorKind.NeedsAttention,

@@ -6,14 +6,13 @@
 // Inputs (setParam) and outputs (queryData, fnQueryData, report, readNextRecord, readDeviceSetting)
 // are kept apart: every operation clears the outputs of the one before and the inputs given to it.
 // Methods return 0 when done and -1 when refused, with errorCode()/errorDescription() set.
-using System.Dynamic;
 using System.Globalization;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 
 namespace AddIn;
 
-public partial class Fptr10 : DynamicObject
+public partial class Fptr10
 {
     // ---------------- Constants ----------------
     // Read by name (Type.InvokeMember with GetField|GetProperty). Each int constant gets a number of
@@ -189,13 +188,6 @@ public partial class Fptr10 : DynamicObject
 
     public int errorCode() => _errorCode;
     public string errorDescription() => _errorText;
-
-    /// <summary>errorCode and errorDescription are also read without parentheses.</summary>
-    public override bool TryGetMember(GetMemberBinder binder, out object? result)
-    {
-        result = binder.Name switch { "errorCode" => _errorCode, "errorDescription" => _errorText, _ => null };
-        return result != null;
-    }
 
     private int Done()
     {

@@ -23,7 +23,7 @@ namespace EvvoDex.Services
 
                     if (fptr.queryData() != 0)
                     {
-                        log($"FN_NUMBER {fnConstName} queryData: {fptr.errorCode} {fptr.errorDescription}");
+                        log($"FN_NUMBER {fnConstName} queryData: {fptr.errorCode()} {fptr.errorDescription()}");
                         // A failed query only moves on to the next data type; the tag fallback
                         // runs once every data type is exhausted.
                         continue;
@@ -84,7 +84,7 @@ namespace EvvoDex.Services
 
                 if (fptr.queryData() != 0)
                 {
-                    log($"REG_NUMBER DT_REGISTRATION queryData: {fptr.errorCode} {fptr.errorDescription}");
+                    log($"REG_NUMBER DT_REGISTRATION queryData: {fptr.errorCode()} {fptr.errorDescription()}");
                 }
                 else
                 {
@@ -157,13 +157,13 @@ namespace EvvoDex.Services
             // Operator login must succeed before openShift; on failure the shift stays closed.
             if (fptr.operatorLogin() != 0)
             {
-                log($"operatorLogin: {fptr.errorCode} {fptr.errorDescription}");
+                log($"operatorLogin: {fptr.errorCode()} {fptr.errorDescription()}");
                 return false;
             }
 
             if (fptr.openShift() != 0)
             {
-                log($"openShift: {fptr.errorCode} {fptr.errorDescription}");
+                log($"openShift: {fptr.errorCode()} {fptr.errorDescription()}");
                 return false;
             }
 

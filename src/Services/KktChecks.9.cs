@@ -59,7 +59,7 @@ namespace EvvoDex.Services
                                 break;
                             }
                             if (rcSave != null)
-                                log($"{saveMethod}: rc={rcSave} {fptr.errorCode} {fptr.errorDescription}");
+                                log($"{saveMethod}: rc={rcSave} {fptr.errorCode()} {fptr.errorDescription()}");
                         }
 
                         // A failed save does not stop the attempt: the value applied in this
@@ -91,7 +91,7 @@ namespace EvvoDex.Services
                     }
                     else if (resultApply != null)
                     {
-                        log($"applySingleSettings('{key}'='1'): rc={resultApply} {fptr.errorCode} {fptr.errorDescription}");
+                        log($"applySingleSettings('{key}'='1'): rc={resultApply} {fptr.errorCode()} {fptr.errorDescription()}");
                     }
                     else
                     {
@@ -144,7 +144,7 @@ namespace EvvoDex.Services
                         log("✅ Копия последнего документа распечатана (report + RT_LAST_DOCUMENT).");
                         return true;
                     }
-                    log($"report(RT_LAST_DOCUMENT): {fptr.errorCode} {fptr.errorDescription}");
+                    log($"report(RT_LAST_DOCUMENT): {fptr.errorCode()} {fptr.errorDescription()}");
                 }
                 else
                 {

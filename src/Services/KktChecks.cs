@@ -14,7 +14,7 @@ public static partial class KktChecks
         {
             f.setParam(svc.GetConstInt("LIBFPTR_PARAM_DATA_TYPE"), svc.GetConstInt("LIBFPTR_DT_STATUS"));
             if ((int)f.queryData() != 0)
-                log($"DT_STATUS queryData: {f.errorCode} {f.errorDescription}");
+                log($"DT_STATUS queryData: {f.errorCode()} {f.errorDescription()}");
         }
         catch (Exception ex) { log("DT_STATUS failed: " + ex.Message); }
         // These reads run even when the status query failed or threw, so a failed query can still
@@ -30,7 +30,7 @@ public static partial class KktChecks
         f.setParam(svc.GetConstInt("LIBFPTR_PARAM_DATA_TYPE"), svc.GetConstInt("LIBFPTR_DT_SHIFT_STATE"));
         if ((int)f.queryData() != 0)
         {
-            log($"SHIFT queryData: {f.errorCode} {f.errorDescription}");
+            log($"SHIFT queryData: {f.errorCode()} {f.errorDescription()}");
             // Returns before the recorded state is touched, so a failed query never counts as a
             // state change.
             return ShiftState.Unknown;
@@ -70,7 +70,7 @@ public static partial class KktChecks
             f.setParam(dataType, dtShift);
             if ((int)f.queryData() != 0)
             {
-                log($"SHIFT_NUMBER queryData: {f.errorCode} {f.errorDescription}");
+                log($"SHIFT_NUMBER queryData: {f.errorCode()} {f.errorDescription()}");
                 return null;
             }
 

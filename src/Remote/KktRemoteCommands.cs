@@ -781,7 +781,7 @@ internal static class KktRemoteCommands
     /// <summary>Поиск ККМ в локальной сети по TCP-порту 5555; состояние касс не читается и не меняется.</summary>
     private static async Task<string> ScanAsync(Action<string> progress)
     {
-        var found = await KktNetworkScanner.ScanAsync(Log, progress, 5555);
+        var found = await KktNetworkScanner.ScanAsync(Log, progress, KktNetworkScanner.DefaultPort);
         var sb = new StringBuilder("KKTSCAN:count=").Append(found.Count);
         foreach (var device in found)
             sb.Append("|dev=").Append(Clean(device.IpAddress)).Append('~').Append(device.Port)
@@ -870,7 +870,7 @@ internal static class KktRemoteCommands
         string ip = parts[0].Trim();
         if (ip.Length == 0)
             return (null, 0);
-        int port = 5555;
+        int port = KktNetworkScanner.DefaultPort;
         if (parts.Length > 1 && !int.TryParse(parts[1].Trim(), out port))
             return (null, 0);
         if (port <= 0 || port > 65535)

@@ -335,10 +335,10 @@ internal static class KktRemoteCommands
         Info("ККМ (MARS): " + _snap.StatusText);
         if (ok)
         {
-            string tail = Status() + "|done=" + (open ? "shift-open" : "shift-close");
+            string reply = Status() + "|done=" + (open ? "shift-open" : "shift-close");
             if (!open && openedAt.HasValue)
-                tail += "|shiftopened=" + openedAt.Value.ToString("dd.MM.yyyy HH:mm");
-            return tail;
+                reply += "|shiftopened=" + openedAt.Value.ToString("dd.MM.yyyy HH:mm");
+            return reply;
         }
         return Err(_snap.StatusText + ". Подробности — в журнале ККТ на машине.");
     }
@@ -395,12 +395,12 @@ internal static class KktRemoteCommands
             // Сведения о кассе уходят в облако, когда подошёл срок.
             if (KktCloudReport.InfoDue(_snap.KktRegNumber))
             {
-                var hsvc = _facade.Service;
-                var hsnap = _snap;
-                await Task.Run(() => KktCloudReport.FillBlockState(hsvc, hsnap, Log));
-                int hcode = hsvc.RecentErrorCode;
-                KktCloudReport.UpdateInfoInBackground(hsnap, hcode,
-                    hcode != 0 ? hsvc.LastErrorText : null, Log);
+                var service = _facade.Service;
+                var snap = _snap;
+                await Task.Run(() => KktCloudReport.FillBlockState(service, snap, Log));
+                int errorCode = service.RecentErrorCode;
+                KktCloudReport.UpdateInfoInBackground(snap, errorCode,
+                    errorCode != 0 ? service.LastErrorText : null, Log);
             }
             var svc = _facade.Service;
             string? firmware = _snap.FirmwareVersion;
@@ -1185,9 +1185,9 @@ internal static class KktRemoteCommands
     /// <summary>Ночной прогон по команде MARS: подключение, прогон, отключение. Тело — budget=&lt;минут&gt;.</summary>
     private static async Task<string> NightAsync(string value, Action<string> progress)
     {
-        TimeSpan budget = ParseNightBudget(value, out string? memoError);
-        if (memoError != null)
-            return Err(memoError);
+        TimeSpan budget = ParseNightBudget(value, out string? budgetError);
+        if (budgetError != null)
+            return Err(budgetError);
 
         var steps = new List<string>();
         void AddStep(string s)
@@ -1589,12 +1589,12 @@ internal static class KktRemoteCommands
         if (!KkmService.IsValidToken(token))
             return Err("токен пустой, короче 8 символов, длиннее 512 или с пробелами — скопируйте его целиком.");
 
-        var current = KkmTokenVault.TryRead(rnm, out var stored, out var storeNote, "EvvoDex");
-        if (current == KkmTokenVault.ReadResult.Error)
+        var readResult = KkmTokenVault.TryRead(rnm, out var stored, out var storeNote, "EvvoDex");
+        if (readResult == KkmTokenVault.ReadResult.Error)
             return Err($"хранилище токенов Windows недоступно ({storeNote}) — токен не записан.");
         // A different stored token is replaced only with force=1, and the error shows just its
         // last four characters.
-        if (current == KkmTokenVault.ReadResult.Found && stored != token && !force)
+        if (readResult == KkmTokenVault.ReadResult.Found && stored != token && !force)
             return Err($"у кассы РНМ {rnm} уже сохранён другой токен (…{Tail4(stored)}) — чтобы заменить, повторите с force=1");
         // When the stored token already equals the new one, the vault is not rewritten, but the
         // fingerprint below is still saved.

@@ -736,10 +736,10 @@ internal static class KktRemoteCommands
         Kv(sb, "fw", report.Versions.Firmware);
         Kv(sb, "cfg", report.Versions.Configuration);
         Kv(sb, "driver", report.Versions.Driver);
-        // Each lic value is number~name~status~period. Ku replaces "~" inside a field so the
+        // Each lic value is number~name~status~period. ListField replaces "~" inside a field so the
         // four-way split stays unambiguous.
         foreach (var l in report.Licenses)
-            sb.Append("|lic=").Append(Ku(l.NumberText)).Append('~').Append(Ku(l.DisplayName)).Append('~').Append(Ku(l.StatusText)).Append('~').Append(Ku(l.PeriodText));
+            sb.Append("|lic=").Append(ListField(l.NumberText)).Append('~').Append(ListField(l.DisplayName)).Append('~').Append(ListField(l.StatusText)).Append('~').Append(ListField(l.PeriodText));
         Info($"ККМ (MARS): лицензий прочитано — {report.Licenses.Count}");
         return sb.ToString();
     }
@@ -1006,10 +1006,10 @@ internal static class KktRemoteCommands
                 BlockSeverity.Blocking => "block",
                 BlockSeverity.NoPrint => "noprint",
                 _ => "warn",
-            }).Append('~').Append(Ku(reason.Text)).Append('~').Append(Ku(reason.Action));
+            }).Append('~').Append(ListField(reason.Text)).Append('~').Append(ListField(reason.Action));
         }
         foreach (var (title, value) in diagnostics)
-            sb.Append("|diag=").Append(Ku(title)).Append('~').Append(Ku(value));
+            sb.Append("|diag=").Append(ListField(title)).Append('~').Append(ListField(value));
         Info($"ККМ (MARS): причина блокировки — {state}, причин {reasons.Count}");
         return sb.ToString();
     }
@@ -1172,7 +1172,7 @@ internal static class KktRemoteCommands
     private static void Kv(StringBuilder sb, string key, string? value) => AddKv(sb, key, value);
 
     /// <summary>Поле внутри списка «~»: «~» из текста заменяется пробелом.</summary>
-    private static string Ku(string? value) => Clean(value).Replace('~', ' ');
+    private static string ListField(string? value) => Clean(value).Replace('~', ' ');
 
     /// <summary>Дата в виде ГГГГ-ММ-ДД.</summary>
     private static bool DateOk(string s, out DateTime d) =>

@@ -1346,10 +1346,10 @@ namespace EvvoDex.ViewModels
             if (r == KkmTokenVault.ReadResult.Error) { Log("Сервис ККМ: введённый токен не прочитан из хранилища Windows (" + err + ")."); return; }
             if (r != KkmTokenVault.ReadResult.Found || pending == null) return;
 
-            var s0 = KkmServiceSettingsStore.Load();
+            var settings = KkmServiceSettingsStore.Load();
             // этот токен уже спрашивали и удалить его не вышло:
             // просто стираем и не спрашиваем снова по каждому подключению
-            if (s0.KkmApiPendingUsedHash == KkmService.TokenFingerprint("pending", pending))
+            if (settings.KkmApiPendingUsedHash == KkmService.TokenFingerprint("pending", pending))
             {
                 KkmTokenVault.Delete("pending");
                 return;
@@ -1371,7 +1371,7 @@ namespace EvvoDex.ViewModels
             try
             {
                 // совпадает ли введённый токен с прежним токеном этой кассы
-                s0.KkmApiTokenHashes.TryGetValue(rnm, out var knownHash);
+                settings.KkmApiTokenHashes.TryGetValue(rnm, out var knownHash);
                 // The note appears only if this computer kept a fingerprint for the RNM.
                 // TokenFingerprint takes the slot name as well as the token, so the pending token
                 // is fingerprinted again with the RNM to compare.
@@ -1398,10 +1398,10 @@ namespace EvvoDex.ViewModels
                 if (!attach) { ConsumePendingToken(pending); Log($"Сервис ККМ: введённый токен (…{Tail(pending)}) не привязан к кассе РНМ {rnm} — удалён."); return; }
                 // If the vault write fails, the pending token stays, so the question comes back on
                 // the next connection.
-                if (!KkmTokenVault.Write(rnm, pending, out string err2))
+                if (!KkmTokenVault.Write(rnm, pending, out string writeError))
                 {
-                    Log($"Сервис ККМ: введённый токен не привязан к РНМ {rnm} ({err2}).");
-                    MessageBox.Show("Не удалось сохранить токен в хранилище Windows:\n" + err2, "Токен ККМ", MessageBoxButton.OK, MessageBoxImage.Error);
+                    Log($"Сервис ККМ: введённый токен не привязан к РНМ {rnm} ({writeError}).");
+                    MessageBox.Show("Не удалось сохранить токен в хранилище Windows:\n" + writeError, "Токен ККМ", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
                 // The fingerprint is recorded only after the vault write has succeeded, so it

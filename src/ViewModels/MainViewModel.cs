@@ -1722,10 +1722,9 @@ namespace EvvoDex.ViewModels
                         Log("Попытка подключения без IP-адреса.");
                         return;
                     }
-                    int port;
                     // An unparsable port, or one outside 1..65535, quietly falls back to 5555
                     // instead of aborting.
-                    if (!int.TryParse(_kkmIpPort, out port) || port <= 0 || port > 65535)
+                    if (!int.TryParse(_kkmIpPort, out int port) || port <= 0 || port > 65535)
                         port = 5555;
                     Log($"IP-режим: {ip}:{port}");
                     _snap = await _kkt.ConnectByIpAsync(message => Log(message), ip, port);
@@ -1762,16 +1761,14 @@ namespace EvvoDex.ViewModels
                     try { await SmartUpdateToCloudAsync(); }
                     catch (Exception ex) { Log("Bg SmartUpdateToCloud EX: " + ex.Message); }
 
-                    KktChecks.ZeroSumsDisableResult zs;
                     // Any exception is shown as Failed rather than being left at the NotSupported
                     // default.
-                    try { zs = await Task.Run(() => KktChecks.TryDisableZeroSumsPrinting(_kkt.Service, Log)); ZeroSumsState = zs; Log("Нулевые суммы Z-отчёта: " + zs); }
+                    try { var zs = await Task.Run(() => KktChecks.TryDisableZeroSumsPrinting(_kkt.Service, Log)); ZeroSumsState = zs; Log("Нулевые суммы Z-отчёта: " + zs); }
                     catch (Exception ex) { Log("TryDisableZeroSumsPrinting (bg): " + ex.Message); ZeroSumsState = KktChecks.ZeroSumsDisableResult.Failed; }
 
-                    KktChecks.ToiletCodeInfo tc;
                     // The shown code is replaced only if the read succeeded and the register is
                     // still connected. A successful read that finds no code clears the display.
-                    try { tc = await Task.Run(() => KktChecks.TryReadToiletCodeFromCliche(_kkt.Service, Log)); var info = tc; if (!info.Failed && _snap.IsConnected) await UiInvokeAsync(() => CurrentToiletCode = info.Found ? info.Code : ""); }
+                    try { var info = await Task.Run(() => KktChecks.TryReadToiletCodeFromCliche(_kkt.Service, Log)); if (!info.Failed && _snap.IsConnected) await UiInvokeAsync(() => CurrentToiletCode = info.Found ? info.Code : ""); }
                     catch (Exception ex) { Log("Чтение кода от туалета (bg): " + ex.Message); }
 
                     try { await SyncButtonLogToCloudAsync(); }
@@ -2013,10 +2010,9 @@ namespace EvvoDex.ViewModels
             // «All» mode leaves all three limits null, so no range is passed to the export.
             if (IsExportModeLastN)
             {
-                int n;
                 // Accepts only a positive integer. «0», «-5» or text stop with a message before
                 // the save dialog.
-                if (!int.TryParse((ExportLastNText ?? "").Trim(), out n) || n <= 0)
+                if (!int.TryParse((ExportLastNText ?? "").Trim(), out int n) || n <= 0)
                 {
                     MessageBox.Show("Укажите корректное количество последних чеков (целое число больше 0).",
                         "Выгрузка чеков из ФН", MessageBoxButton.OK, MessageBoxImage.Warning);

@@ -1724,8 +1724,8 @@ namespace EvvoDex.ViewModels
                     }
                     // An unparsable port, or one outside 1..65535, quietly falls back to 5555
                     // instead of aborting.
-                    if (!int.TryParse(_kkmIpPort, out int port) || port <= 0 || port > 65535)
-                        port = 5555;
+                    if (!int.TryParse(_kkmIpPort, out int port) || port <= 0 || port > System.Net.IPEndPoint.MaxPort)
+                        port = KktNetworkScanner.DefaultPort;
                     Log($"IP-режим: {ip}:{port}");
                     _snap = await _kkt.ConnectByIpAsync(message => Log(message), ip, port);
                 }

@@ -159,7 +159,7 @@ namespace EvvoDex.ViewModels
         private bool _minimizeToTray;
         private bool _trayNotifications = true;
 
-        private void InitializeCloudLoggingFromEnvironment()
+        private void LogCloudUrl()
         {
             // Ничего из окружения не берём; параметры уже зашиты в KktCloudStore по умолчанию.
             Log($"Облако ККТ: {_cloudLog.Url}");
@@ -208,7 +208,7 @@ namespace EvvoDex.ViewModels
             // Облако грузим в фоне, чтобы не блокировать UI
             _ = Task.Run(() =>
             {
-                try { InitializeCloudLoggingFromEnvironment(); }
+                try { LogCloudUrl(); }
                 catch (Exception ex) { Log("Cloud init (bg) EX: " + ex.Message); }
             });
 

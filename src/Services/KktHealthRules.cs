@@ -21,7 +21,7 @@ public static class KktHealthRules
 
         // Severity only rises and is never lowered. This relies on KktHealthLevel values being
         // declared in ascending order. Every issue is listed, including lower-level ones.
-        void up(KktHealthLevel l, string text)
+        void AddIssue(KktHealthLevel l, string text)
         {
             if (l > level) level = l;
             issues.Add(text);
@@ -32,17 +32,17 @@ public static class KktHealthRules
         {
             // Replacement or exhausted resource takes the place of the days-left message, so only
             // one of the two FN expiry issues appears.
-            up(KktHealthLevel.Critical, "ФН требует срочной замены");
+            AddIssue(KktHealthLevel.Critical, "ФН требует срочной замены");
         }
         else if (snap.FnDaysLeft is int days)
         {
             // Both bounds are inclusive: 7 days gives Critical, 45 gives Warning, and 46 adds
             // nothing.
-            if (days <= FnCritDays) up(KktHealthLevel.Critical, $"ФН закончится через {days} дн.");
-            else if (days <= FnWarnDays) up(KktHealthLevel.Warning, $"ФН закончится через {days} дн.");
+            if (days <= FnCritDays) AddIssue(KktHealthLevel.Critical, $"ФН закончится через {days} дн.");
+            else if (days <= FnWarnDays) AddIssue(KktHealthLevel.Warning, $"ФН закончится через {days} дн.");
         }
-        if (snap.FnMemoryOverflow == true) up(KktHealthLevel.Critical, "память ФН переполнена");
-        if (snap.FnCriticalError == true) up(KktHealthLevel.Critical, "критическая ошибка ФН");
+        if (snap.FnMemoryOverflow == true) AddIssue(KktHealthLevel.Critical, "память ФН переполнена");
+        if (snap.FnCriticalError == true) AddIssue(KktHealthLevel.Critical, "критическая ошибка ФН");
 
         // ОФД
         var unsent = snap.OfdUnsentDocumentsCount;
@@ -50,31 +50,31 @@ public static class KktHealthRules
         // used only when the count is null.
         if ((unsent is > 0) || (unsent is null && snap.OfdHasUnsent == true))
         {
-            var n = unsent is > 0 ? $"{unsent} док." : "документы";
+            var what = unsent is > 0 ? $"{unsent} док." : "документы";
             if (snap.OfdFirstUnsentDateTime is { } since)
             {
                 var age = now - since;
-                var text = $"ОФД: {n} не отправлены с {since:dd.MM HH:mm}";
+                var text = $"ОФД: {what} не отправлены с {since:dd.MM HH:mm}";
                 // With a known date, a backlog younger than one day adds nothing. At 3 days it is
                 // a Warning, and from 5 days on it is Critical.
-                if (age >= OfdCritAge) up(KktHealthLevel.Critical, text);
-                else if (age >= OfdWarnAge) up(KktHealthLevel.Warning, text);
+                if (age >= OfdCritAge) AddIssue(KktHealthLevel.Critical, text);
+                else if (age >= OfdWarnAge) AddIssue(KktHealthLevel.Warning, text);
             }
             else
             {
                 // With no date, the age is unknown, so this is always a Warning.
-                up(KktHealthLevel.Warning, $"ОФД: {n} не отправлены");
+                AddIssue(KktHealthLevel.Warning, $"ОФД: {what} не отправлены");
             }
         }
 
         // Аккумулятор
         if (snap.CanPrintOnBattery == false)
         {
-            up(KktHealthLevel.Critical, "аккумулятор разряжен — касса не может печатать");
+            AddIssue(KktHealthLevel.Critical, "аккумулятор разряжен — касса не может печатать");
         }
         else if (snap.OnBattery == true && snap.BatteryCharge is int charge && charge <= BatteryWarnPercent)
         {
-            up(KktHealthLevel.Warning, $"касса работает от аккумулятора, заряд {charge}% — подключите питание");
+            AddIssue(KktHealthLevel.Warning, $"касса работает от аккумулятора, заряд {charge}% — подключите питание");
         }
 
         // Прошивка
@@ -82,18 +82,18 @@ public static class KktHealthRules
         // Only Critical and Warning advice becomes an issue. The leading warning sign and spaces
         // are stripped from its text.
         if (adv.Level == KktFirmwareCatalog.AdviceLevel.Critical)
-            up(KktHealthLevel.Critical, adv.Text.TrimStart('⚠', ' '));
+            AddIssue(KktHealthLevel.Critical, adv.Text.TrimStart('⚠', ' '));
         else if (adv.Level == KktFirmwareCatalog.AdviceLevel.Warning)
-            up(KktHealthLevel.Warning, adv.Text.TrimStart('⚠', ' '));
+            AddIssue(KktHealthLevel.Warning, adv.Text.TrimStart('⚠', ' '));
 
         // Смена
         if (snap.IsShiftExpired24h)
         {
-            up(KktHealthLevel.Critical, "смена открыта больше 24 часов — чеки не пробиваются");
+            AddIssue(KktHealthLevel.Critical, "смена открыта больше 24 часов — чеки не пробиваются");
         }
         else if (snap.ShiftOpenedAt is { } opened && (now - opened) >= ShiftWarnAge)
         {
-            up(KktHealthLevel.Warning, $"смена открыта с {opened:dd.MM HH:mm} — скоро 24 часа");
+            AddIssue(KktHealthLevel.Warning, $"смена открыта с {opened:dd.MM HH:mm} — скоро 24 часа");
         }
 
         // If no check fired, the verdict is Ok with an empty list.

@@ -55,7 +55,7 @@ public static class KktHealthRules
             {
                 var age = now - since;
                 var text = $"ОФД: {what} не отправлены с {since:dd.MM HH:mm}";
-                // With a known date, a backlog younger than one day adds nothing. At 3 days it is
+                // With a known date, a backlog younger than one day adds nothing. From then it is
                 // a Warning, and from 5 days on it is Critical.
                 if (age >= OfdCritAge) AddIssue(KktHealthLevel.Critical, text);
                 else if (age >= OfdWarnAge) AddIssue(KktHealthLevel.Warning, text);

@@ -41,11 +41,11 @@ namespace EvvoDex.Services
             if (last is int n)
             {
                 // С конца ФН назад, пока не наберётся N чеков; в файл — по возрастанию номеров.
-                for (int num = lastNumber; num >= 1 && checks.Count < n; num--)
+                for (int docNumber = lastNumber; docNumber >= 1 && checks.Count < n; docNumber--)
                 {
                     scanned++;
-                    var check = fn.ReadCheck(num, out var bad);
-                    if (bad) unread.Add(num);
+                    var check = fn.ReadCheck(docNumber, out var bad);
+                    if (bad) unread.Add(docNumber);
                     else if (check != null) { checks.Add(check); progress?.Invoke(checks.Count, n); }
                 }
                 checks.Reverse();
@@ -56,11 +56,11 @@ namespace EvvoDex.Services
                 int first = from is { } f ? fn.FirstNumberOnOrAfter(f.Date, lastNumber) : 1;
                 int end = to is { } t ? fn.FirstNumberOnOrAfter(t.Date.AddDays(1), lastNumber) - 1 : lastNumber;
                 int total = Math.Max(0, end - first + 1);
-                for (int num = first; num <= end; num++)
+                for (int docNumber = first; docNumber <= end; docNumber++)
                 {
                     scanned++;
-                    var check = fn.ReadCheck(num, out var bad);
-                    if (bad) unread.Add(num);
+                    var check = fn.ReadCheck(docNumber, out var bad);
+                    if (bad) unread.Add(docNumber);
                     else if (check != null) checks.Add(check);
                     progress?.Invoke(scanned, total);
                 }

@@ -219,7 +219,7 @@ namespace EvvoDex.Services
                 _log($"ФН: реквизиты документа №{number} не прочитались: {Error(f)}");
                 return null;
             }
-            var check = new JsonObject
+            return new JsonObject
             {
                 ["number"] = number,
                 ["dateTime"] = date.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture),
@@ -230,7 +230,6 @@ namespace EvvoDex.Services
                 ["total"] = tags["1020"]?.DeepClone(),
                 ["tags"] = tags,
             };
-            return check;
         }
 
         /// <summary>

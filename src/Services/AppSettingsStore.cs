@@ -295,7 +295,7 @@ namespace EvvoDex.Services
                 // text. Skip keeps MaxBadCopies (5) names, so the sixth and older ones are
                 // deleted. A name with the Guid tail sorts just after its plain twin from the same
                 // second.
-                foreach (var old in System.Linq.Enumerable.Skip(System.Linq.Enumerable.OrderByDescending(bad, p => p, StringComparer.OrdinalIgnoreCase), MaxBadCopies))
+                foreach (var old in bad.OrderByDescending(p => p, StringComparer.OrdinalIgnoreCase).Skip(MaxBadCopies))
                 {
                     try { File.Delete(old); } catch { /* не мешаем основному потоку */ }
                 }

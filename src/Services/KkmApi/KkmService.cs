@@ -498,7 +498,7 @@ namespace EvvoDex.Services.KkmApi
                         : " Ошибку сервису отправить не удалось: " + second.Error?.Message;
                 }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
-                catch (Exception ex2) { Log($"задача #{taskId} — ошибку в complete отправить не удалось: " + ex2.Message); }
+                catch (Exception sendEx) { Log($"задача #{taskId} — ошибку в complete отправить не удалось: " + sendEx.Message); }
             }
             // The attention record is written even if the second send failed or threw.
             SaveAttentionResult(creds.Rnm, taskId, outputJson, code, reason + ": " + ex.Message);
@@ -882,8 +882,8 @@ namespace EvvoDex.Services.KkmApi
                 try { reasonNet = File.Exists(baseName + ".reason") && File.ReadAllText(baseName + ".reason").Trim() == "network"; } catch { }
                 // Each entry gets a single network attempt and a single throttle attempt per
                 // flush.
-                var result2 = await SendCompleteWithRetriesAsync(client, creds, taskId, output, file, fileName, ct, reasonNet, networkAttempts: 1, throttleAttempts: 1).ConfigureAwait(false);
-                switch (result2.Kind)
+                var sent = await SendCompleteWithRetriesAsync(client, creds, taskId, output, file, fileName, ct, reasonNet, networkAttempts: 1, throttleAttempts: 1).ConfigureAwait(false);
+                switch (sent.Kind)
                 {
                     case CompleteKind.Sent:
                         DeletePendingEx(baseName);
@@ -891,20 +891,20 @@ namespace EvvoDex.Services.KkmApi
                         break;
                     case CompleteKind.ProbablyDelivered:
                         DeletePendingEx(baseName);
-                        Log($"результат задачи #{taskId} — сервис уже принял итог ({result2.Error!.StatusCode}).");
+                        Log($"результат задачи #{taskId} — сервис уже принял итог ({sent.Error!.StatusCode}).");
                         break;
                     case CompleteKind.Rejected:
                         DeletePendingEx(baseName);
-                        await HandleRejectedResultAsync(client, creds, taskId, type, output, file != null, result2.Error!, ct).ConfigureAwait(false);
+                        await HandleRejectedResultAsync(client, creds, taskId, type, output, file != null, sent.Error!, ct).ConfigureAwait(false);
                         break;
                     default:
                         // PendingReasonFor treats a network failure, a null status or 5xx as
                         // "network", 408/429 as "throttle" and any other code as "auth". For
                         // example, 503 is network, 429 is throttle and 404 is auth. Only "network"
                         // is persisted.
-                        if (PendingReasonFor(result2) == "network")
+                        if (PendingReasonFor(sent) == "network")
                             try { File.WriteAllText(baseName + ".reason", "network"); } catch { }
-                        var err = result2.Error!;
+                        var err = sent.Error!;
                         Log("результат задачи #" + taskId + " пока не отправлен: " + err.Message);
                         // A null status, 5xx, 401 or 403 returns false at once and never bumps the
                         // attempt counter, so an outage cannot use up the 10 attempts. The

@@ -490,7 +490,7 @@ namespace EvvoDex.Services.KkmApi
                 try
                 {
                     var errorOutput = JsonNode.Parse(ErrorOutput(type, reason))!.AsObject();
-                    errorOutput["appVersion"] = "1.0.18";
+                    errorOutput["appVersion"] = AppVersion.Current;
                     // This send uses the default retry counts, unlike the flush.
                     var second = await SendCompleteWithRetriesAsync(client, creds, taskId, errorOutput.ToJsonString(OutputJsonOptions), null, null, ct).ConfigureAwait(false);
                     sentNote = second.Kind is CompleteKind.Sent or CompleteKind.ProbablyDelivered
@@ -975,7 +975,7 @@ namespace EvvoDex.Services.KkmApi
             try
             {
                 var errorOutput = JsonNode.Parse(ErrorOutput(type, reason))!.AsObject();
-                errorOutput["appVersion"] = "1.0.18";
+                errorOutput["appVersion"] = AppVersion.Current;
                 var sent = await SendCompleteWithRetriesAsync(client, creds, taskId, errorOutput.ToJsonString(OutputJsonOptions), null, null, ct, networkAttempts: 1, throttleAttempts: 1).ConfigureAwait(false);
                 // A network or 5xx failure while sending the error keeps the entry. Its counter is
                 // already at the limit, so the next flush gives up on it again.

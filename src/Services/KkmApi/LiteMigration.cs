@@ -96,7 +96,7 @@ namespace EvvoDex.Services.KkmApi
             if (r == KkmTokenVault.ReadResult.Found && KkmService.IsValidToken(token!)) return token;
             if (r == KkmTokenVault.ReadResult.Error) error = readErr;
             // Старый файловый формат Lite: settings.json с открытым токеном.
-            var s = LoadLiteSettings(out var lerr);
+            var s = LoadLiteSettings(out _);
             if (s != null && s.KkmApiTokens.TryGetValue(rnm, out var t) && t != null && KkmService.IsValidToken(t.Trim()))
             {
                 // Clears a vault error because the file supplied the token, so the caller gets no
@@ -127,11 +127,11 @@ namespace EvvoDex.Services.KkmApi
             Directory.CreateDirectory(ModuleDir);
 
             bool partial = false;
-            var lite = LoadLiteSettings(out var litereadErr);
+            var lite = LoadLiteSettings(out var liteReadErr);
             res.Settings = lite;
             // Unreadable Lite settings leave the RNM list empty, so no tokens move. The archives
             // below are still copied.
-            if (lite == null) { partial = true; res.Notes.Add(litereadErr ?? "settings.json Lite не прочитан"); }
+            if (lite == null) { partial = true; res.Notes.Add(liteReadErr ?? "settings.json Lite не прочитан"); }
 
             string? rnm = KkmService.CleanValue(lite?.KkmApiLastKkt?.Rnm);
             res.Rnm = rnm;
@@ -198,10 +198,10 @@ namespace EvvoDex.Services.KkmApi
                     res.Notes.Add($"токен РНМ {r} у Lite не прочитался" + (tokenErr != null ? $" ({tokenErr})" : "") + " — вероятно, Lite работала под другим пользователем Windows: выполните lite-migrate под ним");
                     continue;
                 }
-                if (!KkmTokenVault.Write(r, token, out var werr))
+                if (!KkmTokenVault.Write(r, token, out var writeErr))
                 {
                     partial = true;
-                    res.Notes.Add($"токен РНМ {r} не записался в хранилище модуля ({werr})");
+                    res.Notes.Add($"токен РНМ {r} не записался в хранилище модуля ({writeErr})");
                     continue;
                 }
                 // This fingerprint replaces any existing one for the RNM, unlike the merge above,

@@ -219,19 +219,17 @@ namespace EvvoDex.Services.KkmApi
             {
                 // All files except .tmp are copied, but only names with the same length as
                 // "yyyy-MM-dd.json" and a .json ending are counted as days.
-                int d = CopyTree(Path.Combine(LiteDir, "fn-checks"), Path.Combine(ModuleDir, "fn-checks"),
+                res.Days = CopyTree(Path.Combine(LiteDir, "fn-checks"), Path.Combine(ModuleDir, "fn-checks"),
                     name => name.Length == "yyyy-MM-dd.json".Length && name.EndsWith(".json", StringComparison.OrdinalIgnoreCase));
-                res.Days = d;
             }
             catch (Exception ex) { partial = true; res.Notes.Add("архив fn-checks скопирован не весь: " + ex.Message); }
 
             // kkm-pending: считаются итоги (.output.json) и отложенные задачи (.deferred.json).
             try
             {
-                int p = CopyTree(Path.Combine(LiteDir, "kkm-pending"), Path.Combine(ModuleDir, "kkm-pending"), name =>
+                res.Pending = CopyTree(Path.Combine(LiteDir, "kkm-pending"), Path.Combine(ModuleDir, "kkm-pending"), name =>
                     name.EndsWith(".output.json", StringComparison.OrdinalIgnoreCase)
                     || name.EndsWith(".deferred.json", StringComparison.OrdinalIgnoreCase));
-                res.Pending = p;
             }
             catch (Exception ex) { partial = true; res.Notes.Add("kkm-pending скопирован не весь: " + ex.Message); }
 

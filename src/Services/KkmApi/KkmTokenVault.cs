@@ -98,13 +98,13 @@ namespace EvvoDex.Services.KkmApi
                     error = $"CredRead: ошибка Windows {err}";
                     return ReadResult.Error;
                 }
-                var cre = Marshal.PtrToStructure<CREDENTIAL>(ptr);
+                var cred = Marshal.PtrToStructure<CREDENTIAL>(ptr);
                 // An empty blob, or one that is whitespace after trimming, reports NotFound.
                 // Migration then treats the slot as free and may write a Lite token into it.
-                if (cre.CredentialBlobSize == 0 || cre.CredentialBlob == IntPtr.Zero)
+                if (cred.CredentialBlobSize == 0 || cred.CredentialBlob == IntPtr.Zero)
                     return ReadResult.NotFound; // запись есть, но пустая — токена фактически нет
-                var bytes = new byte[cre.CredentialBlobSize];
-                Marshal.Copy(cre.CredentialBlob, bytes, 0, bytes.Length);
+                var bytes = new byte[cred.CredentialBlobSize];
+                Marshal.Copy(cred.CredentialBlob, bytes, 0, bytes.Length);
                 var t = Encoding.UTF8.GetString(bytes).Trim();
                 if (t.Length == 0) return ReadResult.NotFound;
                 token = t;

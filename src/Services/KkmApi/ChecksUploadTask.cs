@@ -172,8 +172,8 @@ public static class ChecksUploadTask
             }
             res.DaysLeft = todo.Count - done;
             res.IncompleteDays.Sort();
-            var y = store.ReadDay(res.To);
-            res.YesterdayReady = y != null && !FnChecksDailyStore.IsPartial(y) && Numbers(y["unread"]).Count == 0;
+            var yesterday = store.ReadDay(res.To);
+            res.YesterdayReady = yesterday != null && !FnChecksDailyStore.IsPartial(yesterday) && Numbers(yesterday["unread"]).Count == 0;
         }
         finally
         {
@@ -242,8 +242,8 @@ public static class ChecksUploadTask
                 files.Add((d, o));
                 if (res.FnFirstDocumentDate == null
                     && DateTime.TryParseExact(o?["fnFirstDocumentDate"]?.ToString(), "yyyy-MM-dd HH:mm:ss",
-                        CultureInfo.InvariantCulture, DateTimeStyles.None, out var ff))
-                    res.FnFirstDocumentDate = ff;
+                        CultureInfo.InvariantCulture, DateTimeStyles.None, out var fnFirst))
+                    res.FnFirstDocumentDate = fnFirst;
             }
             var all = new JsonArray();
             foreach (var (day, o) in files)

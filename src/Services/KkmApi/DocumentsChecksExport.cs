@@ -138,15 +138,15 @@ public static class DocumentsChecksExport
                         && pv.TryGetValue<bool>(out var p) && p) continue;
                     var arr = obj["checks"] as System.Text.Json.Nodes.JsonArray;
                     // A missing "checks" array counts as zero checks.
-                    var real = arr?.Count ?? 0;
+                    var dayChecks = arr?.Count ?? 0;
                     var unread = obj["unread"] as System.Text.Json.Nodes.JsonArray;
                     var hasUnread = unread != null && unread.Count > 0;
                     // A day with no checks and no unread numbers only removes an incomplete copy
                     // from the mirror. A day with unread numbers but no checks is still mirrored.
-                    if (real == 0 && !hasUnread)
+                    if (dayChecks == 0 && !hasUnread)
                     { DeleteStalePartial(rnm, day, log); continue; }
                     days++;
-                    checks += real;
+                    checks += dayChecks;
                     // Полная сверка содержимого: совпадает — переписывать нечего.
                     if (File.Exists(dst) && FnChecksDailyStore.ReadAllTextShared(dst) == json) continue;
                     if (WriteDay(rnm, day, json, log)) written++;

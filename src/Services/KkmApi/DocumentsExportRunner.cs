@@ -4,7 +4,7 @@ using System.Threading;
 namespace EvvoDex.Services.KkmApi;
 
 /// <summary>
-/// §9.8 · Один проход выгрузки архива ККТ в папку «Документы»: синхронизация архива,
+/// Один проход выгрузки архива ККТ в папку «Документы»: синхронизация архива,
 /// зеркалирование дневных файлов и выгрузка сегодняшнего дня.
 /// </summary>
 public static class DocumentsExportRunner

@@ -62,7 +62,7 @@ namespace EvvoDex.Services.KkmApi
         private static readonly TimeSpan RebuildWaitLimit = TimeSpan.FromDays(3);
         private static readonly string[] IncompleteDayStates = ["rereading", "not-closed", "not-in-folder"];
         /// <summary>
-        /// Every companion extension must be listed here. DeletePendingEx and the orphan cleanup
+        /// Every companion extension must be listed here. DeletePendingEntry and the orphan cleanup
         /// remove only these, and a marker left out would outlive its entry.
         /// </summary>
         private static readonly string[] PendingExtraExts = [".rebuild.json", ".reason", ".attempts", ".wait", WaitArchive, WaitWorse, WaitBusy];
@@ -620,7 +620,7 @@ namespace EvvoDex.Services.KkmApi
         }
 
         /// <summary>Удаляет все файлы сохранённого итога.</summary>
-        private static void DeletePendingEx(string baseName)
+        private static void DeletePendingEntry(string baseName)
         {
             // Every companion file is removed, and each deletion failure is ignored.
             foreach (var ext in new[] { ".output.json", ".upload", ".name", ".id" }.Concat(PendingExtraExts))
@@ -791,7 +791,7 @@ namespace EvvoDex.Services.KkmApi
                     taskId = File.Exists(baseName + ".id") ? File.ReadAllText(baseName + ".id", Encoding.UTF8).Trim() : Path.GetFileName(baseName);
                     output = File.ReadAllText(path, Encoding.UTF8);
                 }
-                catch (Exception e) { Log($"неотправленный результат {Path.GetFileName(path)} не читается: {e.Message} — удаляю."); DeletePendingEx(baseName); continue; }
+                catch (Exception e) { Log($"неотправленный результат {Path.GetFileName(path)} не читается: {e.Message} — удаляю."); DeletePendingEntry(baseName); continue; }
                 var type = "";
                 // An unparsable output leaves the type empty, and ErrorOutput then omits it.
                 try { type = JsonNode.Parse(output)?["type"]?.ToString() ?? ""; } catch (JsonException) { }
@@ -873,7 +873,7 @@ namespace EvvoDex.Services.KkmApi
                     // Entries without rebuild dates send the stored file as is. An unreadable file
                     // drops the entry.
                     try { file = File.ReadAllBytes(baseName + ".upload"); fileName = File.Exists(baseName + ".name") ? File.ReadAllText(baseName + ".name", Encoding.UTF8) : "checks.json"; }
-                    catch (Exception e) { Log($"файл неотправленного результата #{taskId} не читается: {e.Message} — удаляю."); DeletePendingEx(baseName); continue; }
+                    catch (Exception e) { Log($"файл неотправленного результата #{taskId} не читается: {e.Message} — удаляю."); DeletePendingEntry(baseName); continue; }
                 }
 
                 var reasonNet = false;
@@ -886,15 +886,15 @@ namespace EvvoDex.Services.KkmApi
                 switch (sent.Kind)
                 {
                     case CompleteKind.Sent:
-                        DeletePendingEx(baseName);
+                        DeletePendingEntry(baseName);
                         Log("результат задачи #" + taskId + " отправлен повторно.");
                         break;
                     case CompleteKind.ProbablyDelivered:
-                        DeletePendingEx(baseName);
+                        DeletePendingEntry(baseName);
                         Log($"результат задачи #{taskId} — сервис уже принял итог ({sent.Error!.StatusCode}).");
                         break;
                     case CompleteKind.Rejected:
-                        DeletePendingEx(baseName);
+                        DeletePendingEntry(baseName);
                         await HandleRejectedResultAsync(client, creds, taskId, type, output, file != null, sent.Error!, ct).ConfigureAwait(false);
                         break;
                     default:
@@ -992,7 +992,7 @@ namespace EvvoDex.Services.KkmApi
             // Any other outcome, including a failed error send, writes the attention record and
             // removes the entry from the queue.
             SaveAttentionResult(creds.Rnm, taskId, output, lastError.StatusCode ?? 0, reason + "; " + note + "; последняя ошибка: " + lastError.Message);
-            DeletePendingEx(baseName);
+            DeletePendingEntry(baseName);
         }
 
         /// <summary>

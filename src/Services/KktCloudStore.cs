@@ -521,17 +521,17 @@ public sealed class KktCloudStore
             int written = 0;
             foreach (var month in months)
             {
-                int cs = 0, pc = 0;
-                closeShiftCounts?.TryGetValue(month, out cs);
-                printLastDocCopyCounts?.TryGetValue(month, out pc);
+                int closes = 0, copies = 0;
+                closeShiftCounts?.TryGetValue(month, out closes);
+                printLastDocCopyCounts?.TryGetValue(month, out copies);
                 // A month where both counters are zero is never written, not even to reset an
                 // existing row.
-                if (cs == 0 && pc == 0) continue;
-                string cs1 = cs.ToString(CultureInfo.InvariantCulture);
-                string pc1 = pc.ToString(CultureInfo.InvariantCulture);
+                if (closes == 0 && copies == 0) continue;
+                string closesText = closes.ToString(CultureInfo.InvariantCulture);
+                string copiesText = copies.ToString(CultureInfo.InvariantCulture);
                 // без изменений не трогаем строку
                 if (existing.TryGetValue(month, out var ex)
-                    && ex.Close == cs1 && ex.Copies == pc1)
+                    && ex.Close == closesText && ex.Copies == copiesText)
                     continue;
                 // This sync writes only the two counters; the receipt totals are always sent as
                 // zeros.
@@ -541,7 +541,7 @@ public sealed class KktCloudStore
                     ["Всего чеков"] = "0", ["Успешных"] = "0", ["С ошибкой"] = "0",
                     ["Сумма (всего)"] = "0.00", ["Сумма (успех)"] = "0.00", ["Сумма (ошибка)"] = "0.00",
                     ["Обновлено"] = now,
-                    ["Закрытий смены"] = cs1, ["Копий последнего"] = pc1, ["Детализация ошибок"] = ""
+                    ["Закрытий смены"] = closesText, ["Копий последнего"] = copiesText, ["Детализация ошибок"] = ""
                 };
                 if (existing.TryGetValue(month, out var row))
                     await SendAsync(HttpMethod.Patch, $"api/database/rows/table/{_logTable}/{row.Id}/?user_field_names=true", f).ConfigureAwait(false);

@@ -198,7 +198,7 @@ public sealed class KktCloudStore
     {
         // смена открыта дольше 24 часов
         bool shiftExceeded = !string.IsNullOrWhiteSpace(snap.Shift24hText) && snap.Shift24hText.Contains("Превышено");
-        var f = new Dictionary<string, string>
+        return new Dictionary<string, string>
         {
             ["Юр лицо"] = OrgNameFormatter.Shorten(snap.OrgName),
             ["ИНН"] = snap.Inn ?? "-",
@@ -208,7 +208,6 @@ public sealed class KktCloudStore
             ["Порт"] = snap.ComPort ?? "-",
             ["Обновлено"] = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss") + " UTC"
         };
-        return f;
     }
 
     /// <summary>Находит строку в KKT_Info с указанным РНМ или создаёт новую.</summary>

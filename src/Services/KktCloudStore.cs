@@ -339,15 +339,15 @@ public sealed class KktCloudStore
     public async Task AppendJournalAsync(string table, Dictionary<string, string> fields, Action<string> log)
     {
         // Only KKT_Errors has a queue; any other table name returns without writing anything.
-        int id = table == "KKT_Errors" ? _errorsTable : 0;
-        if (id <= 0 || _configError is not null) return;
+        int tableId = table == "KKT_Errors" ? _errorsTable : 0;
+        if (tableId <= 0 || _configError is not null) return;
         await _queueSync.WaitAsync().ConfigureAwait(false);
         try
         {
             // Written to the file before sending, so the entry survives a failed send and goes out
             // on a later flush.
             Enqueue(table, fields);
-            await FlushQueueCoreAsync(table, id, log).ConfigureAwait(false);
+            await FlushQueueCoreAsync(table, tableId, log).ConfigureAwait(false);
         }
         catch (Exception ex) { log(table + ": запись в очередь EX: " + ex.Message); }
         finally { _queueSync.Release(); }
@@ -368,7 +368,7 @@ public sealed class KktCloudStore
     /// <summary>Отправляет очередь таблицы по порядку. Строки, которые облако отклонило (4xx, кроме 429),
     /// и нечитаемые откладываются в .bad.jsonl; при обрыве связи неотправленное остаётся в очереди
     /// (не больше 2000 последних строк).</summary>
-    private async Task FlushQueueCoreAsync(string table, int id, Action<string> log)
+    private async Task FlushQueueCoreAsync(string table, int tableId, Action<string> log)
     {
         string path = QueuePath(table);
         if (!File.Exists(path)) return;
@@ -393,7 +393,7 @@ public sealed class KktCloudStore
                 }
                 try
                 {
-                    await SendAsync(HttpMethod.Post, $"api/database/rows/table/{id}/?user_field_names=true", fields).ConfigureAwait(false);
+                    await SendAsync(HttpMethod.Post, $"api/database/rows/table/{tableId}/?user_field_names=true", fields).ConfigureAwait(false);
                 }
                 catch (HttpRequestException e) when (e.Message.Contains("ответило 4") && !e.Message.Contains(" 429"))
                 {

@@ -56,30 +56,30 @@ public static class KktNightRun
         var kkt = KkmService.IdentityFromSnapshot(snap);
         progress("Ночной прогон: закрываю смену…");
 
-        ShiftState startShift;
-        try { startShift = await Task.Run(
+        ShiftState shift;
+        try { shift = await Task.Run(
             () => svc.WithDeviceLock(() => KktChecks.CheckShift(svc, log)), ct); }
         catch (Exception ex)
         {
             // After a read failure no Z report is attempted, and the task step later receives a
             // null pre-close flag.
-            startShift = ShiftState.Unknown;
+            shift = ShiftState.Unknown;
             log($"Ночной прогон: состояние смены не прочиталось: {ex.Message}");
         }
 
-        if (startShift is ShiftState.Opened or ShiftState.Expired)
+        if (shift is ShiftState.Opened or ShiftState.Expired)
         {
             // 1) закрыть смену Z-отчётом
             res.Snapshot = snap = await facade.CloseShiftAndRefreshAsync(log);
             // The outcome is decided by re-reading the device, not by the close call itself.
-            startShift = await Task.Run(
+            shift = await Task.Run(
                 () => svc.WithDeviceLock(() => KktChecks.CheckShift(svc, log)), ct);
-            if (startShift is ShiftState.Closed) { res.Z = "closed"; Step("смена закрыта (Z-отчёт)"); }
+            if (shift is ShiftState.Closed) { res.Z = "closed"; Step("смена закрыта (Z-отчёт)"); }
             else { res.Z = "failed"; Step("смену закрыть НЕ удалось: " + svc.LastErrorText); }
 
             // Смена осталась открытой — дата её открытия задаёт «вчера»
             // для архива ФН; если не прочиталась — берём вчерашний день.
-            if (startShift is ShiftState.Opened or ShiftState.Expired)
+            if (shift is ShiftState.Opened or ShiftState.Expired)
             {
                 DateTime? opened = null;
                 try
@@ -98,7 +98,7 @@ public static class KktNightRun
                 Step($"смена открыта с {openShiftSince:dd.MM.yyyy} — эти дни в архиве останутся неполными");
             }
         }
-        else if (startShift is ShiftState.Closed)
+        else if (shift is ShiftState.Closed)
         {
             res.Z = "already";
             Step("смена уже была закрыта");
@@ -176,10 +176,10 @@ public static class KktNightRun
             else
             {
                 // Three-way flag. False means the shift was closed at the start. True means it is
-                // still open after the Z attempt, because startShift holds the re-check result at
+                // still open after the Z attempt, because shift holds the re-check result at
                 // this point. Null means the state could not be read.
-                var preCloseZ = startShift == ShiftState.Closed
-                    ? (bool?)false : startShift is ShiftState.Opened or ShiftState.Expired ? true : null;
+                var preCloseZ = shift == ShiftState.Closed
+                    ? (bool?)false : shift is ShiftState.Opened or ShiftState.Expired ? true : null;
                 res.Tasks = await kkm.ProcessTasksAsync(creds, kkt!, shiftOpenNow: preCloseZ, ct: ct);
                 res.Deferred = KkmService.CountDeferredCorrections(creds.Rnm);
                 Step(res.Tasks < 0
@@ -203,14 +203,14 @@ public static class KktNightRun
         {
             // Tasks may leave a shift open, so it is checked again here. Any failure is only
             // logged as a step, and the run continues to the final state.
-            startShift = await Task.Run(() => svc.WithDeviceLock(() =>
+            shift = await Task.Run(() => svc.WithDeviceLock(() =>
                 KktChecks.CheckShift(svc, log)), ct);
-            if (startShift is ShiftState.Opened or ShiftState.Expired)
+            if (shift is ShiftState.Opened or ShiftState.Expired)
             {
                 res.Snapshot = snap = await facade.CloseShiftAndRefreshAsync(log);
-                startShift = await Task.Run(() => svc.WithDeviceLock(() =>
+                shift = await Task.Run(() => svc.WithDeviceLock(() =>
                     KktChecks.CheckShift(svc, log)), ct);
-                if (startShift == ShiftState.Closed)
+                if (shift == ShiftState.Closed)
                 {
                     Step("смена после задач закрыта (страховка)");
                     // Only a "failed" result is upgraded. "already" and "unknown" stay as they
@@ -237,14 +237,14 @@ public static class KktNightRun
             // Блокировка — последнее слово прогона.
             {
                 var errorCode = svc.RecentErrorCode;
-                var toCheck = EvvoDex.Utils.KktBlockReasons.Analyze(s, errorCode,
+                var reasons = EvvoDex.Utils.KktBlockReasons.Analyze(s, errorCode,
                     errorCode != 0 ? svc.LastErrorText : null);
                 KktCloudReport.UpdateInfoInBackground(s,
                     errorCode, errorCode != 0 ? svc.LastErrorText : null,
                     log, true);
-                if (EvvoDex.Utils.KktBlockReasons.IsBlocked(s, toCheck))
+                if (EvvoDex.Utils.KktBlockReasons.IsBlocked(s, reasons))
                 {
-                    var fatal = toCheck.Where(r => r.Severity == EvvoDex.Utils.BlockSeverity.Blocking)
+                    var fatal = reasons.Where(r => r.Severity == EvvoDex.Utils.BlockSeverity.Blocking)
                         .Select(r => r.Text).ToList();
                     // IsBlocked can be true without any Blocking-severity reason. The generic text
                     // keeps Blocked non-empty whenever the register is blocked.

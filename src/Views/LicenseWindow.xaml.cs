@@ -40,10 +40,10 @@ namespace EvvoDex.Views
 
                 // AppContext.BaseDirectory is the application folder, not the current working
                 // directory.
-                string exePath = Path.Combine(AppContext.BaseDirectory, "license.txt");
-                if (File.Exists(exePath))
+                string path = Path.Combine(AppContext.BaseDirectory, "license.txt");
+                if (File.Exists(path))
                 {
-                    LicenseText.Text = File.ReadAllText(exePath);
+                    LicenseText.Text = File.ReadAllText(path);
                     return;
                 }
 

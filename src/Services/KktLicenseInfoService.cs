@@ -261,8 +261,8 @@ namespace EvvoDex.Services
             {
                 // Called by name on the object rather than through dynamic. A blank result is
                 // reported as "-".
-                string dll = Convert.ToString(f.GetType().InvokeMember("version", BindingFlags.Public | BindingFlags.Instance | BindingFlags.InvokeMethod, null, f, Array.Empty<object>()), CultureInfo.InvariantCulture);
-                if (!string.IsNullOrWhiteSpace(dll)) return dll.Trim();
+                string version = Convert.ToString(f.GetType().InvokeMember("version", BindingFlags.Public | BindingFlags.Instance | BindingFlags.InvokeMethod, null, f, Array.Empty<object>()), CultureInfo.InvariantCulture);
+                if (!string.IsNullOrWhiteSpace(version)) return version.Trim();
             }
             catch (Exception ex)
             {

@@ -126,10 +126,10 @@ namespace EvvoDex.Services
                 // With no driver object yet, the previous error fields are left as they were.
                 if (_fptr == null) return;
 #pragma warning disable CS0618
-                dynamic ft10 = _fptr!;
+                dynamic fptr = _fptr!;
 #pragma warning restore CS0618
-                int code = (int)ft10.errorCode();
-                string desc = (string)ft10.errorDescription() ?? "";
+                int code = (int)fptr.errorCode();
+                string desc = (string)fptr.errorDescription() ?? "";
                 LastErrorCode = code;
                 LastErrorText = desc;
                 // The stage is set last because its setter raises ErrorRecorded, which reads the

@@ -12,15 +12,15 @@ namespace EvvoDex.Services
         /// </summary>
         private static double? TryGetParamDouble(AtolFptr10Service svc, string paramConstName)
         {
-            int p;
-            try { p = svc.GetConstInt(paramConstName); } catch { return null; }
-            dynamic f = svc.Fptr;
+            int paramId;
+            try { paramId = svc.GetConstInt(paramConstName); } catch { return null; }
+            dynamic fptr = svc.Fptr;
 
-            try { return Convert.ToDouble(f.getParamDouble(p), CultureInfo.InvariantCulture); } catch { }
-            try { return Convert.ToDouble(f.getParamInt(p), CultureInfo.InvariantCulture); } catch { }
+            try { return Convert.ToDouble(fptr.getParamDouble(paramId), CultureInfo.InvariantCulture); } catch { }
+            try { return Convert.ToDouble(fptr.getParamInt(paramId), CultureInfo.InvariantCulture); } catch { }
             try
             {
-                var s = (string)f.getParamString(p);
+                var s = (string)fptr.getParamString(paramId);
                 if (double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out var d))
                     return d;
             }

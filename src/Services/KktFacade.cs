@@ -365,8 +365,8 @@ namespace EvvoDex.Services
             // Номер ККТ (если уже прочитан при регистрации — не запрашиваем повторно)
             if (string.IsNullOrWhiteSpace(snap.KktRegNumber) || snap.KktRegNumber == "-")
             {
-                var kktId = KktChecks.TryReadRegistrationNumber(_svc, log);
-                snap.KktRegNumber = string.IsNullOrWhiteSpace(kktId) ? "-" : kktId;
+                var regNumber = KktChecks.TryReadRegistrationNumber(_svc, log);
+                snap.KktRegNumber = string.IsNullOrWhiteSpace(regNumber) ? "-" : regNumber;
             }
 
             var pw = KktChecks.TryReadPowerState(_svc, log);
@@ -458,10 +458,10 @@ namespace EvvoDex.Services
 
             // The shift is re-checked under the driver lock, and the outcome comes from this
             // result, not from the close call. A failed driver call can still end as "closed".
-            var callOk = await _svc.RunLockedAsync(() =>
+            var shiftClosed = await _svc.RunLockedAsync(() =>
             {
-                var s2 = KktChecks.CheckShift(_svc, log);
-                return s2 == ShiftState.Closed;
+                var state = KktChecks.CheckShift(_svc, log);
+                return state == ShiftState.Closed;
             });
 
             // Ошибка драйверного вызова только логируется; итог определяет фактическая проверка смены.
@@ -469,10 +469,10 @@ namespace EvvoDex.Services
             {
                 log("CloseShift: метод драйвера вернул ошибку, проверяю фактическое состояние...");
             }
-            if (!callOk)
+            if (!shiftClosed)
                 log("❌ После закрытия смена всё ещё не в состоянии CLOSED.");
 
-            snapAfter.StatusText = callOk ? "Смена закрыта" : "Не удалось закрыть смену";
+            snapAfter.StatusText = shiftClosed ? "Смена закрыта" : "Не удалось закрыть смену";
             return snapAfter;
         }
 

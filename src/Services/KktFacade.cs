@@ -271,7 +271,7 @@ namespace EvvoDex.Services
                     log("FN read EXT EX: " + ex.Message);
             }
 
-            // 5) Вторичная подстановка ИНН 
+            // Вторичная подстановка ИНН
             if (snap.Inn == "-" || string.IsNullOrWhiteSpace(snap.Inn))
             {
                 var innOp = KktChecks.TryReadInn(_svc, log);

@@ -148,7 +148,7 @@ public static class KktBlockReasons
         // Истёк срок действия ФН.
         bool fnExpired = s.FnValidTo is not null
             ? s.FnValidTo.Value.Date < clock.Date
-            : s.FnDaysLeft is { } _fde && _fde <= 0;   // фолбэк, если срок действия ФН не прочитан
+            : s.FnDaysLeft is { } fnDaysLeft && fnDaysLeft <= 0;   // фолбэк, если срок действия ФН не прочитан
         // Expiry compares dates only, so the FN still counts as valid on the FnValidTo day itself.
         // FnDaysLeft ≤ 0 is used only when FnValidTo is null. fnExpired also suppresses the
         // replacement, resource, document and days-left warnings below, so an expired FN shows

@@ -487,7 +487,7 @@ public static class KktBlockReasons
             _ => "нет данных",
         };
 
-        var rows = new List<KeyValuePair<string, string>>
+        return new List<KeyValuePair<string, string>>
         {
             new("Состояние прочитано с ККМ", s.ReadAt?.ToString("dd.MM.yyyy HH:mm:ss") ?? "—"),
             new("ККТ заблокирована (DT_STATUS)", B(s.IsBlocked)),
@@ -542,7 +542,6 @@ public static class KktBlockReasons
             new("Неотправлено в ИСМ", s.IsmUnsentCount is { } ic ? $"{ic}" + (s.IsmFirstUnsentDateTime is not null ? $" (с {D(s.IsmFirstUnsentDateTime)})" : "") : "—"),
             new("Ошибка ИСМ", FormatErrorRow(s.IsmErrorCode, s.IsmErrorText)),
         };
-        return rows;
     }
 
     /// <summary>

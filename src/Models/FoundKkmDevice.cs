@@ -1,9 +1,11 @@
+using EvvoDex.Services;
+
 namespace EvvoDex.Models;
 
 public sealed class FoundKkmDevice
 {
     public string IpAddress { get; init; } = "";
-    public int Port { get; init; } = 5555;
+    public int Port { get; init; } = KktNetworkScanner.DefaultPort;
     public string ModelName { get; init; } = "";
     public string SerialNumber { get; init; } = "";
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using EvvoDex.Models;
+using EvvoDex.Services;
 
 namespace EvvoDex.Utils;
 
@@ -208,7 +209,7 @@ public static class KktBlockReasons
             {
                 // Раннее предупреждение: есть неотправленные документы — пользователь видит значок до блокировки.
                 reasons.Add(new BlockReason(BlockSeverity.Warning,
-                    $"Не отправлено в ОФД {s.OfdUnsentDocumentsCount?.ToString() ?? "несколько"} док. с {unsent:dd.MM.yyyy HH:mm} — если не отправить, ФН заблокируется {unsent.AddDays(30):dd.MM.yyyy}",
+                    $"Не отправлено в ОФД {s.OfdUnsentDocumentsCount?.ToString() ?? "несколько"} док. с {unsent:dd.MM.yyyy HH:mm} — если не отправить, ФН заблокируется {unsent.AddDays(OfdUnsentBlockDays):dd.MM.yyyy}",
                     "Проверьте интернет и настройки ОФД на ККМ."));
             }
         }
@@ -315,7 +316,7 @@ public static class KktBlockReasons
             reasons.Add(new BlockReason(BlockSeverity.NoPrint,
                 "Аккумулятор разряжен — ККМ не может печатать" + (s.BatteryCharge is not null ? $" (заряд {s.BatteryCharge}%)" : ""),
                 "Подключите ККМ к блоку питания."));
-        else if (s.UseBattery == true && s.BatteryCharge is { } charge and <= 20)
+        else if (s.UseBattery == true && s.BatteryCharge is { } charge and <= KktHealthRules.BatteryWarnPercent)
             reasons.Add(new BlockReason(BlockSeverity.Warning, $"Низкий заряд аккумулятора ККМ: {charge}%",
                 "Подключите ККМ к блоку питания."));
 

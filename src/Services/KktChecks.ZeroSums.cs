@@ -18,9 +18,9 @@ namespace EvvoDex.Services
         ///   1 = печатать чеки с нулевыми суммами
         ///   0 = не печатать
         ///
-        /// Алгоритм v2:
+        /// Алгоритм:
         ///   1. read-back до: уже 0? → AlreadyDisabled
-        ///   2. запись настройки (TryDisableZeroSumsPrintingCore)
+        ///   2. запись настройки (WriteZeroSumsDisabledSetting)
         ///   3. read-back после: 0 → Disabled, null → NotSupported, иначе → Failed
         /// </summary>
         public static ZeroSumsDisableResult TryDisableZeroSumsPrinting(AtolFptr10Service svc, Action<string> log)
@@ -33,7 +33,7 @@ namespace EvvoDex.Services
                 return svc.WithDeviceLock(() =>
                 {
                     using var _ = svc.SuspendPolling();
-                    return TryDisableZeroSumsPrintingCoreV2(svc, log);
+                    return TryDisableZeroSumsPrintingCore(svc, log);
                 });
             }
             catch (Exception ex)
@@ -119,12 +119,12 @@ namespace EvvoDex.Services
         }
 
         /// <summary>
-        /// Алгоритм v2:
+        /// Алгоритм:
         ///   read-back до: 0 → AlreadyDisabled;
-        ///   запись (TryDisableZeroSumsPrintingCore);
+        ///   запись (WriteZeroSumsDisabledSetting);
         ///   read-back после: 0 → Disabled, null → NotSupported, иначе → Failed.
         /// </summary>
-        private static ZeroSumsDisableResult TryDisableZeroSumsPrintingCoreV2(AtolFptr10Service svc, Action<string> log)
+        private static ZeroSumsDisableResult TryDisableZeroSumsPrintingCore(AtolFptr10Service svc, Action<string> log)
         {
             bool? before = TryReadZeroSumsSetting(svc, log);
             // Only a confirmed 0 skips the write; an unreadable setting (null) still goes on to
@@ -136,7 +136,7 @@ namespace EvvoDex.Services
             }
 
             // before == true или null — пробуем отключить (write).
-            TryDisableZeroSumsPrintingCore(svc, log);
+            WriteZeroSumsDisabledSetting(svc, log);
 
             // После попытки — подтверждаем read-back'ом, что настройка сохранилась.
             try { Thread.Sleep(200); } catch { }

@@ -9,7 +9,7 @@ namespace EvvoDex.Services
         /// Every step is attempted even when an earlier one fails. Failures are only logged, never
         /// thrown, so the caller cannot tell whether zero sums were disabled.
         /// </summary>
-        private static void TryDisableZeroSumsPrintingCore(AtolFptr10Service svc, Action<string> log)
+        private static void WriteZeroSumsDisabledSetting(AtolFptr10Service svc, Action<string> log)
         {
             dynamic d = svc.Fptr;
             // Falls back to the CONFIGURATION constant when the driver defines no PROGRAMMING

@@ -166,7 +166,7 @@ namespace EvvoDex.Services
                 return (ToiletCodeWriteResult.LicenseProblem, $"Запись в клише отменена: {gate.Reason}");
             }
 
-            var write = TryWriteToiletCodeToClicheBody(svc, code, terminator, log);
+            var write = PlaceToiletCodeLineInCliche(svc, code, terminator, log);
             // Запись не удалась — добавляем к сообщению возможную причину из проверки лицензий.
             if (gate.Reason.Length > 0
                 && write.Result is not (ToiletCodeWriteResult.Written or ToiletCodeWriteResult.Updated))

@@ -6,7 +6,7 @@ namespace EvvoDex.Services;
 
 public static partial class KktChecks
 {
-    private static (ToiletCodeWriteResult Result, string Message) TryWriteToiletCodeToClicheBody(
+    private static (ToiletCodeWriteResult Result, string Message) PlaceToiletCodeLineInCliche(
         AtolFptr10Service svc, string code, string terminator, Action<string> log)
     {
         dynamic fptr = svc.Fptr!;

@@ -116,13 +116,13 @@ public static partial class KktChecks
 
         if (!written)
         {
-            var rcLast = 0;
-            try { rcLast = (int)fptr.errorCode(); } catch { }
+            var lastError = 0;
+            try { lastError = (int)fptr.errorCode(); } catch { }
             // Only these two error codes are reported as a licence problem; any other code is a
             // plain failure.
-            if (rcLast == 94 || rcLast == 96)
+            if (lastError == 94 || lastError == 96)
                 return (ToiletCodeWriteResult.LicenseProblem,
-                    "ККМ отклонила запись клише: " + LibFptrErrors.Format(rcLast) +
+                    "ККМ отклонила запись клише: " + LibFptrErrors.Format(lastError) +
                     ". Проверьте лицензии ККТ («Лицензии» в окне ККТ или в MARS).");
             return (ToiletCodeWriteResult.Failed, "ККМ отклонила запись строк клише (см. лог).");
         }

@@ -15,12 +15,12 @@ public static partial class KktChecks
 
         try
         {
-            int pdt = svc.GetConstInt("LIBFPTR_PARAM_DATA_TYPE");
-            int shiftState = svc.GetConstInt("LIBFPTR_DT_SHIFT_STATE");
+            int dataType = svc.GetConstInt("LIBFPTR_PARAM_DATA_TYPE");
+            int dtShift = svc.GetConstInt("LIBFPTR_DT_SHIFT_STATE");
 
             // The data type must be set before queryData. The getParam calls below read the values
             // that this query filled in.
-            fptr.setParam(pdt, shiftState);
+            fptr.setParam(dataType, dtShift);
             if ((int)fptr.queryData() != 0)
             {
                 log($"SHIFT_OPENED_AT queryData: {fptr.errorCode()} {fptr.errorDescription()}");
@@ -35,8 +35,8 @@ public static partial class KktChecks
                 // still read.
                 try
                 {
-                    int ss = (int)fptr.getParamInt(shiftStateParam.Value);
-                    if (ss == stClosed.Value)
+                    int state = (int)fptr.getParamInt(shiftStateParam.Value);
+                    if (state == stClosed.Value)
                     {
                         // The "closed" message is logged once per closed period. The flag is
                         // cleared below as soon as an open shift is seen, so polling does not
@@ -66,33 +66,33 @@ public static partial class KktChecks
             // Try string first.
             try
             {
-                string? satraw = ((string?)fptr.getParamString(dtparam.Value)) ?? "";
-                satraw = satraw.Trim();
-                if (!string.IsNullOrEmpty(satraw))
+                string? rawText = ((string?)fptr.getParamString(dtparam.Value)) ?? "";
+                rawText = rawText.Trim();
+                if (!string.IsNullOrEmpty(rawText))
                 {
-                    log($"SHIFT_OPENED_AT raw string='{satraw}'");
+                    log($"SHIFT_OPENED_AT raw string='{rawText}'");
 
-                    DateTime? sparsed = ParseShiftDateTime(satraw);
+                    DateTime? parsed = ParseShiftDateTime(rawText);
                     // A year of 2000 or earlier is treated as "no data", and the datetime getter
                     // is tried next.
-                    if (sparsed is { Year: > 2000 })
+                    if (parsed is { Year: > 2000 })
                     {
-                        return AdjustShiftOpenedAt(sparsed.Value, log);
+                        return AdjustShiftOpenedAt(parsed.Value, log);
                     }
                 }
             }
-            catch (Exception exs)
+            catch (Exception ex)
             {
-                log($"SHIFT_OPENED_AT getParamString EX: {exs.Message}");
+                log($"SHIFT_OPENED_AT getParamString EX: {ex.Message}");
             }
 
             try
             {
-                DateTime sat = (DateTime)fptr.getParamDateTime(dtparam.Value);
-                log($"SHIFT_OPENED_AT raw datetime={sat:yyyy-MM-dd HH:mm:ss}");
-                if (sat.Year > 2000)
+                DateTime openedAt = (DateTime)fptr.getParamDateTime(dtparam.Value);
+                log($"SHIFT_OPENED_AT raw datetime={openedAt:yyyy-MM-dd HH:mm:ss}");
+                if (openedAt.Year > 2000)
                 {
-                    return AdjustShiftOpenedAt(sat, log);
+                    return AdjustShiftOpenedAt(openedAt, log);
                 }
                 // This only logs. Execution falls through to the last-document fallback below.
                 log("SHIFT_OPENED_AT: устройство вернуло epoch zero — данные отсутствуют, пробую last-doc fallback.");
@@ -121,7 +121,7 @@ public static partial class KktChecks
         dynamic fptr = svc.Fptr;
         try
         {
-            int pdt = svc.GetConstInt("LIBFPTR_PARAM_DATA_TYPE");
+            int dataType = svc.GetConstInt("LIBFPTR_PARAM_DATA_TYPE");
             int? dt = svc.TryGetConstInt("LIBFPTR_DT_LAST_DOCUMENT_DATE_TIME")
                    ?? svc.TryGetConstInt("LIBFPTR_DT_LAST_DOCUMENT");
             if (!dt.HasValue)
@@ -130,7 +130,7 @@ public static partial class KktChecks
                 return null;
             }
 
-            fptr.setParam(pdt, dt.Value);
+            fptr.setParam(dataType, dt.Value);
             int rc = (int)fptr.queryData();
             if (rc != 0)
             {
@@ -197,10 +197,10 @@ public static partial class KktChecks
             if (DateTime.TryParseExact(s, f, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var dt))
                 return dt;
         }
-        if (DateTime.TryParse(s, CultureInfo.CurrentCulture, DateTimeStyles.AssumeLocal, out var dt2))
-            return dt2;
-        if (DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var dt3))
-            return dt3;
+        if (DateTime.TryParse(s, CultureInfo.CurrentCulture, DateTimeStyles.AssumeLocal, out var byCurrentCulture))
+            return byCurrentCulture;
+        if (DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var byInvariantCulture))
+            return byInvariantCulture;
         return null;
     }
 

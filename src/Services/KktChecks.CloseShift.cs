@@ -88,7 +88,7 @@ namespace EvvoDex.Services
                 return false;
             }
 
-            string opLoginEarly = TryReadInn(svc, log);
+            string inn = TryReadInn(svc, log);
 
             // setParam(1021, "системный администратор")
             try
@@ -96,8 +96,8 @@ namespace EvvoDex.Services
                 // A failed operator login is only logged, and the closing attempts below still
                 // run.
                 fptr.setParam(1021, "системный администратор");
-                if (!string.IsNullOrWhiteSpace(opLoginEarly))
-                    fptr.setParam(1203, opLoginEarly);
+                if (!string.IsNullOrWhiteSpace(inn))
+                    fptr.setParam(1203, inn);
                 if (fptr.operatorLogin() != 0)
                     log($"operatorLogin: {fptr.errorCode()} {fptr.errorDescription()} — продолжаю без логина.");
             }
@@ -155,8 +155,8 @@ namespace EvvoDex.Services
                     // relying on the earlier setParam.
                     if (electronically)
                     {
-                        int repElec2 = svc.TryGetConstInt("LIBFPTR_PARAM_REPORT_ELECTRONICALLY") ?? 1060;
-                        try { fptr.setParam(repElec2, true); } catch { /* ignore */ }
+                        int repElec = svc.TryGetConstInt("LIBFPTR_PARAM_REPORT_ELECTRONICALLY") ?? 1060;
+                        try { fptr.setParam(repElec, true); } catch { /* ignore */ }
                     }
                     fptr.setParam(paramReport, rtZReport.Value);
                     int rc = fptr.report();

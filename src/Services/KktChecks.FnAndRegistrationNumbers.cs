@@ -11,19 +11,19 @@ namespace EvvoDex.Services
             try
             {
                 // основной путь: статус ФН
-                foreach (var fnConstName in new[] { "LIBFPTR_DT_STATUS", "LIBFPTR_DT_FN_INFO" })
+                foreach (var dataTypeName in new[] { "LIBFPTR_DT_STATUS", "LIBFPTR_DT_FN_INFO" })
                 {
                     // Data types whose constant is not defined are skipped, not treated as errors.
-                    var fnInfo = svc.TryGetConstInt(fnConstName);
-                    if (fnInfo == null) continue;
+                    var dataType = svc.TryGetConstInt(dataTypeName);
+                    if (dataType == null) continue;
 
                     // Data type is set before every queryData, so each pass through the loop
                     // queries fresh.
-                    fptr.setParam(svc.GetConstInt("LIBFPTR_PARAM_DATA_TYPE"), fnInfo.Value);
+                    fptr.setParam(svc.GetConstInt("LIBFPTR_PARAM_DATA_TYPE"), dataType.Value);
 
                     if (fptr.queryData() != 0)
                     {
-                        log($"FN_NUMBER {fnConstName} queryData: {fptr.errorCode()} {fptr.errorDescription()}");
+                        log($"FN_NUMBER {dataTypeName} queryData: {fptr.errorCode()} {fptr.errorDescription()}");
                         // A failed query only moves on to the next data type; the tag fallback
                         // runs once every data type is exhausted.
                         continue;
@@ -54,8 +54,8 @@ namespace EvvoDex.Services
                 }
 
                 // запасной путь: теги фискальных данных
-                var dyn = TryReadFnTagAsString(svc, log, tag: 1041);
-                if (LooksLikeFnNumber(dyn)) return dyn;
+                var fromTag = TryReadFnTagAsString(svc, log, tag: 1041);
+                if (LooksLikeFnNumber(fromTag)) return fromTag;
             }
             catch (Exception ex)
             {

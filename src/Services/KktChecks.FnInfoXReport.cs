@@ -104,9 +104,9 @@ public static partial class KktChecks
 
         try
         {
-            int? FN_DATA_TYPE = svc.TryGetConstInt("LIBFPTR_PARAM_FN_DATA_TYPE");
-            int? FNDT_FN_INFO = svc.TryGetConstInt("LIBFPTR_FNDT_FN_INFO");
-            if (!FN_DATA_TYPE.HasValue || !FNDT_FN_INFO.HasValue)
+            int? fnDataType = svc.TryGetConstInt("LIBFPTR_PARAM_FN_DATA_TYPE");
+            int? fnInfoType = svc.TryGetConstInt("LIBFPTR_FNDT_FN_INFO");
+            if (!fnDataType.HasValue || !fnInfoType.HasValue)
             {
                 log("FN(info): константы LIBFPTR_PARAM_FN_DATA_TYPE / LIBFPTR_FNDT_FN_INFO не найдены.");
                 return null;
@@ -114,7 +114,7 @@ public static partial class KktChecks
 
             // The data type must be set before fnQueryData, because it selects which block the
             // query returns.
-            fptr.setParam(FN_DATA_TYPE.Value, FNDT_FN_INFO.Value);
+            fptr.setParam(fnDataType.Value, fnInfoType.Value);
             int rc = fptr.fnQueryData();
             if (rc != 0)
             {
@@ -184,15 +184,15 @@ public static partial class KktChecks
 
         // The report-type id falls back to a fixed value. RT_X has no fallback, so the report
         // aborts if none of its names resolve.
-        int REPORT_TYPE = svc.TryGetConstInt("LIBFPTR_PARAM_REPORT_TYPE") ?? 1237;
+        int reportType = svc.TryGetConstInt("LIBFPTR_PARAM_REPORT_TYPE") ?? 1237;
 
         // Several constant names are tried for RT_X.
-        int? RT_X =
+        int? rtX =
             svc.TryGetConstInt("LIBFPTR_RT_X") ??
             svc.TryGetConstInt("LIBFPTR_RT_X_REPORT") ??
             svc.TryGetConstInt("LIBFPTR_REPORT_TYPE_X");
 
-        if (!RT_X.HasValue)
+        if (!rtX.HasValue)
         {
             log("X-отчёт: константа LIBFPTR_RT_X недоступна в текущей версии драйвера.");
             return false;
@@ -200,7 +200,7 @@ public static partial class KktChecks
 
         try
         {
-            fptr.setParam(REPORT_TYPE, RT_X.Value);
+            fptr.setParam(reportType, rtX.Value);
             int rc = fptr.report();
             if (rc == 0)
             {

@@ -56,21 +56,21 @@ public static partial class KktChecks
                 try { fptr.setParam(modeParam.Value, modeProgramming.Value); modeSwitched = InvokeFptrMethod(fptr, "setMode", log) == 0; }
                 catch (Exception ex) { log("Клише setMode(PROGRAMMING) EX: " + ex.Message); }
             }
-            // Despite its name, this ends true only if every write succeeded. &= does not
+            // True only if every write succeeded. &= does not
             // short-circuit, so each line is still written after a failed one.
-            var anyOk = true;
+            var allCleared = true;
             foreach (var i in indices)
-                anyOk &= TryWriteClicheLine(svc, ClicheFirstLineSettingId + i, "", log);
+                allCleared &= TryWriteClicheLine(svc, ClicheFirstLineSettingId + i, "", log);
             // Settings are committed only after all writes succeed. A failed commit does not turn
             // the result into Failed; it only adds a warning that the code may come back.
-            bool committed = anyOk && InvokeFptrMethod(fptr, "commitSettings", log) == 0;
+            bool committed = allCleared && InvokeFptrMethod(fptr, "commitSettings", log) == 0;
             // Даём ККМ время применить настройку перед перепроверкой.
             try { Thread.Sleep(200); } catch { }
             var after = TryReadClicheLine(svc, ClicheFirstLineSettingId + codeIdx, log);
             // Only the code line is reread, not the separators. A null reread counts as not
             // removed, so the original lines get restored.
             var removed = after != null && StripClicheFormatting(after).IndexOf(ToiletCodeLabel, StringComparison.OrdinalIgnoreCase) < 0;
-            if (anyOk && removed)
+            if (allCleared && removed)
             {
                 log($"Клише: код от туалета убран (строк очищено: {indices.Count}).");
                 return (ToiletCodeWriteResult.Removed, "Код от туалета убран из клише." + (committed ? "" : " Внимание: ККМ не подтвердила сохранение настроек — после перезагрузки ККМ код может вернуться."));

@@ -62,7 +62,7 @@ public sealed class KktRegistrationReader
             info.RetailAddress = Text(1009);
             info.PlaceOfSettlement = Text(1187);
             info.OfdName = Text(1046);
-            try { info.OfdInn = Blank((string)_fptr.getParamString((int)_fptr.LIBFPTR_PARAM_OFD_VATIN)); } catch { }
+            try { info.OfdInn = NullIfBlank((string)_fptr.getParamString((int)_fptr.LIBFPTR_PARAM_OFD_VATIN)); } catch { }
 
             int? tax = Number(1062);
             if (tax > 0)
@@ -82,11 +82,11 @@ public sealed class KktRegistrationReader
         return info;
     }
 
-    private static string? Blank(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
+    private static string? NullIfBlank(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
 
     private string? Text(int tag)
     {
-        try { return Blank((string)_fptr.getParamString(tag)); }
+        try { return NullIfBlank((string)_fptr.getParamString(tag)); }
         catch { return null; }
     }
 

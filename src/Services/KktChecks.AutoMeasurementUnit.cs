@@ -72,9 +72,9 @@ namespace EvvoDex.Services
                         try
                         {
                             var singleValue = fptr.getSingleSetting(key);
-                            string sSingle = singleValue?.ToString()?.Trim() ?? "";
-                            bool ok = sSingle == "1" || sSingle.Equals("true", StringComparison.OrdinalIgnoreCase);
-                            log($"✅ AutoMeasurementUnit в драйвере (ключ='{key}') = '{sSingle}' → {(ok ? "ВКЛЮЧЁН" : "не подтвердился")}.");
+                            string readBack = singleValue?.ToString()?.Trim() ?? "";
+                            bool ok = readBack == "1" || readBack.Equals("true", StringComparison.OrdinalIgnoreCase);
+                            log($"✅ AutoMeasurementUnit в драйвере (ключ='{key}') = '{readBack}' → {(ok ? "ВКЛЮЧЁН" : "не подтвердился")}.");
 
                             // If the read-back is neither '1' nor 'true', the loop moves on to the
                             // next key instead of returning.

@@ -14,7 +14,7 @@ public sealed class KktModule : IKktModule
 {
     public int ContractMajor => 1;
     public int ContractMinor => 0;
-    public string Version => "1.0.18";
+    public string Version => AppVersion.Current;
 
     public Window? CurrentWindow => KktHost.Window;
 

@@ -439,7 +439,7 @@ public sealed class KktCloudStore
         ["Юр лицо"] = OrgNameFormatter.Shorten(s.OrgName),
         ["RustDesk ID"] = string.IsNullOrWhiteSpace(rudeskId) ? "-" : rudeskId.Replace(" ", ""),
         ["Компьютер"] = Environment.MachineName,
-        ["Версия EvvoDex"] = "1.0.18"
+        ["Версия EvvoDex"] = AppVersion.Current
     };
     private static readonly System.Collections.Generic.Dictionary<string, DateTime> _errorSentAt = new(StringComparer.Ordinal);
 
@@ -688,7 +688,7 @@ public sealed class KktCloudStore
             ["Смена открыта с"] = FormatDate(s.ShiftOpenedAt),
             ["Осталось перерегистраций"] = FormatNumber(s.FnRegistrationsRemain),
             ["Батарейка часов"] = s.RtcBatteryVoltage is double volts ? volts.ToString("0.00", CultureInfo.InvariantCulture) + " В" : "-",
-            ["Версия EvvoDex"] = "1.0.18"
+            ["Версия EvvoDex"] = AppVersion.Current
         };
         if (blockStatus is not null) f["Статус ККМ"] = blockStatus;
         return f;

@@ -252,7 +252,7 @@ namespace EvvoDex.ViewModels
             WireCloudErrors();
             RebuildNotices();
             RaiseAll();
-            UiLog(LogLevel.Info, "Программа запущена, версия 1.0.18.");
+            UiLog(LogLevel.Info, $"Программа запущена, версия {AppVersion.Current}.");
         }
 
         /// <summary>Закрытие программы: останавливаем фоновые процессы.</summary>
@@ -2522,7 +2522,7 @@ namespace EvvoDex.ViewModels
 
         /// <summary>Version shown in the StatusBar. Centralised here so the UI does not need
         /// to hardcode it.</summary>
-        public string AppVersionText => "v1.0.18";
+        public string AppVersionText => "v" + AppVersion.Current;
 
         public string RudeskId { get => _rudeskId; set { if (_rudeskId == value) return; _rudeskId = value; OnPropertyChanged(nameof(RudeskId)); } }
 

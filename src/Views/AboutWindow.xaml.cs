@@ -12,7 +12,7 @@ namespace EvvoDex.Views
             ThemeManager.ApplyTo(Resources);
             // Hard-coded text that is not read from the assembly version, so it has to be changed
             // by hand.
-            VersionText.Text = "v1.0.18";
+            VersionText.Text = "v" + AppVersion.Current;
         }
 
         private void ShowLicense_Click(object sender, RoutedEventArgs e)
